@@ -1,0 +1,11 @@
+namespace Pelrevio.App.Controls;
+
+public class AutofillSearchBar : SearchBar
+{
+    /// <summary>
+    /// Adds nothing beyond SearchBar yet.
+    /// </summary>
+    public AutofillSearchBar()
+    {
+    }
+}

@@ -1,0 +1,125 @@
+using System;
+using System.Threading;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
+using Microsoft.Maui.Graphics;
+
+namespace Pelrevio.App.Controls;
+
+[XamlCompilation(XamlCompilationOptions.Compile)]
+public partial class TOTPTimer : ContentView
+{
+    public static readonly BindableProperty ProgressColorProperty = BindableProperty.Create(
+        propertyName: "ProgressColor",
+        returnType: typeof(Color),
+        declaringType: typeof(TOTPTimer),
+        defaultValue: Colors.Black,
+        propertyChanged: OnProgressColorChanged
+    );
+
+    public Color ProgressColor
+    {
+        get => (Color) GetValue(ProgressColorProperty);
+        set => SetValue(ProgressColorProperty, value);
+    }
+
+    private static void OnProgressColorChanged(BindableObject bindable, Object oldValue, Object newValue)
+    {
+    }
+
+    private readonly IDispatcherTimer dispatchtimer;
+
+    public bool Show;
+
+    public EventHandler newCodeEvent;
+    private int timer;
+    private const int VALID_CODE_LENGTH = 30;
+    private CancellationTokenSource _cancellation;
+    private bool isTotpTimerSetup;
+
+    public TOTPTimer()
+    {
+        InitializeComponent();
+
+        dispatchtimer = Dispatcher.CreateTimer();
+    }
+
+    public void Init(bool isEdit)
+    {
+        // A fresh source each call means an earlier CancelTimer does not affect a new run.
+        _cancellation = new CancellationTokenSource();
+
+        if (isEdit)
+            ProgressColor = Color.FromArgb("#E8E8E8");
+        else
+            ProgressColor = Colors.White;
+    }
+
+    public void CancelTimer()
+    {
+        _cancellation?.Cancel();
+    }
+
+    public void ShowTimer(bool showTimer)
+    {
+        grdTOTPTimer.IsVisible = showTimer;
+
+        if (showTimer)
+        {
+            SetupTotpTimer();
+        }
+    }
+
+    /// <summary>
+    /// Runs only once until a cancellation is seen on a tick; later calls while running do nothing,
+    /// so Tick is never subscribed twice.
+    /// </summary>
+    private void SetupTotpTimer()
+    {
+        if (!isTotpTimerSetup)
+        {
+            dispatchtimer.Interval = TimeSpan.FromSeconds(1);
+            timer = VALID_CODE_LENGTH;
+
+            totpTimer.Progress = 1;
+            // The bar drains from 1 to 0 over 30000 ms, matching 30 ticks of one second, so it
+            // empties as the count reaches zero.
+            MainThread.BeginInvokeOnMainThread(() => totpTimer.ProgressTo(0, 30000, Easing.Linear));
+
+            dispatchtimer.Tick += Timer_Tick;
+
+            dispatchtimer.Start();
+            isTotpTimerSetup = true;
+        }
+    }
+
+    /// <summary>
+    /// Each tick takes one second off; after 30 ticks the count resets to 30, the bar refills and a
+    /// new code is requested.
+    /// </summary>
+    private void Timer_Tick(object sender, EventArgs e)
+    {
+        timer -= 1;
+
+        if (timer <= 0)
+        {
+            timer = VALID_CODE_LENGTH;
+            totpTimer.Progress = 1;
+            MainThread.BeginInvokeOnMainThread(() => totpTimer.ProgressTo(0, 30000, Easing.Linear));
+
+            // Throws if no handler has been attached to newCodeEvent.
+            newCodeEvent(this, new EventArgs());
+        }
+
+        // Cancellation is checked only here, so the timer stops on the next tick, which may still
+        // raise newCodeEvent first.
+        if (_cancellation.IsCancellationRequested)
+        {
+            isTotpTimerSetup = false;
+
+            dispatchtimer.Stop();
+            dispatchtimer.Tick -= Timer_Tick;
+        }
+    }
+}

@@ -1,0 +1,162 @@
+using Android.App;
+using Android.Content;
+using Android.Content.Res;
+using Android.OS;
+using Android.Runtime;
+using Android.Service.Autofill;
+using Android.Views;
+using Android.Views.Autofill;
+using Android.Widget;
+using Core = Pelrevio.Core;
+using Pelrevio.App.Droid;
+using Pelrevio.Core;
+using Pelrevio.Core.Abstractions;
+using Pelrevio.Core.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using static Android.App.Assist.AssistStructure;
+using Application = Android.App.Application;
+using Button = Android.Widget.Button;
+using View = Android.Views.View;
+using WindowManagerFlags = Android.Views.WindowManagerFlags;
+using Android.Content.PM;
+using Org.Json;
+using Android.Views.InputMethods;
+using Org.Xmlpull.V1;
+using Microsoft.Maui.Controls;
+using Java.Util.Logging;
+using Pelrevio.Core.Models.Entities;
+using Javax.Xml.Validation;
+using Pelrevio.Core.Abstractions.DataService;
+using Android.Media;
+using Java.Lang;
+
+namespace Pelrevio.App.Droid.Autofill
+{
+    [Register("com.pelrevio.ocular.Autofill.AutofillService")]
+    [Service(Permission = "android.permission.BIND_AUTOFILL_SERVICE", Exported = true, Label = "Pelrevio")]
+    [IntentFilter(new[] { "android.service.autofill.AutofillService" })]
+    [MetaData("android.autofill", Resource = "@xml/autofillservice")]
+    public class AutofillService : Android.Service.Autofill.AutofillService
+	{
+        private const string PelrevioPackageName = "com.pelrevio.ocular";
+
+        private static readonly KeyValuePair<string, string> WithoutAuth = new KeyValuePair<string, string>("Autofill with Pelrevio", "Autofill with Pelrevio");
+        private static readonly KeyValuePair<string, string> VaultIsLocked = new KeyValuePair<string, string>("Autofill with Pelrevio", "DEFAULT VALUE");
+
+        private string? _currentUrl;
+        private List<string>? _currentTags;
+        private AutofillId? _usernameNode;
+        private List<AutofillId>? _passwordAutofillIds;
+
+        private ISecurityService? _securityService;
+
+        private AutofillHelper? _autofillHelper;
+
+        private IAutofillDataService? _autofillDataService;
+
+        private ICredentialDataService? _credentialDataService;
+
+        public override void OnCreate()
+        {
+            base.OnCreate();
+
+            _securityService = Core.Utilities.ServiceContainer.Resolve<ISecurityService>("securityService");
+
+            _autofillDataService = Core.Utilities.ServiceContainer.Resolve<IAutofillDataService>("autofillDataService");
+            _credentialDataService = Core.Utilities.ServiceContainer.Resolve<ICredentialDataService>("credentialDataService");
+
+            _autofillHelper = new AutofillHelper(_autofillDataService, _credentialDataService);
+        }
+
+        public override async void OnFillRequest(FillRequest request, Android.OS.CancellationSignal cancellationSignal, FillCallback callback)
+        {
+            try
+            {
+                var prospectiveContext = request.FillContexts?.LastOrDefault();
+                var context = prospectiveContext?.Structure;
+
+                if( context.ActivityComponent.PackageName == PelrevioPackageName || AutofillHelper.BlacklistUris.Contains(context.ActivityComponent.PackageName) )
+                {
+                    callback.OnSuccess(null);
+                    return;
+                }
+
+                List<ViewNode> nodes = StructureParser.ParseStructure(context, 0);
+                _passwordAutofillIds = new List<AutofillId>();
+                _usernameNode = null;
+                foreach (ViewNode node in nodes)
+                {
+                    if (StructureParser.IsValid(node))
+                    {
+                        if (StructureParser.IsUsername(node))
+                        {
+                            _usernameNode = node.AutofillId;
+                        }
+                        else if(StructureParser.IsPassword(node))
+                        {
+                            _passwordAutofillIds.Add(node.AutofillId);
+                        }
+                    }
+                }
+
+                if (_passwordAutofillIds.Any() == false && _usernameNode == null)
+                {
+                    callback.OnSuccess(null);
+                    return;
+                }
+
+                _currentUrl = "";
+                _currentUrl = StructureParser.GetURL(nodes, context, this);
+
+                var isApp = !_currentUrl.Contains(".");
+
+                _currentTags = StructureParser.GetTags(nodes, context, isApp, this);
+
+                if (isApp == false && AutofillHelper.Browsers.Contains(context.ActivityComponent.PackageName) == false)
+                {
+                    callback.OnSuccess(null);
+                    return;
+                }
+
+                PendingIntent? pendingIntent = _autofillHelper.CreateAutofillPageIntent(this, _currentUrl, _currentTags);
+
+                // Vault is unlocked
+                if (await _securityService.IsLocked() == false)
+                {
+                    var credentials = await _autofillHelper.GetCredentialsForAutofill(_currentTags);
+
+                    FillResponse response = _autofillHelper.CreateFillResponse(pendingIntent, _usernameNode, _passwordAutofillIds, credentials);
+
+                    // Returns the data back android
+                    callback.OnSuccess(response);
+
+                    return;
+                }
+
+                // Vault is locked 
+                FillResponse lockedResponse = _autofillHelper.CreateFillResponseWithoutCredentials(pendingIntent, _usernameNode, _passwordAutofillIds, WithoutAuth);
+
+                // Returns the data back android
+                callback.OnSuccess(lockedResponse);
+            }
+            catch (System.Exception ex)
+            {
+                PendingIntent? pendingIntent = _autofillHelper.CreateAutofillPageIntent(this, _currentUrl, _currentTags);
+
+                //there was an issue
+                FillResponse lockedResponse = _autofillHelper.CreateFillResponseWithoutCredentials(pendingIntent, _usernameNode, _passwordAutofillIds, VaultIsLocked);
+
+                // Returns the data back android
+                callback.OnSuccess(lockedResponse);
+            }
+        }
+
+        public override void OnSaveRequest(SaveRequest request, SaveCallback callback)
+        {
+        }
+	}
+}

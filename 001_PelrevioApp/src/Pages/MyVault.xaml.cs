@@ -1,0 +1,98 @@
+using Pelrevio.Core.Abstractions;
+using Pelrevio.Core.Models.Domain;
+using Pelrevio.Core.Utilities;
+
+namespace Pelrevio.App.Pages;
+
+public partial class MyVault : VaultBase
+{
+	private readonly ILogger _loggerService;
+	private readonly IBroadcasterService _broadcasterService;
+
+	/// <summary>
+	/// This page always reports itself as the personal vault and never as the company vault;
+	/// VaultBase can read these flags.
+	/// </summary>
+	public override bool IsPersonalVault { get => true; }
+    public override bool IsCompanyVault { get => false; }
+
+    public MyVault()
+	{
+        _loggerService = ServiceContainer.Resolve<ILogger>("loggerService");
+        _broadcasterService = ServiceContainer.Resolve<IBroadcasterService>("broadcasterService");	
+
+        InitializeComponent();
+
+        // The handler stays subscribed under "MainPage" for the page's lifetime; only
+        // AUTHENTICATION_SUCCESS messages trigger a reload.
+        _broadcasterService.Subscribe("MainPage", ProcessBroadcastServiceMessage);
+	}
+
+	private async void ProcessBroadcastServiceMessage(Message message)
+	{
+		try
+		{
+			if (message.Command == "AUTHENTICATION_SUCCESS")
+			{
+				// The reload touches the UI, so it is marshalled to the main thread whichever
+				// thread raised the broadcast.
+				await MainThread.InvokeOnMainThreadAsync(async () =>
+				{
+                    OnAuthenticated();                
+                });
+            }
+        }
+		catch (Exception ex)
+		{            
+            _loggerService.WriteLog("Pelrevio.ClientVault.ProcessBroadcastServiceMessage()", ex);
+        }
+	}
+
+	/// <summary>
+	/// async void: exceptions from ProcessClientVault are caught and logged here, since no caller
+	/// awaits this method.
+	/// </summary>
+	async void OnAuthenticated()
+	{
+        try
+        {
+            await ProcessClientVault();
+        }
+        catch (Exception ex)
+        {
+            _loggerService.WriteLog("Pelrevio.ClientVault.OnAuthenticated()", ex);
+        }
+    }
+
+    /// <summary>
+    /// Called immediately before the page becomes visible to the user.
+    /// </summary>
+    protected override async void OnAppearing()
+	{
+        try
+        {
+            // Credentials load only while no client with a nonzero Id is set, so later appearances
+            // skip the reload.
+            if (this.BaseClient == null || this.BaseClient.Id == 0)
+            {
+				// A missing vault yields 0, which skips loading.
+				long clientId = ClientDataService.GetMyVault()?.Id ?? 0;
+
+                if (clientId > 0)
+				{				
+					//Process credentials
+					InitializeCredentials(clientId);
+				}
+            }
+
+            base.OnAppearing();
+        }
+        catch (Exception ex)
+        {
+            this._loggerService?.WriteLog("Pelrevio.MyVault.OnAppearing()", ex);
+            // Rethrowing from async void surfaces the error on the synchronization context after
+            // logging it.
+            throw;
+        }
+    } 
+}
