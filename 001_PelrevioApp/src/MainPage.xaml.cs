@@ -5,7 +5,6 @@ using Microsoft.Maui.Media;
 using System.Runtime.InteropServices;
 using Pelrevio.Core.Abstractions.DataService;
 using Pelrevio.App.Pages;
-using Pelrevio.Core.Services.Database.Realm.Schemas;
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Models.Domain;
 using NavigationPage = Microsoft.Maui.Controls.NavigationPage;

@@ -27,7 +27,7 @@ namespace Pelrevio.App.Controls
                 },
                 length: length,
                 easing: easing ?? Easing.Linear,
-                finalCallback: (p, a) => tcs.SetResult(true));
+                finished: (p, a) => tcs.SetResult(true));
 
             return tcs.Task;
         }

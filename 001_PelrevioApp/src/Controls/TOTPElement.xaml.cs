@@ -268,7 +268,7 @@ public partial class TOTPElement : ContentView
     {
         // This returns before the spinner is shown, so a deleted device status leaves the copy
         // button untouched.
-        if (await new UnlockHelper().ProcessDeviceStatus() == UserStatus.Deleted)
+        if (await new UnlockHelper().ProcessDeviceStatus() == UserStatus.Nope)
         {
             return;
         }

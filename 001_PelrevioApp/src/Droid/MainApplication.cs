@@ -20,7 +20,7 @@ using Plugin.CurrentActivity;
 namespace Pelrevio.App.Droid
 {
     [Application]
-    public class MainApplication : MauiApplication, Application.IActivityLifecycleCallbacks
+    public class MainApplication : MauiApplication, Android.App.Application.IActivityLifecycleCallbacks
     {
         public static Context AppContext;
 

@@ -31,6 +31,18 @@ namespace Pelrevio.App.Models
             SortOrderId = Model.SortOrderId;
         }
 
+        public Client Save()
+        {
+            return new Client
+            {
+                Id = Id,
+                Name = _name,
+                SortOrderId = SortOrderId,
+                IsVault = IsVault,
+                Is_Company_Vault = IsCompanyVault
+            };
+        }
+
         /// <summary>
         /// SortOrderId is left out, so views differing only in order count as equal.
         /// </summary>

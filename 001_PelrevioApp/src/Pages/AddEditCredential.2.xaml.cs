@@ -2,7 +2,6 @@ using Pelrevio.App.Controls;
 using Pelrevio.App.Models;
 using Pelrevio.Core.Models;
 using System.ComponentModel;
-using static Pelrevio.App.Constants;
 
 namespace Pelrevio.App.Pages;
 

@@ -3,6 +3,21 @@ using Pelrevio.App.Controls;
 namespace Pelrevio.App.Pages;
 
 public partial class AddEditCredential : BasePage {
+    private ToolbarItem BtnSave;
+    private RxButton btnSave;
+    private Entry tbxDescription, tbxUsername, tbxPassword, tbxURL;
+    private Picker cmbClient, cmbFolder;
+    private PasswordPicker cmbCredentialType;
+    private Label lblAddFolderOnTheFly, lblAddCredentialTypeOnTheFly, btnRandomize, toglButton, lblStatus;
+    private ActivityIndicator credentialToglInd;
+    private TOTPElement totpElement;
+    private StackLayout stckTOTP;
+    private Editor tbxNotes;
+    private Switch cbxIsVault;
+    private Button LoadingImg;
+    private Frame lblLoading;
+    private Grid grdNewCredentialForm;
+
     /// <summary>
     /// Style lookup tries page resources first, then falls back to application resources.
     /// </summary>

@@ -21,13 +21,13 @@ public partial class AddEditCredentialType : BasePage
 
     private readonly ILogger _loggerService;
     private readonly IApiService _apiService;
-    private IDataService _dataService;
+    private IDataService<CredentialType> _dataService;
 
     public AddEditCredentialType(AddEditCredential callingPage = null)
     {
         _loggerService = ServiceContainer.Resolve<ILogger>("loggerService");
         _apiService = ServiceContainer.Resolve<IApiService>("apiService");
-        _dataService = ServiceContainer.Resolve<IDataService>("credentialTypeDataService");
+        _dataService = ServiceContainer.Resolve<IDataService<CredentialType>>("credentialTypeDataService");
 
         InitializeComponent();
         // The bound view and the field are the same object, so Save() works on the Name typed into

@@ -9,7 +9,6 @@ using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
 using Pelrevio.Core.Abstractions.Legacy;
 using Pelrevio.Core.Models;
-using Pelrevio.Core.Models.Api;
 using Pelrevio.Core.Services;
 using Pelrevio.Core.Utilities;
 using Realms;

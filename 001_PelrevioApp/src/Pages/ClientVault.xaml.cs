@@ -4,7 +4,6 @@ using Pelrevio.App.Controls;
 using Pelrevio.App.Models;
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
-using Pelrevio.App.Abstractions;
 using Pelrevio.Core.Abstractions.Legacy;
 using Pelrevio.Core.Exceptions;
 using Pelrevio.Core.Models;

@@ -2,12 +2,8 @@ using Pelrevio.App.Controls;
 using Pelrevio.App.Interfaces;
 using Pelrevio.Core.Enums;
 using Pelrevio.Core.Helpers;
-using Pelrevio.Core.Interfaces.Login;
 using Pelrevio.Core.Models;
-using Pelrevio.App.Validation;
 using Microsoft.Maui.Controls;
-using Pelrevio.Core.Interfaces;
-using NavigationPage = Pelrevio.App.Controls.NavigationPage;
 using Pelrevio.App.Models;
 using Realms;
 using Shell = Microsoft.Maui.Controls.Shell;
@@ -51,6 +47,14 @@ public partial class Credentials : BasePage
             UpdateFromDB();
         }
     }
+
+    /// <summary>
+    /// Rebuilds the list from the local database on the main thread, which is where Realm runs its
+    /// change handlers.
+    /// </summary>
+    private Task UpdateFromDB() => MainThread.InvokeOnMainThreadAsync(UpdateCredentialListAsync);
+
+    private void FilterListBySearch() => UpdateFromDBCritical();
 
     /// <summary>
     /// With a search text inside a folder, only the entries already loaded are filtered. At top

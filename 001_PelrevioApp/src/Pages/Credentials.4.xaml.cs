@@ -3,7 +3,6 @@ using Microsoft.Maui.Controls.Xaml;
 
 namespace Pelrevio.App.Pages;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class Credentials : Controls.BasePage
 {
     bool _didLoadData;

@@ -4,9 +4,9 @@ using Pelrevio.App.Models;
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
 using Pelrevio.Core.Abstractions.Legacy;
+using Pelrevio.Core;
 using Pelrevio.Core.Exceptions;
 using Pelrevio.Core.Models;
-using Pelrevio.Core.Models.Constants;
 using Pelrevio.Core.Models.Domain;
 using Pelrevio.Core.Services;
 using Pelrevio.Core.Utilities;
@@ -295,7 +295,7 @@ public partial class Credentials : BasePage
             }
         });
 
-        _notificationClientChanged = connection?.All<Models.Client>().SubscribeForNotifications((sender, changes) =>
+        _notificationClientChanged = connection?.All<Pelrevio.Core.Models.Client>().SubscribeForNotifications((sender, changes) =>
         {
 
             if (changes != null)

@@ -2,7 +2,6 @@ using Pelrevio.App.Controls;
 using Pelrevio.Core;
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
-using Pelrevio.Core.Extensions;
 using Pelrevio.Core.Models;
 using Pelrevio.Core.Utilities;
 using Pelrevio.Core.Utilities.Legacy;

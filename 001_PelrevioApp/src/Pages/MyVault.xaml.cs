@@ -1,4 +1,5 @@
 using Pelrevio.Core.Abstractions;
+using Pelrevio.Core.Abstractions.DataService;
 using Pelrevio.Core.Models.Domain;
 using Pelrevio.Core.Utilities;
 
@@ -23,9 +24,9 @@ public partial class MyVault : VaultBase
 
         InitializeComponent();
 
-        // The handler stays subscribed under "MainPage" for the page's lifetime; only
+        // The handler stays subscribed under "MyVault" for the page's lifetime; only
         // AUTHENTICATION_SUCCESS messages trigger a reload.
-        _broadcasterService.Subscribe("MainPage", ProcessBroadcastServiceMessage);
+        _broadcasterService.Subscribe("MyVault", ProcessBroadcastServiceMessage);
 	}
 
 	private async void ProcessBroadcastServiceMessage(Message message)
@@ -62,6 +63,21 @@ public partial class MyVault : VaultBase
         {
             _loggerService.WriteLog("Pelrevio.ClientVault.OnAuthenticated()", ex);
         }
+    }
+
+    /// <summary>
+    /// Loads the personal vault's credentials, as OnAppearing does, unless the user has no access
+    /// to the vault.
+    /// </summary>
+    private Task ProcessClientVault()
+    {
+        long clientId = ClientDataService.GetMyVault()?.Id ?? 0;
+
+        if (clientId > 0 && ServiceContainer.Resolve<IPermissionDataService>("permissionDataService").MyVaultAccess)
+        {
+            InitializeCredentials(clientId);
+        }
+        return Task.CompletedTask;
     }
 
     /// <summary>

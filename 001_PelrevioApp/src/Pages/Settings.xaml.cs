@@ -77,7 +77,7 @@ public partial class Settings
             // if don't yet have an indicator that user changed security from picker...
             var currentSecurityOption = await _stateService.GetSecurityOption();
 
-            if (currentSecurityOption == SecurityOptions.NotSet)
+            if (currentSecurityOption == SecurityOptions.Unset)
                 pickerAdditionalSecurity.SelectedItem = "None";
             else
                 pickerAdditionalSecurity.SelectedItem = _securityOptions.Find(x => x.Equals(currentSecurityOption.Description()));
@@ -162,7 +162,7 @@ public partial class Settings
             {
                 switch (newSecurity)
                 {
-                    case SecurityOptions.Pin:
+                    case SecurityOptions.PIN:
 
                         var securityPage = new UnlockDialog();
                         securityPage.IsAuthenticating = false;
@@ -173,9 +173,9 @@ public partial class Settings
                             await Navigation.PopModalAsync();
 
                         await Navigation.PushModalAsync(securityPage);
-                        pickerAdditionalSecurity.SelectedItem = SecurityOptions.Pin.Description();
+                        pickerAdditionalSecurity.SelectedItem = SecurityOptions.PIN.Description();
                         break;
-                    case SecurityOptions.Touch_Face_ID:
+                    case SecurityOptions.Biometric:
                         // This blocks the UI thread until the availability check finishes. The
                         // check runs on the thread pool so it does not need the UI thread to
                         // complete.
@@ -191,8 +191,8 @@ public partial class Settings
                         }
                         else
                         {
-                            await _securityService.Setup(SecurityOptions.Touch_Face_ID);
-                            pickerAdditionalSecurity.SelectedItem = SecurityOptions.Touch_Face_ID.Description();
+                            await _securityService.Setup(SecurityOptions.Biometric);
+                            pickerAdditionalSecurity.SelectedItem = SecurityOptions.Biometric.Description();
                         }
                         break;
                     // Covers "None" and any string that FromString maps to an option other than

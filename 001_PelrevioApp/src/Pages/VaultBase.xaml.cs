@@ -2,7 +2,6 @@ using Microsoft.Maui.ApplicationModel;
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
 using Pelrevio.Core.Models;
-using Pelrevio.Core.Models.Sync;
 using Pelrevio.Core.Services;
 using Pelrevio.Core.Utilities;
 using System;

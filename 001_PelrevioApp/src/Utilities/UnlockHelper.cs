@@ -48,7 +48,7 @@ namespace Pelrevio.App.Utilities
 
         try
         {
-          // Any option other than Password or Biometrics unlocks at once, wherever the default
+          // Any option other than PIN or Biometric unlocks at once, wherever the default
           // label sits.
           switch (localUnlockSettings)
           {
@@ -57,13 +57,13 @@ namespace Pelrevio.App.Utilities
                 _task.TrySetResult(true);
                 break;
               };
-            case SecurityOptions.Password:
+            case SecurityOptions.PIN:
             {
               dialog = new UnlockDialog(_task){ IsAuthenticating = true };
               await Application.Current.MainPage.Navigation.PushModalAsync(dialog);
               break;
             }
-            case SecurityOptions.Biometrics:
+            case SecurityOptions.Biometric:
             {
               dialog = new UnlockBiometrics(_task);
               await Application.Current.MainPage.Navigation.PushModalAsync(dialog);
@@ -139,8 +139,8 @@ namespace Pelrevio.App.Utilities
 
         switch (userStatus)
         {
-          case UserStatus.Invalid:
-          case UserStatus.DbReset:
+          case UserStatus.Nope:
+          case UserStatus.Expired:
           {
             _broadcasterService.Send("LOGIN_CHOICE");
             break;
@@ -175,7 +175,7 @@ namespace Pelrevio.App.Utilities
         );
 
         // Any failure is reported as Invalid, the same as a signed-out user.
-        return UserStatus.Invalid;
+        return UserStatus.Nope;
       }
     }
 
@@ -188,7 +188,7 @@ namespace Pelrevio.App.Utilities
             return await _securityService.IsLocked() ? UserStatus.Locked : UserStatus.Authenticated;
         }
 
-        return UserStatus.Invalid;
+        return UserStatus.Nope;
     }
 
     #endregion

@@ -1,5 +1,4 @@
 using Pelrevio.Core.Models;
-using Pelrevio.Core.Models.Account;
 using System.Collections.Generic;
 using System.ComponentModel;
 

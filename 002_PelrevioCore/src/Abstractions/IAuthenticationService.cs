@@ -24,4 +24,5 @@ public interface IAuthenticationService {
     /// Read synchronously, unlike the awaited GetLoginData.
     /// </summary>
     Account LoginInfo { get; }
+    void RefreshTokenExpiration();
 }

@@ -20,6 +20,7 @@ public interface ISyncService
     Task InitializeData();
 
     Task SyncDatabaseAsync();
+    void RefreshBranding();
     /// <summary>
     /// Reset and ResetDataServices are separate members; calling one does not imply the other.
     /// </summary>

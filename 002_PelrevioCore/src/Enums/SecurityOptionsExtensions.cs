@@ -20,7 +20,7 @@ namespace Pelrevio.Core.Enums
 			return option.ToString();
 		}
 
-		public static SecurityOptions FromString(string value)
+		public static SecurityOptions FromString(this string value)
 		{
 			switch (value)
 			{

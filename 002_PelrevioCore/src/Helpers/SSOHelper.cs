@@ -16,7 +16,7 @@ namespace Pelrevio.Core.Helpers
             {
                 var uri = new Uri(ssoURL);
 
-                NameValueCollection qscoll = HttpUtility.ParseQueryString(uri.Query);
+                NameValueCollection qscoll = System.Web.HttpUtility.ParseQueryString(uri.Query);
                 return qscoll["redirect_uri"];
             }
             catch (Exception)
@@ -35,7 +35,7 @@ namespace Pelrevio.Core.Helpers
             {
                 var uri = new Uri(ssoRedirect);
 
-                NameValueCollection qscoll = HttpUtility.ParseQueryString(uri.Query);
+                NameValueCollection qscoll = System.Web.HttpUtility.ParseQueryString(uri.Query);
                 return qscoll["code"];
             }
             catch (Exception)

@@ -2,9 +2,6 @@ using PropertyChanged;
 using Realms;
 using System.Text.Json.Serialization;
 using Pelrevio.Core.Utilities;
-using Pelrevio.Core.ViewModels;
-using Pelrevio.Core.Abstractions.Services.Database;
-using Pelrevio.Core.Abstractions.Services.Api;
 using Pelrevio.Core.Models.ApiV2;
 
 namespace Pelrevio.Core.Models;

@@ -1,6 +1,5 @@
 using Pelrevio.Core.Enums;
 using Pelrevio.Core.Helpers;
-using Pelrevio.Core.ViewModels.Dialogs;
 using Microsoft.Maui.Graphics;
 using Pelrevio.Core.Models.ApiV2;
 using Pelrevio.Core.Utilities;

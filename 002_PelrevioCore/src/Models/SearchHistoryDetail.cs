@@ -21,22 +21,22 @@ public class SearchHistoryDetail : RealmObject
         APIDocument
     }
     [Ignored]
-    public ObjectType Type
+    public Models.ObjectType Type
     {
-        get => (ObjectType)TypeInt;
+        get => (Models.ObjectType)TypeInt;
         set => TypeInt = (int)value;
     }
 
     /// <summary>
-    /// Looks up ObjectId on the default Realm. The result is null if the object no longer exists,
+    /// Looks up ObjectId in the app's database. The result is null if the object no longer exists,
     /// and an unknown TypeInt throws.
     /// </summary>
     [Ignored]
     public ISearchable Object => Type switch
     {
-        ObjectType.Credential => Realm.GetInstance().Find<Credential>(ObjectId),
-        ObjectType.Client => Realm.GetInstance().Find<Client>(ObjectId),
-        ObjectType.APIDocument => Realm.GetInstance().Find<APIDocument>(ObjectId),
+        Models.ObjectType.Credential => Helpers.RealmDBFactory.GetInstance().Find<Credential>(ObjectId),
+        Models.ObjectType.Client => Helpers.RealmDBFactory.GetInstance().Find<Client>(ObjectId),
+        Models.ObjectType.APIDocument => Helpers.RealmDBFactory.GetInstance().Find<APIDocument>(ObjectId),
         _ => throw new InvalidOperationException("Unknown object type")
     };
 }

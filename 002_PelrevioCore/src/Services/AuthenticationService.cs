@@ -60,7 +60,7 @@ namespace Pelrevio.Core.Services
             }
             return await securityService.IsLocked()
                 ? LoginStatus.Locked
-                : LoginStatus.Success;
+                : LoginStatus.Authenticated;
         }
 
         public async Task UpdateAccountData(string username, string encryptedPassphrase, string pelrevioId)
@@ -105,6 +105,15 @@ namespace Pelrevio.Core.Services
         public async Task ClearAccounts()
         {
             await stateService.ClearAccounts();
+        }
+
+        /// <summary>
+        /// Asks the server whether the session is still active; the authed call first refreshes the
+        /// access token when it is close to expiry.
+        /// </summary>
+        public void RefreshTokenExpiration()
+        {
+            Utilities.ServiceContainer.Resolve<IApiService>("apiService").IsSessionActive().Wait();
         }
     }
 }

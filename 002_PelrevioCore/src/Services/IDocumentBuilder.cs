@@ -9,6 +9,7 @@ namespace Pelrevio.Core.Services;
 /// </summary>
 public interface IDocumentBuilder
 {
-    StackLayout GetAddEditLayout(DocumentAttribute documentAttribute);
+    // Documents are read-only in the app, so a builder's edit layout is its detail layout.
+    StackLayout GetAddEditLayout(DocumentAttribute documentAttribute) => GetDetailLayout(documentAttribute);
     StackLayout GetDetailLayout(DocumentAttribute documentAttribute);
 }

@@ -1,5 +1,4 @@
 using Pelrevio.Core.Abstractions;
-using Pelrevio.Core.Abstractions.Repositories;
 using Pelrevio.Core.Enums;
 using Pelrevio.Core.Helpers;
 using Pelrevio.Core.Models.Data;

@@ -495,7 +495,6 @@ namespace Pelrevio.Core.Services
             switch (scheme)
             {
                 case SecurityOptions.PIN:
-                case SecurityOptions.Password:
                     unlock = null;
                     break;
             }

@@ -249,6 +249,25 @@ namespace Pelrevio.Core.Services
             }
         }
 
+        /// <summary>
+        /// Queues the branding and logo sync on the thread pool; failures are only logged.
+        /// </summary>
+        public void RefreshBranding()
+        {
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await _organizationBrandingDataService.SyncFromApi(CancellationToken.None);
+                    await _logoDataService.SyncFromApi(CancellationToken.None);
+                }
+                catch (Exception ex)
+                {
+                    _loggerService.WriteLog($"Pelrevio.{nameof(SyncService)}.{nameof(RefreshBranding)}()", ex);
+                }
+            });
+        }
+
         private async void ProcessBroadcastServiceMessage(Message message)
         {
             try

@@ -52,7 +52,7 @@ namespace Pelrevio.Core.Utilities
                     case Enums.AccountType.Pelrevio:
                         results = _apiService.V2UserAuthentication("everything", account);
                         break;
-                    case Enums.AccountType.Nable:
+                    case Enums.AccountType.Branovik:
                         results = _apiService.SSOAuthentication("everything", account);
                         break;
                     default:

@@ -28,7 +28,6 @@ using Android.Views.InputMethods;
 using Org.Xmlpull.V1;
 using Microsoft.Maui.Controls;
 using Java.Util.Logging;
-using Pelrevio.Core.Models.Entities;
 using Javax.Xml.Validation;
 using Pelrevio.Core.Abstractions.DataService;
 using Android.Media;

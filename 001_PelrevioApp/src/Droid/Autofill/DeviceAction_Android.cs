@@ -10,7 +10,6 @@ using Android.Text;
 using Android.Views;
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
-using Pelrevio.Core.Data.DataAccess;
 using Pelrevio.Core.Helpers;
 using Pelrevio.Core.Models;
 using Pelrevio.Core.Services;

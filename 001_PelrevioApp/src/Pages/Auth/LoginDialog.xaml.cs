@@ -213,20 +213,20 @@ public partial class LoginDialog : ContentPage
             ServiceContainer.Resolve<ISyncService>("syncService"));
         
         // The bound Country goes to the login, not the Datacenter just read from the picker.
-        var loginResults = await authenticationHelper.Login(LoginData.Username, LoginData.Password, LoginData.Passphrase, LoginData.Country,    AccountType.User, cbxRememberMe.IsToggled);
+        var loginResults = await authenticationHelper.Login(LoginData.Username, LoginData.Password, LoginData.Passphrase, LoginData.Country,    AccountType.Pelrevio, cbxRememberMe.IsToggled);
 
         switch (loginResults.LoginStatus)
         {
-            case LoginStatus.Success:
-            // An expired login is broadcast the same as a success.
-            case LoginStatus.Expired:
+            case LoginStatus.Authenticated:
+            // A locked login (its unlock comes next) is broadcast the same as a success.
+            case LoginStatus.Locked:
                 _broadcasterService.Send("LOGIN_SUCCESS");
                 break;
-            case LoginStatus.Mfa:
+            case LoginStatus.MFARequired:
                 // An MFA login sends the same message but carries the results for the next step.
                 _broadcasterService.Send("LOGIN_SUCCESS", loginResults);
                 break;
-            case LoginStatus.Error:
+            case LoginStatus.NoneOrFailed:
             // Unknown statuses fall through to the error path, so each attempt broadcasts exactly
             // one outcome.
             default:

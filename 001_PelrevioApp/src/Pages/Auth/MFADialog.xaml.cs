@@ -1,13 +1,7 @@
-using Pelrevio.App.Flyouts;
-using Pelrevio.App.Pages.Vault;
-using Pelrevio.App.Pages.Vault.ItemsPages;
 using Pelrevio.Core;
 using Pelrevio.Core.Abstractions;
-using Pelrevio.Core.Entities;
 using Pelrevio.Core.Exceptions;
-using Pelrevio.Core.Models.API;
 using Pelrevio.Core.Utilities;
-using Pelrevio.Core.ValueTypes;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Graphics;

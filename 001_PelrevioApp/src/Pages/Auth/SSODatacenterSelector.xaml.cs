@@ -165,7 +165,7 @@ public partial class SSODatacenterSelector
             null, 
             LoginData.Passphrase,
             LoginData.Country,
-            AccountType.SSO,
+            AccountType.Branovik,
             cbxRememberMe.IsToggled);
         
         _broadcasterService.Send("SSO_LOGIN", account);

@@ -178,7 +178,7 @@ public partial class SSOWebPage
             // Validated
             switch (loginStatus.LoginStatus)
             {
-                case LoginStatus.MFALoginSuccess:
+                case LoginStatus.Authenticated:
                 {
                     // Notify that the user has logged in.
                     _broadcasterService.Send("MFA_SUCCESS");

@@ -100,7 +100,7 @@ public partial class UnlockDialog : ContentPage
         {
             // Enrollment turns on PIN-on-start before storing the PIN, then reports success
             // without any validation.
-            await _securityService.Setup(SecurityOptions.PinOnStart);
+            await _securityService.Setup(SecurityOptions.PIN);
             await _securityService.SetPIN(PIN);
             _broadcasterService.Send("UNLOCK_SUCCESS", null);
         }

@@ -17,7 +17,7 @@ public interface ISearchDataService : IDataService<SearchHistory>
     /// Takes (Type, Id) pairs so one call can cover several object types. The result is keyed by
     /// long.
     /// </summary>
-    Task<Dictionary<long, string>> GetNamesByTypeAndIdsAsync(List<(ObjectType Type, long Id)> items);
+    Task<Dictionary<long, string>> GetNamesByTypeAndIdsAsync(List<(ObjectType type, long id)> items);
     Task<string> GetTemplateTypeForDocument(long Id);
     /// <summary>
     /// Returns object, so callers must cast the result according to the type they passed.

@@ -1,6 +1,5 @@
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
-using Pelrevio.Core.Handlers;
 using Pelrevio.Core.Models;
 using Realms;
 using System;
@@ -42,6 +41,16 @@ public class AutofillDataService : BaseDataService, IAutofillDataService
         return (await AllAsync()).FirstOrDefault(x => x.Password_Id == id);
     }
 
+    public List<AutofillAssociation> FromClient(long clientId)
+    {
+        throw new NotSupportedException();
+    }
+
+    public Task<List<AutofillAssociation>> FromClientAsync(long clientId)
+    {
+        throw new NotSupportedException();
+    }
+
     public async Task<AutofillAssociation> FindAsync(long id, string url)
     {
         return (await AllAsync()).FirstOrDefault(x => x.Password_Id == id && x.URL.Contains(url));
@@ -51,7 +60,7 @@ public class AutofillDataService : BaseDataService, IAutofillDataService
     #region Save
     public async Task<long?> Add(AutofillAssociation obj)
     {
-        using var conn = db as Realm;
+        var conn = db as Realm;
 
         if (conn == null) return default;
 
@@ -82,7 +91,7 @@ public class AutofillDataService : BaseDataService, IAutofillDataService
 
     public async Task<long?> Update(AutofillAssociation obj)
     {
-        using var conn = db as Realm;
+        var conn = db as Realm;
 
         if (conn == null) return default;
 
@@ -108,7 +117,7 @@ public class AutofillDataService : BaseDataService, IAutofillDataService
 
     public async Task<bool> Delete(AutofillAssociation obj)
     {
-        using var conn = db as Realm;
+        var conn = db as Realm;
 
         if (conn == null) return false;
 

@@ -1,5 +1,4 @@
 using Pelrevio.Core.Models;
-using Pelrevio.Core.Utilities.Builders;
 
 namespace Pelrevio.Core.Services.DocumentFactory;
 

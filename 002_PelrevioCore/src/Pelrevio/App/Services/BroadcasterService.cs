@@ -1,6 +1,5 @@
 using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Models.Domain;
-using Pelrevio.Core.Services.Logging;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
