@@ -41,6 +41,7 @@ public partial class MainPage : TabbedPage
         _deviceUtils = ServiceContainer.Resolve<IDeviceUtils>("deviceUtils");
 
         DataLoaded = false;
+        App.LoadedMainPage = this;
 
         InitializeComponent();
 
@@ -74,6 +75,9 @@ public partial class MainPage : TabbedPage
 
             if (!DataLoaded)
             {
+                // Shows the cached data at once, then syncs and raises the loaded events again.
+                _ = _syncService.InitializeData();
+
                 _ = ReloadMyVault();
 
                 _ = ReloadCompanyVault();

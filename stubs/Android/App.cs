@@ -117,6 +117,8 @@ namespace Android.App
         public virtual void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState) => OnCreate(savedInstanceState);
 
         protected virtual void OnStart() { _calledSuper = true; Application?.Dispatch(c => c.OnActivityStarted(this)); }
+        protected virtual void OnPostCreate(Bundle savedInstanceState) { _calledSuper = true; }
+        protected virtual void OnRestart() { _calledSuper = true; }
         protected virtual void OnResume() { _calledSuper = true; Application?.Dispatch(c => c.OnActivityResumed(this)); }
         protected virtual void OnPause() { _calledSuper = true; Application?.Dispatch(c => c.OnActivityPaused(this)); }
         protected virtual void OnStop() { _calledSuper = true; Application?.Dispatch(c => c.OnActivityStopped(this)); }
@@ -131,6 +133,12 @@ namespace Android.App
         public void PerformCreate(Bundle savedInstanceState, PersistableBundle persistentState = null) =>
             Perform("OnCreate", () => { if (persistentState != null) OnCreate(savedInstanceState, persistentState); else OnCreate(savedInstanceState); });
         public void PerformStart() => Perform("OnStart", OnStart);
+        /// <summary>After OnStart on the first start (Android: onPostCreate).</summary>
+        public void PerformPostCreate(Bundle savedInstanceState) => Perform("OnPostCreate", () => OnPostCreate(savedInstanceState));
+        /// <summary>Before OnStart when a stopped activity comes back (Android: onRestart).</summary>
+        public void PerformRestart() => Perform("OnRestart", OnRestart);
+        /// <summary>The back key or gesture (the system calls onBackPressed; no super check, as on Android).</summary>
+        public void PerformBackPressed() => OnBackPressed();
         public void PerformResume() => Perform("OnResume", OnResume);
         public void PerformPause() => Perform("OnPause", OnPause);
         public void PerformStop() => Perform("OnStop", OnStop);

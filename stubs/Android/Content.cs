@@ -80,7 +80,11 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object, IParcelable
     {
+        public const string ActionMain = "android.intent.action.MAIN";
+        public const string CategoryLauncher = "android.intent.category.LAUNCHER";
+
         private Bundle _extras;
+        private readonly HashSet<string> _categories = new HashSet<string>();
 
         public Intent() { }
         public Intent(string action) { Action = action; }
@@ -91,6 +95,7 @@ namespace Android.Content
             Data = o.Data;
             Component = o.Component;
             Flags = o.Flags;
+            _categories.UnionWith(o._categories);
             if (o._extras != null) _extras = new Bundle(o._extras);
         }
 
@@ -102,6 +107,8 @@ namespace Android.Content
         /// <summary>A copy of the extras, or null when there are none (as on Android).</summary>
         public Bundle Extras => _extras == null ? null : new Bundle(_extras);
 
+        public ICollection<string> Categories => _categories.ToList();
+        public Intent AddCategory(string category) { _categories.Add(category); return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
         public Intent SetAction(string action) { Action = action; return this; }
 

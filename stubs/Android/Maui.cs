@@ -1,11 +1,14 @@
 // Stand-in for MAUI's Android platform layer, which the Microsoft.Maui.Controls package leaves out on plain
-// net10.0: MauiApplication (builds and keeps the MauiApp), MauiAppCompatActivity, Platform.CurrentActivity
+// net10.0: MauiApplication (builds and keeps the MauiApp, gives the application a handler), MauiAppCompatActivity
+// (makes the window, gives it and its pages handlers, maps the activity lifecycle to the window's; alerts in
+// Dialogs.cs), Platform.CurrentActivity
 // (a static extension property, so callers compile unchanged), Android's ButtonHandler shape (PlatformView a
 // MaterialButton), and the Controls.Compatibility renderer bases with Color.ToAndroid (that package is not served).
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
+using Android.StandIn;
 using Google.Android.Material.Button;
 using Microsoft.Maui;
 using Microsoft.Maui.Handlers;
@@ -32,7 +35,8 @@ namespace Microsoft.Maui
         public IServiceProvider Services { get; protected set; }
         public IApplication Application { get; protected set; }
 
-        /// <summary>Tracks the activity in front for Platform.CurrentActivity, builds the MauiApp and resolves its IApplication.</summary>
+        /// <summary>Tracks the activity in front for Platform.CurrentActivity, builds the MauiApp, resolves its
+        /// IApplication and gives it a handler with the application's MauiContext, as MAUI's Android layer does.</summary>
         public override void OnCreate()
         {
             RegisterActivityLifecycleCallbacks(new CurrentActivityTracker());
@@ -40,6 +44,9 @@ namespace Microsoft.Maui
             MauiApp = CreateMauiApp();
             Services = MauiApp.Services;
             Application = Services.GetRequiredService<IApplication>();
+            var handler = new StandInApplicationHandler(this);
+            handler.SetMauiContext(new MauiContext(Services));
+            Application.Handler = handler;
 
             base.OnCreate();
         }
@@ -59,15 +66,143 @@ namespace Microsoft.Maui
         }
     }
 
+    /// <summary>The activity that shows a MAUI window. OnCreate makes the window through IApplication.CreateWindow
+    /// (activation state: the intent's extras as text) and gives it and every page shown in it a handler with the
+    /// window's MauiContext, whose services answer DisplayAlert/DisplayActionSheet/DisplayPrompt with a dialog
+    /// (see StandInDialog). The lifecycle maps to the window's as MAUI documents it for Android: OnPostCreate →
+    /// Created, OnResume → Activated, OnPause → Deactivated, OnStop → Stopped, OnRestart → Resumed,
+    /// OnDestroy → Destroying; back goes to the window (the top page's OnBackButtonPressed) and, when no page
+    /// takes it, to the activity's default (finish).</summary>
     public class MauiAppCompatActivity : AndroidX.AppCompat.App.AppCompatActivity
     {
         public MauiAppCompatActivity() { }
         protected MauiAppCompatActivity(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
 
+        /// <summary>Stand-in: the MAUI window this activity shows (null before OnCreate).</summary>
+        public IWindow MauiWindow { get; private set; }
+        /// <summary>Stand-in: the window's MauiContext.</summary>
+        public IMauiContext MauiContext { get; private set; }
+
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+
+            var application = MauiApplication.Current ?? throw new InvalidOperationException("No MauiApplication was created");
+            MauiContext = new MauiContext(new StandInDialog.WindowServices(application.Services));
+            MauiWindow = application.Application.CreateWindow(new ActivationState(MauiContext, ToPersistedState(Intent?.Extras)));
+            StandInHandlers.Attach(MauiWindow, MauiContext, this);
         }
+
+        protected override void OnPostCreate(Bundle savedInstanceState)
+        {
+            base.OnPostCreate(savedInstanceState);
+            MauiWindow?.Created();
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            MauiWindow?.Activated();
+        }
+
+        protected override void OnPause()
+        {
+            MauiWindow?.Deactivated();
+            base.OnPause();
+        }
+
+        protected override void OnStop()
+        {
+            MauiWindow?.Stopped();
+            base.OnStop();
+        }
+
+        protected override void OnRestart()
+        {
+            base.OnRestart();
+            MauiWindow?.Resumed();
+        }
+
+        protected override void OnDestroy()
+        {
+            MauiWindow?.Destroying();
+            base.OnDestroy();
+        }
+
+        public override void OnBackPressed()
+        {
+            if (MauiWindow?.BackButtonClicked() != true) base.OnBackPressed();
+        }
+
+        /// <summary>The extras as text, as a Java value prints (true/false in lower case).</summary>
+        private static PersistedState ToPersistedState(Bundle extras)
+        {
+            var state = new PersistedState();
+            if (extras == null) return state;
+            foreach (var key in extras.KeySet())
+            {
+                state[key] = extras.Get(key) switch
+                {
+                    null => null,
+                    bool b => b ? "true" : "false",
+                    string[] a => string.Join(",", a),
+                    IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+                    var v => v.ToString(),
+                };
+            }
+            return state;
+        }
+    }
+
+    /// <summary>Stand-in handlers: there are no native views, so the platform object is the activity (window),
+    /// the application (application) or a plain object (page); MAUI's own mappers run over them and do nothing.
+    /// A page needs a handler before it asks for an alert: MAUI holds back the alerts of a page without one.</summary>
+    public static class StandInHandlers
+    {
+        public static void Attach(IWindow window, IMauiContext context, Activity activity)
+        {
+            var handler = new StandInWindowHandler(activity);
+            handler.SetMauiContext(context);
+            window.Handler = handler;
+
+            if (window is not Microsoft.Maui.Controls.Window controlsWindow) return;
+            controlsWindow.DescendantAdded += (_, e) => AttachPages(e.Element, context);
+            AttachPages(controlsWindow, context);
+        }
+
+        /// <summary>Gives the element, if a page, and every page under it a handler.</summary>
+        public static void AttachPages(Microsoft.Maui.Controls.Element element, IMauiContext context)
+        {
+            if (element is Microsoft.Maui.Controls.Page page && page.Handler == null)
+            {
+                var handler = new StandInPageHandler();
+                handler.SetMauiContext(context);
+                page.Handler = handler;
+            }
+            if (element is Microsoft.Maui.IVisualTreeElement tree)
+                foreach (var child in tree.GetVisualChildren().OfType<Microsoft.Maui.Controls.Element>().ToList())
+                    AttachPages(child, context);
+        }
+    }
+
+    public sealed class StandInApplicationHandler : ApplicationHandler
+    {
+        private readonly MauiApplication _application;
+        public StandInApplicationHandler(MauiApplication application) { _application = application; }
+        protected override object CreatePlatformElement() => _application;
+    }
+
+    public sealed class StandInWindowHandler : WindowHandler
+    {
+        private readonly Activity _activity;
+        public StandInWindowHandler(Activity activity) { _activity = activity; }
+        protected override object CreatePlatformElement() => _activity;
+    }
+
+    public sealed class StandInPageHandler : ViewHandler<IView, object>
+    {
+        public StandInPageHandler() : base(ViewMapper, ViewCommandMapper) { }
+        protected override object CreatePlatformView() => new object();
     }
 }
 

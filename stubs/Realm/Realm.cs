@@ -1,118 +1,72 @@
 // Stand-in for the Realm database package (NuGet "Realm"), NOT the real thing: a small in-process
-// object store, saved as JSON, that provides only the members Pelrevio calls. There is no native
-// core, no encryption, no migrations and no rollback. Storage internals are in Storage.cs.
+// object store saved as JSON, providing only the members Pelrevio calls. No native core, no
+// encryption, no migrations, no rollback. Public surface here; storage internals in Storage.cs.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace Realms
 {
-    [AttributeUsage(AttributeTargets.Property)]
-    public sealed class PrimaryKeyAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Property)] public sealed class PrimaryKeyAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Property)] public sealed class IgnoredAttribute : Attribute { } // not stored
+    [AttributeUsage(AttributeTargets.Property)] public sealed class WovenPropertyAttribute : Attribute { }
 
-    /// <summary>The property is not stored.</summary>
-    [AttributeUsage(AttributeTargets.Property)]
-    public sealed class IgnoredAttribute : Attribute { }
-
-    /// <summary>Linker hint only; has no effect here.</summary>
+    // Linker hint; no effect here.
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class PreserveAttribute : Attribute
-    {
-        public PreserveAttribute() { }
-        public bool AllMembers { get; set; }
-    }
+    public sealed class PreserveAttribute : Attribute { public PreserveAttribute() { } public bool AllMembers { get; set; } }
 
-    /// <summary>Marks a hand- or tool-"woven" model and names its IRealmObjectHelper.</summary>
+    // Marks a "woven" model (its properties call GetValue/SetValue) and names its IRealmObjectHelper.
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class WovenAttribute : Attribute
-    {
-        public WovenAttribute(Type helperType) { HelperType = helperType; }
-        public Type HelperType { get; }
-    }
+    public sealed class WovenAttribute : Attribute { public WovenAttribute(Type helperType) { HelperType = helperType; } public Type HelperType { get; } }
 
-    [AttributeUsage(AttributeTargets.Property)]
-    public sealed class WovenPropertyAttribute : Attribute { }
-
-    /// <summary>A loosely typed value as stored for woven models. Integers are kept as long.</summary>
+    // A loosely typed stored value of a woven model.
     public readonly struct RealmValue
     {
         internal readonly object Value;
         internal RealmValue(object value) { Value = value; }
-
         public static RealmValue Null => default;
         public override string ToString() => Value?.ToString() ?? "<null>";
 
+        // Only the conversions the woven APIDocument uses. A missing value reads as the default.
         public static implicit operator RealmValue(bool value) => new(value);
-        public static implicit operator RealmValue(int value) => new((long)value);
         public static implicit operator RealmValue(long value) => new(value);
-        public static implicit operator RealmValue(double value) => new(value);
         public static implicit operator RealmValue(string value) => new(value);
-        public static implicit operator RealmValue(DateTimeOffset value) => new(value);
-        public static implicit operator RealmValue(Guid value) => new(value);
-        public static implicit operator RealmValue(byte[] value) => new(value);
-
-        // A missing (null) value reads as the type's default, like an unset column.
         public static explicit operator bool(RealmValue v) => v.To<bool>();
-        public static explicit operator int(RealmValue v) => v.To<int>();
         public static explicit operator long(RealmValue v) => v.To<long>();
-        public static explicit operator double(RealmValue v) => v.To<double>();
         public static explicit operator string(RealmValue v) => v.To<string>();
-        public static explicit operator DateTimeOffset(RealmValue v) => v.To<DateTimeOffset>();
-        public static explicit operator Guid(RealmValue v) => v.To<Guid>();
-        public static explicit operator byte[](RealmValue v) => v.To<byte[]>();
 
-        private T To<T>() => Value switch
-        {
-            null => default,
-            T t => t,
-            _ => (T)Convert.ChangeType(Value, typeof(T), System.Globalization.CultureInfo.InvariantCulture),
-        };
+        private T To<T>() => Value is null ? default : Value is T t ? t : (T)Convert.ChangeType(Value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    public interface IRealmObjectBase
-    {
-        bool IsManaged { get; }
-        bool IsValid { get; }
-        Realm Realm { get; }
-    }
+    public interface IRealmObjectBase { bool IsManaged { get; } bool IsValid { get; } Realm Realm { get; } }
 
-    /// <summary>Accessor type named by woven helpers; unused here.</summary>
-    public abstract class ManagedAccessor { }
+    public abstract class ManagedAccessor { } // named by woven helpers' CreateAccessor; unused here
 
-    /// <summary>
-    /// Base of stored models. A plain (auto-property) model stays the same CLR instance once added;
-    /// a woven model (see WovenAttribute) keeps its values in a per-row dictionary read by GetValue.
-    /// Managed objects of a type with a primary key compare equal when they stand for the same row.
-    /// </summary>
+    // Base of stored models. A plain (auto-property) model stays the same CLR instance once added.
+    // A woven model keeps its managed values in a per-row dictionary read by GetValue/SetValue.
+    // Managed objects of a type with a primary key are Equal when they stand for the same row.
     public abstract class RealmObject : IRealmObjectBase, INotifyPropertyChanged
     {
         internal Realm _realm;
         internal bool _removed;
-        internal Dictionary<string, object> _row;
+        internal Dictionary<string, object> _row; // woven models only
 
-        protected RealmObject()
-        {
-            Meta.For(GetType()).InitLists(this);
-        }
+        protected RealmObject() => Meta.For(GetType()).InitLists(this);
 
         public bool IsManaged => _realm != null;
         public bool IsValid => _realm == null || !_removed;
         public Realm Realm => _realm;
-
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected RealmValue GetValue(string propertyName)
         {
             if (_row == null) return RealmValue.Null;
-            lock (_realm.Store.Sync)
-                return new RealmValue(_row.TryGetValue(propertyName, out var v) ? v : null);
+            lock (_realm.Store.Sync) return new RealmValue(_row.TryGetValue(propertyName, out var v) ? v : null);
         }
 
         protected void SetValue(string propertyName, RealmValue val)
@@ -133,29 +87,27 @@ namespace Realms
             }
         }
 
-        /// <summary>Unmanaged: a fresh detached list. Managed: the row's stored list.</summary>
+        // Unmanaged: a fresh detached list. Managed: the row's stored list.
         protected IList<T> GetListValue<T>(string propertyName)
         {
             if (_row == null) return new List<T>();
             lock (_realm.Store.Sync)
             {
-                if (!_row.TryGetValue(propertyName, out var list) || list is not IList<T>)
-                    _row[propertyName] = list = new List<T>();
+                if (!_row.TryGetValue(propertyName, out var list) || list is not IList<T>) _row[propertyName] = list = new List<T>();
                 return (IList<T>)list;
             }
         }
 
         protected void RaisePropertyChanged([CallerMemberName] string propertyName = null) => OnPropertyChanged(propertyName);
 
-        /// <summary>Raises PropertyChanged; also the invoker PropertyChanged.Fody injects calls to.</summary>
-        protected virtual void OnPropertyChanged(string propertyName) =>
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        // Raises PropertyChanged; also the invoker PropertyChanged.Fody calls from woven setters.
+        protected virtual void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         public override bool Equals(object obj)
         {
             if (ReferenceEquals(this, obj)) return true;
-            if (obj is not RealmObject other || _realm == null || other._realm == null ||
-                other.GetType() != GetType() || other._realm.Store != _realm.Store) return false;
+            if (obj is not RealmObject other || _realm == null || other._realm == null || other.GetType() != GetType() ||
+                other._realm.Store != _realm.Store) return false;
             var pk = Meta.For(GetType()).Pk;
             return pk != null && Equals(pk.Get(this), pk.Get(other));
         }
@@ -168,35 +120,25 @@ namespace Realms
     {
         private readonly string _path;
         private byte[] _encryptionKey;
-
-        /// <summary>
-        /// Folder that relative paths are resolved under (the real package uses the personal
-        /// folder). Settable so tests can point it elsewhere; read each time DatabasePath is read.
-        /// </summary>
-        public static string DefaultBaseDirectory { get; set; } = DefaultFolder();
-
         public RealmConfiguration(string optionalPath = null) { _path = optionalPath; }
+
+        // Folder relative paths resolve under (the real package uses the personal folder). Settable
+        // so tests can use a temp folder; read every time DatabasePath is read.
+        public static string DefaultBaseDirectory { get; set; } = DefaultFolder();
 
         public string DatabasePath =>
             string.IsNullOrEmpty(_path) ? Path.Combine(DefaultBaseDirectory, "default.realm")
-            : Path.IsPathRooted(_path) ? _path
-            : Path.Combine(DefaultBaseDirectory, _path);
+            : Path.IsPathRooted(_path) ? _path : Path.Combine(DefaultBaseDirectory, _path);
 
         public ulong SchemaVersion { get; set; }
 
-        /// <summary>When the stored schema version differs, start from an empty database.</summary>
-        public bool ShouldDeleteIfMigrationNeeded { get; set; }
+        public bool ShouldDeleteIfMigrationNeeded { get; set; } // on a schema version change, start empty
 
-        /// <summary>Checked for the 64-byte length the real package requires; the file is NOT encrypted.</summary>
+        // Checked for the 64 bytes the real package requires; the file is NOT encrypted.
         public byte[] EncryptionKey
         {
             get => _encryptionKey;
-            set
-            {
-                if (value != null && value.Length != 64)
-                    throw new FormatException("EncryptionKey must be 64 bytes.");
-                _encryptionKey = value;
-            }
+            set => _encryptionKey = value == null || value.Length == 64 ? value : throw new FormatException("EncryptionKey must be 64 bytes.");
         }
 
         private static string DefaultFolder()
@@ -206,11 +148,9 @@ namespace Realms
         }
     }
 
-    /// <summary>
-    /// A connection to the store for one DatabasePath. Every instance on the same path shares the
-    /// same objects. Writes run synchronously; the file is saved when the outermost write ends
-    /// (an Add or Remove outside a write is its own write).
-    /// </summary>
+    // A connection to the store of one DatabasePath; all instances on a path share its objects.
+    // Writes run synchronously on the calling thread. The file is saved when the outermost write
+    // ends; an Add or Remove outside a write is a write of its own.
     public sealed class Realm : IDisposable
     {
         internal readonly Store Store;
@@ -218,26 +158,22 @@ namespace Realms
         private Realm(RealmConfiguration config)
         {
             Config = config;
-            Store = Store.Open(config, this);
+            Store = Store.For(config.DatabasePath);
+            Store.EnsureLoaded(config, this);
         }
 
         public RealmConfiguration Config { get; }
 
-        /// <summary>Set by Dispose; the instance keeps working and the shared data stays.</summary>
-        public bool IsClosed { get; private set; }
+        public bool IsClosed { get; private set; } // set by Dispose; the instance keeps working, the data stays
 
         public static Realm GetInstance(RealmConfiguration config = null) => new(config ?? new RealmConfiguration());
-
         public static Task<Realm> GetInstanceAsync(RealmConfiguration config = null) => Task.FromResult(GetInstance(config));
 
-        /// <summary>Deletes the file and empties the in-memory store for that path.</summary>
-        public static void DeleteRealm(RealmConfiguration configuration)
-        {
-            if (configuration == null) throw new ArgumentNullException(nameof(configuration));
-            Store.Delete(configuration.DatabasePath);
-        }
+        // Deletes the file and empties the in-memory store of that path (subscribers are told).
+        public static void DeleteRealm(RealmConfiguration configuration) =>
+            Store.Delete((configuration ?? throw new ArgumentNullException(nameof(configuration))).DatabasePath);
 
-        /// <summary>A live query: every enumeration reads the current objects of type T.</summary>
+        // A live query: every execution reads the current objects of type T.
         public IQueryable<T> All<T>() where T : RealmObject => new RealmResults<T>(this);
 
         public T Find<T>(long? primaryKey) where T : RealmObject => FindCore<T>(primaryKey);
@@ -250,11 +186,8 @@ namespace Realms
             lock (Store.Sync) return (T)Store.TableFor(typeof(T)).Find(key);
         }
 
-        /// <summary>
-        /// Adds obj (and the objects it links to). If an object with the same primary key is stored:
-        /// with update its values are overwritten and obj becomes the stored instance; without
-        /// update an InvalidOperationException is thrown.
-        /// </summary>
+        // Adds obj and the objects it links to. If one with the same primary key is stored: with
+        // update its values are overwritten and obj becomes the stored instance; without, throws.
         public T Add<T>(T obj, bool update = false) where T : RealmObject
         {
             if (obj == null) throw new ArgumentNullException(nameof(obj));
@@ -270,28 +203,24 @@ namespace Realms
         }
 
         public void RemoveAll<T>() where T : RealmObject => InWrite(() => Store.Clear(typeof(T)));
-
         public void RemoveAll() => InWrite(() => Store.Clear(null));
 
+        // Nested writes join the outer one. There is no rollback if action throws.
         public void Write(Action action)
         {
             if (action == null) throw new ArgumentNullException(nameof(action));
             List<Action> notify = null;
             Monitor.Enter(Store.Gate);
             Store.Depth++;
-            try
-            {
-                action();
-            }
+            try { action(); }
             finally
             {
                 try { if (--Store.Depth == 0) notify = Store.Commit(this, save: true); }
                 finally { Monitor.Exit(Store.Gate); }
-                notify?.ForEach(n => n());
+                notify?.ForEach(n => n()); // after every lock is released
             }
         }
 
-        /// <summary>Runs the write synchronously on the calling thread.</summary>
         public Task WriteAsync(Action action, CancellationToken cancellationToken = default)
         {
             if (cancellationToken.IsCancellationRequested) return Task.FromCanceled(cancellationToken);
@@ -303,40 +232,23 @@ namespace Realms
         {
             if (function == null) throw new ArgumentNullException(nameof(function));
             if (cancellationToken.IsCancellationRequested) return Task.FromCanceled<T>(cancellationToken);
-            try
-            {
-                T result = default;
-                Write(() => result = function());
-                return Task.FromResult(result);
-            }
+            try { T result = default; Write(() => result = function()); return Task.FromResult(result); }
             catch (Exception ex) { return Task.FromException<T>(ex); }
         }
 
-        /// <summary>Nothing to refresh: every instance already sees the same objects.</summary>
-        public bool Refresh() => true;
-
+        public bool Refresh() => true; // every instance already sees the same objects
         public void Dispose() => IsClosed = true;
 
-        private void InWrite(Action change)
-        {
-            if (Monitor.IsEntered(Store.Gate)) { lock (Store.Sync) change(); }
-            else Write(() => { lock (Store.Sync) change(); });
-        }
+        private void InWrite(Action change) => Write(() => { lock (Store.Sync) change(); }); // joins a running write
     }
 
     public interface IRealmCollection<out T> : IReadOnlyList<T> { }
 
-    /// <summary>Indices refer to the collection before (Deleted, Modified) or after (Inserted, NewModified) the write.</summary>
+    // Deleted/Modified index the collection before the write; Inserted/NewModified after it.
     public class ChangeSet
     {
-        internal ChangeSet(int[] inserted, int[] deleted, int[] modified, int[] newModified)
-        {
-            InsertedIndices = inserted;
-            DeletedIndices = deleted;
-            ModifiedIndices = modified;
-            NewModifiedIndices = newModified;
-        }
-
+        internal ChangeSet(int[] inserted, int[] deleted, int[] modified, int[] newModified) =>
+            (InsertedIndices, DeletedIndices, ModifiedIndices, NewModifiedIndices) = (inserted, deleted, modified, newModified);
         public int[] InsertedIndices { get; }
         public int[] DeletedIndices { get; }
         public int[] ModifiedIndices { get; }
@@ -347,82 +259,41 @@ namespace Realms
 
     public static class CollectionExtensions
     {
-        /// <summary>
-        /// Calls back once soon after subscribing with null changes, then after each write that
-        /// changed objects of type T. Calls go through the subscriber's SynchronizationContext when
-        /// it has one, else run on the writing thread. Dispose the result to unsubscribe.
-        /// </summary>
+        // Calls back once right after subscribing with null changes, then after each write that
+        // changed objects of type T. Calls are posted to the subscriber's SynchronizationContext
+        // when it had one, else run on the writing thread. Dispose the result to unsubscribe.
+        // Only Realm.All<T>() itself can be observed here (not a filtered query).
         public static IDisposable SubscribeForNotifications<T>(this IQueryable<T> results, NotificationCallbackDelegate<T> callback)
             where T : RealmObject
         {
-            if (results == null) throw new ArgumentNullException(nameof(results));
             if (callback == null) throw new ArgumentNullException(nameof(callback));
-            var finder = new RootFinder();
-            finder.Visit(results.Expression);
-            var realm = finder.Realm ?? throw new ArgumentException("Only queries that start from Realm.All<T>() can be observed.", nameof(results));
-            var sender = results as IRealmCollection<T> ?? new QueryView<T>(results);
-            var subscription = new Subscription(realm.Store, typeof(T), changes => callback(sender, changes));
-            lock (realm.Store.Sync) realm.Store.Subscriptions.Add(subscription);
+            var sender = results as RealmResults<T> ??
+                throw new NotSupportedException("The Realm stand-in only observes Realm.All<T>() itself, not a query built on it.");
+            var store = sender.Realm.Store;
+            var subscription = new Subscription(store, typeof(T), changes => callback(sender, changes));
+            lock (store.Sync) store.Subscriptions.Add(subscription);
             subscription.Deliver(null);
             return subscription;
         }
 
-        /// <summary>Called by woven CopyToRealm: replaces target's items with source's.</summary>
+        // Called by woven CopyToRealm: replaces target's items with source's.
         public static void PopulateCollection<T>(ICollection<T> source, ICollection<T> target, bool update, bool skipDefaults)
         {
             if (target == null) throw new ArgumentNullException(nameof(target));
             if (!skipDefaults || source != null) target.Clear();
-            if (source == null) return;
-            foreach (var item in source) target.Add(item);
-        }
-
-        private sealed class RootFinder : ExpressionVisitor
-        {
-            public Realm Realm;
-
-            protected override Expression VisitConstant(ConstantExpression node)
-            {
-                if (node.Value is IRealmResults results) Realm ??= results.Realm;
-                return node;
-            }
+            foreach (var item in source ?? Array.Empty<T>()) target.Add(item);
         }
     }
 
-    internal interface IRealmResults
+    // What All<T>() returns: an EnumerableQuery over a live source, so LINQ operators run as LINQ
+    // to Objects and every execution reads the current objects.
+    internal sealed class RealmResults<T> : EnumerableQuery<T>, IRealmCollection<T> where T : RealmObject
     {
-        Realm Realm { get; }
-    }
-
-    /// <summary>What All&lt;T&gt;() returns. LINQ runs through EnumerableQuery over this live source.</summary>
-    internal sealed class RealmResults<T> : IOrderedQueryable<T>, IRealmCollection<T>, IRealmResults where T : RealmObject
-    {
-        private static readonly IQueryProvider SharedProvider = new EnumerableQuery<T>(Array.Empty<T>());
-
-        public RealmResults(Realm realm)
-        {
-            Realm = realm;
-            Expression = Expression.Constant(this, typeof(IQueryable<T>));
-        }
-
+        public RealmResults(Realm realm) : base(Live(realm)) { Realm = realm; }
         public Realm Realm { get; }
-        public Expression Expression { get; }
-        public Type ElementType => typeof(T);
-        public IQueryProvider Provider => SharedProvider;
         public int Count => Realm.Store.Snapshot<T>().Length;
         public T this[int index] => Realm.Store.Snapshot<T>()[index];
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Realm.Store.Snapshot<T>()).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    /// <summary>Notification sender for a filtered query: re-runs the query on each access.</summary>
-    internal sealed class QueryView<T> : IRealmCollection<T>
-    {
-        private readonly IQueryable<T> _query;
-        public QueryView(IQueryable<T> query) { _query = query; }
-        public int Count => _query.Count();
-        public T this[int index] => _query.ElementAt(index);
-        public IEnumerator<T> GetEnumerator() => _query.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        private static IEnumerable<T> Live(Realm realm) { foreach (var item in realm.Store.Snapshot<T>()) yield return item; }
     }
 
     internal sealed class Subscription : IDisposable
@@ -432,13 +303,7 @@ namespace Realms
         private readonly SynchronizationContext _context = SynchronizationContext.Current;
         private volatile bool _disposed;
 
-        public Subscription(Store store, Type type, Action<ChangeSet> callback)
-        {
-            _store = store;
-            Type = type;
-            _callback = callback;
-        }
-
+        public Subscription(Store store, Type type, Action<ChangeSet> callback) => (_store, Type, _callback) = (store, type, callback);
         public Type Type { get; }
 
         public void Deliver(ChangeSet changes)
@@ -447,17 +312,13 @@ namespace Realms
             else if (!_disposed) _callback(changes);
         }
 
-        public void Dispose()
-        {
-            _disposed = true;
-            lock (_store.Sync) _store.Subscriptions.Remove(this);
-        }
+        public void Dispose() { _disposed = true; lock (_store.Sync) _store.Subscriptions.Remove(this); }
     }
 }
 
 namespace Realms.Weaving
 {
-    /// <summary>Implemented by woven models' helper classes (named by WovenAttribute).</summary>
+    // Implemented by a woven model's helper class (named by WovenAttribute).
     public interface IRealmObjectHelper
     {
         IRealmObjectBase CreateInstance();

@@ -34,6 +34,8 @@ namespace Pelrevio.App.Droid
             {
                 ServiceContainer.Init();
                 RegisterLocalServices();
+                // Restores the region stored with the account, so the API points at it from the start.
+                Bootstrap();
             }
         }
 

@@ -250,22 +250,12 @@ namespace Pelrevio.Core.Services
         }
 
         /// <summary>
-        /// Queues the branding and logo sync on the thread pool; failures are only logged.
+        /// Queues the branding job: the app fetches the organization's branding, applies its colours
+        /// and downloads the logo when it gets BRANDING_CHANGE.
         /// </summary>
         public void RefreshBranding()
         {
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    await _organizationBrandingDataService.SyncFromApi(CancellationToken.None);
-                    await _logoDataService.SyncFromApi(CancellationToken.None);
-                }
-                catch (Exception ex)
-                {
-                    _loggerService.WriteLog($"Pelrevio.{nameof(SyncService)}.{nameof(RefreshBranding)}()", ex);
-                }
-            });
+            _broadcasterService.Send(Commands.BRANDING_CHANGE);
         }
 
         private async void ProcessBroadcastServiceMessage(Message message)

@@ -203,7 +203,7 @@ public partial class LoginDialog : ContentPage
         // whatever was restored earlier.
         LoginData.Datacenter = SelectedDatacenter;
         // This is set before validation, so it changes even when the login goes no further.
-        AppSettings.IsLocalBox = (string)ddlCountry.SelectedItem == "Local Box";
+        AppSettings.IsLocalBox = (string)ddlCountry.SelectedItem == "Local";
 
         if (!ValidateFields()) return;
         MainThread.BeginInvokeOnMainThread(async () => { await Navigation.PushModalAsync(new LoadingData()); });

@@ -130,9 +130,9 @@ public partial class SSODatacenterSelector
             return false;
         }
 
-        // "Local Box" passes this check even when Datacenter is empty.
+        // "Local" passes this check even when Datacenter is empty.
         if (string.IsNullOrEmpty(LoginData.Datacenter) 
-            && (string?) ddlCountry.SelectedItem != "Local Box")
+            && (string?) ddlCountry.SelectedItem != "Local")
         {
             DisplayAlert("No country selected", "Please select a country", "OK");
             return false;
@@ -158,7 +158,7 @@ public partial class SSODatacenterSelector
 
         // IsLocalBox is set from the picker on every sign-in attempt, so it is cleared again when
         // another region is picked.
-        AppSettings.IsLocalBox = (string?)ddlCountry.SelectedItem == "Local Box";
+        AppSettings.IsLocalBox = (string?)ddlCountry.SelectedItem == "Local";
 
         var account = await _authenticationService.SetUser(
             LoginData.Username, 

@@ -207,14 +207,14 @@ public class EnvironmentUrlData
 
 	/// <summary>
 	/// Uses plain http on the Android emulator's alias for the host machine, with different ports
-	/// for Base and Atom.
+	/// for Base and Atom, unless PELREVIO_LOCAL_BASE and PELREVIO_LOCAL_ATOM point elsewhere.
 	/// </summary>
 	public static EnvironmentUrlData DefaultLocal = new()
 	{
 		Name = "Local",
 		Region = Region.Local,
 		RegionType = RegionType.Local,
-		Base = "http://10.0.2.2:81",
-		Atom = "http://10.0.2.2:82",
+		Base = Environment.GetEnvironmentVariable("PELREVIO_LOCAL_BASE") ?? "http://10.0.2.2:81",
+		Atom = Environment.GetEnvironmentVariable("PELREVIO_LOCAL_ATOM") ?? "http://10.0.2.2:82",
 	};
 }

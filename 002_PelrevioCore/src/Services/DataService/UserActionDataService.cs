@@ -29,15 +29,14 @@ public class UserActionDataService : BaseDataService, IDataService<UserAction>
     }
 
     /// <summary>
-    /// Clears search history, not user actions, in a single write transaction.
+    /// Clears the stored user actions in a single write transaction.
     /// </summary>
     public async Task Reset()
     {
         var realmDB = GetRealmDB();
         await realmDB.WriteAsync(() =>
         {
-            realmDB.RemoveAll<SearchHistory>();
-            realmDB.RemoveAll<SearchHistoryDetail>();
+            realmDB.RemoveAll<UserAction>();
         });
     }
     
@@ -126,7 +125,7 @@ public class UserActionDataService : BaseDataService, IDataService<UserAction>
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to save folder", ex);
+            _logger.WriteLog("Failed to save user action", ex);
         }
         return null;
     }
