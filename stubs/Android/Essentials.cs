@@ -3,7 +3,7 @@
 // SecureStorage (files under the app's data folder, like Android's shared_prefs; the secure store is NOT
 // encrypted), DeviceInfo (an Android phone), AppInfo, Connectivity (the phone turns the network on and off),
 // Clipboard, Launcher and Browser (the URIs opened are recorded for the phone to show), MainThread and the
-// Dispatcher (the main loop, see MainLoop.cs). MAUI takes custom implementations only through its internal
+// Dispatcher (the main loop, see MainLoop.cs), and the named font sizes that MAUI's Android layer registers. MAUI takes custom implementations only through its internal
 // SetDefault/SetCurrent/SetCustomImplementation members, so Install calls those by reflection.
 using System.Globalization;
 using System.Reflection;
@@ -55,6 +55,8 @@ namespace Android.StandIn
             Directory.CreateDirectory(SharedPrefsDirectory);
             FileStore.ForgetAll();
             lock (Gate) Opened.Clear();
+            Network.NetworkAccess = NetworkAccess.Internet;
+            Clipboard.SetTextAsync(null);
             Android.StandIn.MainLoop.Current = new MainLoop();
 
             if (_installed) return;
@@ -72,6 +74,7 @@ namespace Android.StandIn
                 new Func<bool>(() => MainLoop?.IsMainThread == true),
                 new Action<Action>(action => (MainLoop ?? throw new InvalidOperationException("No main loop")).Post(action)));
             DispatcherProvider.SetCurrent(MainLoopDispatcherProvider.Instance);
+            Microsoft.Maui.Controls.DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new NamedFontSizes());
         }
 
         private static void SetInternal(Type type, string method, params object[] args)
@@ -213,6 +216,24 @@ namespace Android.StandIn
         public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => OpenAsync(uri);
     }
 
+    /// <summary>The named font sizes (FontSize="Medium" in XAML) as MAUI's Android layer gives them, in sp.</summary>
+    internal sealed class NamedFontSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+    {
+        public double GetNamedSize(Microsoft.Maui.Controls.NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            Microsoft.Maui.Controls.NamedSize.Micro => 10,
+            Microsoft.Maui.Controls.NamedSize.Small => 14,
+            Microsoft.Maui.Controls.NamedSize.Medium => 17,
+            Microsoft.Maui.Controls.NamedSize.Large => 22,
+            Microsoft.Maui.Controls.NamedSize.Body => 16,
+            Microsoft.Maui.Controls.NamedSize.Caption => 12,
+            Microsoft.Maui.Controls.NamedSize.Header => 96,
+            Microsoft.Maui.Controls.NamedSize.Title => 24,
+            Microsoft.Maui.Controls.NamedSize.Subtitle => 16,
+            _ => 14,
+        };
+    }
+
     /// <summary>A name/value file under shared_prefs, read on first use and written on each change.</summary>
     internal sealed class FileStore
     {
@@ -312,7 +333,8 @@ namespace Android.StandIn
     }
 
     /// <summary>SecureStorage: shared_prefs/&lt;package&gt;.microsoft.maui.essentials.preferences.json (Android keeps it
-    /// encrypted with a Keystore key; the stand-in keeps it plain).</summary>
+    /// encrypted with a Keystore key; the stand-in keeps it plain). GetAsync and SetAsync run on the thread pool, as
+    /// MAUI's Android implementation does, so an await on them resumes later on the main thread.</summary>
     internal sealed class FileSecureStorage : ISecureStorage
     {
         private static FileStore Store => FileStore.Open($"{AndroidDevice.App.PackageName}.microsoft.maui.essentials.preferences");
@@ -320,15 +342,14 @@ namespace Android.StandIn
         public Task<string> GetAsync(string key)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(key);
-            return Task.FromResult(Store.TryGet(key, out var value) ? value : null);
+            return Task.Run(() => Store.TryGet(key, out var value) ? value : null);
         }
 
         public Task SetAsync(string key, string value)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(key);
             ArgumentNullException.ThrowIfNull(value);
-            Store.Set(key, value);
-            return Task.CompletedTask;
+            return Task.Run(() => Store.Set(key, value));
         }
 
         public bool Remove(string key) => Store.Remove(key);

@@ -1,7 +1,7 @@
 // Stand-in for MAUI's Android platform layer, which the Microsoft.Maui.Controls package leaves out on plain
 // net10.0: MauiApplication (builds and keeps the MauiApp, gives the application a handler), MauiAppCompatActivity
-// (makes the window, gives it and its pages handlers, maps the activity lifecycle to the window's; alerts in
-// Dialogs.cs), Platform.CurrentActivity
+// (makes the window through IApplication.CreateWindow, gives it and its pages handlers with a MauiContext, maps the
+// activity lifecycle and back key to the window's; the alerts themselves are in Dialogs.cs), Platform.CurrentActivity
 // (a static extension property, so callers compile unchanged), Android's ButtonHandler shape (PlatformView a
 // MaterialButton), and the Controls.Compatibility renderer bases with Color.ToAndroid (that package is not served).
 using Android.App;

@@ -63,6 +63,8 @@ namespace Pelrevio.Device
             Environment.SetEnvironmentVariable("PELREVIO_LOCAL_BASE", Environment.GetEnvironmentVariable("PELREVIO_LOCAL_BASE") ?? "http://127.0.0.1:8081");
             Environment.SetEnvironmentVariable("PELREVIO_LOCAL_ATOM", Environment.GetEnvironmentVariable("PELREVIO_LOCAL_ATOM") ?? "http://127.0.0.1:8082");
 
+            // A boot is a new process: the app's service registry starts empty (MainApplication fills it).
+            ((System.Collections.Concurrent.ConcurrentDictionary<string, object>)Pelrevio.Core.Utilities.ServiceContainer.RegisteredServices).Clear();
             var phone = new Phone(Path.GetFullPath(dataDirectory));
             Current = phone;
             phone.Start();
@@ -73,7 +75,7 @@ namespace Pelrevio.Device
         {
             Realms.RealmConfiguration.DefaultBaseDirectory = AndroidDevice.FilesDirectory;
             StandInDialog.CloseAll();
-            AndroidDevice.Network.NetworkAccess = NetworkAccess.Internet;
+            BiometricSensor.Cancel();
             _package = new InstalledPackage(typeof(Pelrevio.App.MauiProgram).Assembly, Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
             Android.App.Application.ManifestPackage = _package.PackageName;
             _activities = new ActivityManager(_package, Notice);
@@ -82,7 +84,6 @@ namespace Pelrevio.Device
             Activity.FinishRequested += OnFinishRequested;
             Android.OS.Process.KillRequested += OnKillRequested;
             AndroidDevice.UriOpened += OnUriOpened;
-            BiometricSensor.PromptShown += OnPromptShown;
             _httpSubscription = DiagnosticListener.AllListeners.Subscribe(_http);
 
             _mainThread.Start();
@@ -165,7 +166,10 @@ namespace Pelrevio.Device
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
-                answer = "error: " + e.Message;
+                // The command's own problems come back as text; an exception is the app's code failing on the main
+                // thread while handling the touch, which on Android crashes the app.
+                OnCrash(e is TargetInvocationException { InnerException: not null } t ? t.InnerException : e);
+                answer = "";
             }
             Settle();
             var screen = Screen();
@@ -480,14 +484,12 @@ namespace Pelrevio.Device
         {
             lock (_crashes) _crashes.Add(e);
             Console.Error.WriteLine($"E/AndroidRuntime: FATAL EXCEPTION: main\n{e}");
-            var inner = e is TargetInvocationException { InnerException: not null } t ? t.InnerException : e;
-            Notice($"!! crash: {inner.GetType().Name}: {ScreenReader.Show(inner.Message)}");
+            Notice($"!! crash: {e.GetType().Name}: {ScreenReader.Show(e.Message)}");
         }
 
         private void OnActivityStartRequested(object sender, Intent intent) => Loop.Post(() => _activities.Start(intent));
         private void OnFinishRequested(object sender, EventArgs e) => Loop.Post(() => _activities.Finish((Activity)sender));
         private void OnUriOpened(string uri) => Notice($">> opened: {uri}");
-        private void OnPromptShown(Maui.Biometric.Abstractions.AuthenticationRequest request) { }
 
         private void OnKillRequested(int pid)
         {
@@ -504,7 +506,6 @@ namespace Pelrevio.Device
             Activity.FinishRequested -= OnFinishRequested;
             Android.OS.Process.KillRequested -= OnKillRequested;
             AndroidDevice.UriOpened -= OnUriOpened;
-            BiometricSensor.PromptShown -= OnPromptShown;
             Loop.UnhandledException -= OnCrash;
             _httpSubscription?.Dispose();
             _stop.Cancel();

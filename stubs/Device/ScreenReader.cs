@@ -116,7 +116,7 @@ namespace Pelrevio.Device
                     items.Add(new ScreenItem
                     {
                         Kind = "toolbar", Name = name, Text = tool.Text, Target = tool, Keys = new[] { name, tool.Text, tool.AutomationId },
-                        Line = $"toolbar{N(name)}: {Show(tool.Text)}{(tool.IsEnabled ? "" : " [disabled]")}",
+                        Line = $"toolbar{N(name)}: {(string.IsNullOrEmpty(tool.Text) ? "(icon " + SourceName(tool.IconImageSource) + ")" : Show(tool.Text))}{(tool.IsEnabled ? "" : " [disabled]")}",
                     });
                 }
 
@@ -145,7 +145,6 @@ namespace Pelrevio.Device
                 case Label label:
                 {
                     var text = LabelText(label);
-                    if (string.IsNullOrEmpty(text) && tap == "" && name == null) return;
                     if (string.IsNullOrEmpty(text) && tap == "") return;
                     Add("label", text, $"label{N(name)}: {Show(text)}{tap}");
                     return;
