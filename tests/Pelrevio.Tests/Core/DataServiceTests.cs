@@ -58,6 +58,8 @@ public class DataServiceTests
         TestDevice.Install();
         var first = RealmDBFactory.GetInstance();
         first.Write(() => first.Add(new Client { Id = 1, Name = "Acme" }));
+        // The key is written to secure storage without waiting, as on the phone.
+        SpinWait.SpinUntil(() => !string.IsNullOrEmpty(AppSettings.RealmDBEncryptionKey), 2000);
         var key = AppSettings.RealmDBEncryptionKey;
 
         Assert.Equal(64, Convert.FromBase64String(key).Length);
@@ -66,6 +68,7 @@ public class DataServiceTests
 
         RealmDBFactory.ResetDatabase();
 
+        SpinWait.SpinUntil(() => AppSettings.RealmDBEncryptionKey != key, 2000);
         Assert.NotEqual(key, AppSettings.RealmDBEncryptionKey);
         Assert.Null(RealmDBFactory.GetInstance().Find<Client>(1));
     }
