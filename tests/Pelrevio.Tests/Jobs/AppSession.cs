@@ -1,0 +1,80 @@
+using System.Net;
+using System.Net.Sockets;
+using Pelrevio.Device;
+using Pelrevio.Server;
+using Xunit;
+
+namespace Pelrevio.Tests.Jobs;
+
+/// <summary>
+/// One job's world: the backend on this process's two loopback ports, freshly seeded, and the app booted
+/// on a clean data folder through the phone stand-in. Sign-in helpers act as the user does.
+/// </summary>
+public sealed class AppSession : IAsyncDisposable
+{
+    // The app reads the Local environment's addresses once per process, so every session uses the same ports.
+    private static readonly int BasePort = FreePort(), AtomPort = FreePort();
+
+    public BackendServer Server { get; private set; }
+    public Phone Phone { get; private set; }
+
+    public static async Task<AppSession> StartAsync(TimeSpan? tokenLifetime = null)
+    {
+        Environment.SetEnvironmentVariable("PELREVIO_LOCAL_BASE", $"http://127.0.0.1:{BasePort}");
+        Environment.SetEnvironmentVariable("PELREVIO_LOCAL_ATOM", $"http://127.0.0.1:{AtomPort}");
+        var session = new AppSession { Server = await BackendServer.StartAsync(BasePort, AtomPort, null, tokenLifetime) };
+        session.Phone = Phone.Boot(Path.Combine(Path.GetTempPath(), "pelrevio-tests", Guid.NewGuid().ToString("N")));
+        return session;
+    }
+
+    /// <summary>Sends one command and returns the screen after it.</summary>
+    public string Do(string command) => Phone.Send(command);
+
+    /// <summary>Sends commands until the screen shows the text, within a few tries.</summary>
+    public string WaitFor(string text, int tries = 10)
+    {
+        var screen = Phone.Screen();
+        for (var i = 0; i < tries && !screen.Contains(text); i++)
+            screen = Do("wait 1");
+        Assert.Contains(text, screen);
+        return screen;
+    }
+
+    /// <summary>From the sign-in choice: the Local country (five taps on its label) and the three fields.</summary>
+    public string SignIn(string username, string password, string organizationKey = "NWIT-7731")
+    {
+        Do("tap Pelrevio");
+        for (var i = 0; i < 5; i++)
+            Do("tap Country:");
+        Do("pick ddlCountry Local");
+        Do($"type tbxUsername {username}");
+        Do($"type tbxPassword {password}");
+        Do($"type tbxPassphrase {organizationKey}");
+        return Do("tap BtnLogin");
+    }
+
+    /// <summary>Signs in as the seed user without MFA and chooses no unlock method, ending on My Vault.</summary>
+    public string SignInAsBob()
+    {
+        SignIn("bob@northwind.example", "Bob#Vault2");
+        WaitFor("Choose Unlock Method");
+        Do("tap None");
+        return WaitFor("== MyVault");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Phone?.Dispose();
+        if (Server != null)
+            await Server.DisposeAsync();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
