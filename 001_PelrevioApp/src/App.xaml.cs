@@ -214,11 +214,11 @@ public partial class App : Application
         {
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
-                // Pops without animation until no modal is left; the null-conditional ends the
-                // loop when MainPage is null.
-                while (MainPage?.Navigation.ModalStack.Count > 0)
+                // Pops without animation until no modal is left in the newest window (the autofill
+                // picker's while it is open); the null-conditional ends the loop when there is none.
+                while (Windows.LastOrDefault()?.Page?.Navigation.ModalStack.Count > 0)
                 {
-                    await MainPage.Navigation.PopModalAsync(false);
+                    await Windows.Last().Page.Navigation.PopModalAsync(false);
                 }
             });
         }
@@ -365,6 +365,7 @@ public partial class App : Application
                 {
                     SetupAndUpdate();
                     await _securityService.Lock();
+                    _broadcasterService.Send("UNLOCK");
                 }
             }
             else
@@ -491,8 +492,8 @@ public partial class App : Application
             await _securityService.Reset();
             var deviceAction = ServiceContainer.Resolve<IDeviceAction>("deviceAction");
             deviceAction.ClearAutofillData();
-            //Stop the sync manager
-            _syncService.CancelAllActivities();
+            //Stop the sync manager and clear the signed-out user's data
+            _syncService.Reset();
         }
         catch (Exception e)
         {

@@ -135,7 +135,7 @@ public partial class MainPage : TabbedPage
             MyVault myVaultPage = (MyVault)page.CurrentPage;
 
             //Wait until the database is loaded.
-            while (!_syncService.IsClientDBLoaded)
+            while (!_syncService.IsClientDBLoaded || !_syncService.IsPermissionDBLoaded)
             {
                 await Task.Delay(500);
             }
@@ -143,7 +143,7 @@ public partial class MainPage : TabbedPage
             Core.Models.Client? myVaultClient = _clientDataService.GetMyVault();
             myVaultPage.BaseClient = myVaultClient;
 
-            long myVaultId = myVaultClient?.Id ?? -1;
+            long myVaultId = _permissionDataService.MyVaultAccess ? myVaultClient?.Id ?? -1 : -1;
 
             myVaultPage.InitializeCredentials(myVaultId);
         }
@@ -277,6 +277,7 @@ public partial class MainPage : TabbedPage
 
                 case "LOGOUT":
                 case "FACTORY_RESET":
+                    DataLoaded = false;
                     await MainThread.InvokeOnMainThreadAsync(new Func<Task>(async () =>
                     {
                         CurrentPage = Children[0];

@@ -137,13 +137,6 @@ public class SearchDataService : BaseDataService, ISearchDataService
 
                     foreach (var result in searchResults)
                     {
-                        // Only for a new term: the first earlier detail for the same object id is
-                        // deleted, whichever history owns it, before the new detail is added.
-                        var previousDetailListWithSameId = realmDB.All<SearchHistoryDetail>().Where(x => x.ObjectId == result.Id).FirstOrDefault();
-
-                        if(previousDetailListWithSameId != null)
-                            realmDB.Remove(previousDetailListWithSameId);
-
                         var detail = new SearchHistoryDetail
                         {
                             Id = Guid.NewGuid(),
@@ -158,6 +151,13 @@ public class SearchDataService : BaseDataService, ISearchDataService
                             SearchDetailDate = DateTimeOffset.Now
 
                         };
+                        // Only for a new term: the first earlier detail for the same object is deleted,
+                        // whichever history owns it, before the new detail is added.
+                        var previousDetailListWithSameId = realmDB.All<SearchHistoryDetail>().Where(x => x.ObjectId == detail.ObjectId && x.TypeInt == detail.TypeInt).FirstOrDefault();
+
+                        if(previousDetailListWithSameId != null)
+                            realmDB.Remove(previousDetailListWithSameId);
+
                         searchHistory.Details.Add(detail);
                     }
                 }

@@ -201,7 +201,15 @@ namespace Microsoft.Maui
 
     public sealed class StandInPageHandler : ViewHandler<IView, object>
     {
-        public StandInPageHandler() : base(ViewMapper, ViewCommandMapper) { }
+        /// <summary>A NavigationPage's push or pop is done as soon as it is asked for (no platform transition to
+        /// wait for), so the awaited PushAsync/PopAsync completes.</summary>
+        private static readonly CommandMapper<IView, StandInPageHandler> CommandMapper = new(ViewCommandMapper)
+        {
+            [nameof(IStackNavigation.RequestNavigation)] = (_, view, request) =>
+                ((IStackNavigation)view).NavigationFinished(((NavigationRequest)request).NavigationStack),
+        };
+
+        public StandInPageHandler() : base(ViewMapper, CommandMapper) { }
         protected override object CreatePlatformView() => new object();
     }
 }

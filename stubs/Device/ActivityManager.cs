@@ -46,6 +46,10 @@ namespace Pelrevio.Device
                 ?? throw new InvalidOperationException("No class marked [Application] in " + appAssembly.GetName().Name);
             LauncherType = appAssembly.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)
                 ?? throw new InvalidOperationException("No activity marked MainLauncher in " + appAssembly.GetName().Name);
+            var autofill = _manifest?.Element("application")?.Elements("service").FirstOrDefault(s =>
+                (string)s.Attribute(AndroidNs + "permission") == "android.permission.BIND_AUTOFILL_SERVICE" &&
+                s.Elements("intent-filter").Elements("action").Any(a => (string)a.Attribute(AndroidNs + "name") == Android.Service.Autofill.AutofillService.ServiceInterface));
+            if (autofill != null) AutofillService = new ComponentName(PackageName, (string)autofill.Attribute(AndroidNs + "name"));
         }
 
         public Assembly AppAssembly { get; }
@@ -53,6 +57,9 @@ namespace Pelrevio.Device
         public string Label { get; }
         public Type ApplicationType { get; }
         public Type LauncherType { get; }
+        /// <summary>The service the manifest declares as an autofill service (bound with BIND_AUTOFILL_SERVICE, its
+        /// intent filter naming the autofill service interface); null when it declares none.</summary>
+        public ComponentName AutofillService { get; }
 
         /// <summary>The activity class a component names (by .NET type, [Register] name or full name).</summary>
         public Type Resolve(ComponentName component)
@@ -62,6 +69,11 @@ namespace Pelrevio.Device
             return AppAssembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) &&
                 (t.FullName == component.ClassName || t.GetCustomAttribute<Android.Runtime.RegisterAttribute>()?.Name == component.ClassName));
         }
+
+        /// <summary>The service class a component names (by [Register] name or full name).</summary>
+        public Type ResolveService(ComponentName component) =>
+            component == null || component.PackageName != PackageName ? null : AppAssembly.GetTypes().FirstOrDefault(t => typeof(Android.App.Service).IsAssignableFrom(t) &&
+                (t.FullName == component.ClassName || t.GetCustomAttribute<Android.Runtime.RegisterAttribute>()?.Name == component.ClassName));
 
         public ActivityRecord NewRecord(Type type)
         {

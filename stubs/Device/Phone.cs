@@ -17,7 +17,7 @@ using Microsoft.Maui.Networking;
 
 namespace Pelrevio.Device
 {
-    public sealed class Phone : IDisposable
+    public sealed partial class Phone : IDisposable
     {
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private readonly List<string> _notices = new List<string>();
@@ -63,6 +63,8 @@ namespace Pelrevio.Device
             Environment.SetEnvironmentVariable("PELREVIO_LOCAL_BASE", Environment.GetEnvironmentVariable("PELREVIO_LOCAL_BASE") ?? "http://127.0.0.1:8081");
             Environment.SetEnvironmentVariable("PELREVIO_LOCAL_ATOM", Environment.GetEnvironmentVariable("PELREVIO_LOCAL_ATOM") ?? "http://127.0.0.1:8082");
 
+            // A boot on a new folder is a fresh install: no autofill service of the app is chosen yet.
+            if (!Directory.Exists(dataDirectory)) Android.Views.Autofill.AutofillManager.SelectedService = null;
             // A boot is a new process: the app's service registry starts empty (MainApplication fills it).
             ((System.Collections.Concurrent.ConcurrentDictionary<string, object>)Pelrevio.Core.Utilities.ServiceContainer.RegisteredServices).Clear();
             var phone = new Phone(Path.GetFullPath(dataDirectory));
@@ -97,6 +99,7 @@ namespace Pelrevio.Device
                 _application = (Android.App.Application)ctor.Invoke(new object[] { IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer });
                 _application.PackageManager.Install(_package.PackageName, _package.Label);
                 _application.OnCreate();
+                WebBrowser.Watch(Microsoft.Maui.Controls.Application.Current);
             });
             Loop.Post(() => _activities.Start(_activities.LauncherIntent()));
             Settle();
@@ -105,12 +108,12 @@ namespace Pelrevio.Device
         // ---- what the phone shows ----
 
         /// <summary>The activity in front (null when the app has none: it is in the background or finished).</summary>
-        public Activity TopActivity => Loop.Invoke(() => _activities.Top?.Activity);
+        public Activity TopActivity => Loop.Invoke(() => Front.Top?.Activity);
 
         /// <summary>The MAUI window of the activity in front.</summary>
         public Microsoft.Maui.Controls.Window Window => Loop.Invoke(() => WindowOnMain);
 
-        private Microsoft.Maui.Controls.Window WindowOnMain => (_activities.Top?.Activity as MauiAppCompatActivity)?.MauiWindow as Microsoft.Maui.Controls.Window;
+        private Microsoft.Maui.Controls.Window WindowOnMain => (Front.Top?.Activity as MauiAppCompatActivity)?.MauiWindow as Microsoft.Maui.Controls.Window;
 
         /// <summary>The page in front (the top modal, else the navigation stack's top, else the window's page).</summary>
         public Page CurrentPage => Loop.Invoke(() => ScreenReader.TopPage(WindowOnMain));
@@ -187,8 +190,13 @@ namespace Pelrevio.Device
   toggle <switch>           flip a switch or check box
   refresh                   pull to refresh on the visible list
   back                      Android's back key (closes a dialog or a fingerprint prompt first)
+  up                        the navigation bar's back arrow (pops the page in front off its navigation stack)
+  scroll                    scroll the visible list to its end (its last row appears)
   answer <button>           tap a button of the open alert or action sheet; for a prompt: the text to enter, or its button
   sleep / resume            home key / back to the app (activity pause-stop / restart-start-resume)
+  autofill <package> [web-domain] <field:hint-or-inputtype ...> [label=<app name>]
+                            another app's screen in front (with a web domain: a page in that browser) and the
+                            fill request sent to the autofill service; tap a suggestion there, back leaves it
   finger ok|fail            a finger on the sensor, accepted or refused
   sensor on|off             a fingerprint enrolled or not
   net on|off                the network
@@ -212,9 +220,12 @@ namespace Pelrevio.Device
                 case "toggle": return Toggle(Rest(1));
                 case "refresh": return Refresh();
                 case "back": return Back();
+                case "up": return Up();
+                case "scroll": return Scroll();
                 case "answer": return Answer(Rest(1));
-                case "sleep": _activities.Home(); return "";
-                case "resume": _activities.Return(); return "";
+                case "sleep": GoHome(); return "";
+                case "resume": ReturnToApp(); return "";
+                case "autofill": return Autofill(words);
                 case "finger":
                     var ok = Rest(1).Equals("ok", StringComparison.OrdinalIgnoreCase);
                     return BiometricSensor.Touch(ok) ? "" : "no fingerprint prompt is open";
@@ -244,12 +255,13 @@ namespace Pelrevio.Device
         private string Tap(string target)
         {
             if (string.IsNullOrWhiteSpace(target)) return "tap what?";
+            if (OtherAppScreenInFront) return TapOtherApp(target);
             var items = ReadItems();
             ScreenItem item;
             var split = target.IndexOf(" > ", StringComparison.Ordinal);
             if (split > 0)
             {
-                var row = Find(items, target[..split], i => i.Kind == "row");
+                var row = Find(items, target[..split], i => i.Kind is "row" or "group");
                 if (row == null) return $"no row \"{target[..split]}\" on screen";
                 item = Find(items, target[(split + 3)..], i => i.Owner == row && i.Line == null);
                 if (item == null) return $"nothing to tap in that row named \"{target[(split + 3)..]}\"";
@@ -263,6 +275,7 @@ namespace Pelrevio.Device
         {
             switch (item.Target)
             {
+                case WebPart part: return part.Browser.Tap(part);
                 case ToolbarItem tool:
                     if (!tool.IsEnabled) return "that toolbar item is disabled";
                     ((IMenuItemController)tool).Activate();
@@ -342,8 +355,9 @@ namespace Pelrevio.Device
 
         private string TypeText(string target, string text)
         {
-            var item = Find(ReadItems(), target, i => i.Target is InputView);
+            var item = Find(ReadItems(), target, i => i.Target is InputView or WebPart { Kind: "field" });
             if (item == null) return $"no field \"{target}\" on screen";
+            if (item.Target is WebPart field) return field.Browser.Type(field, text);
             var input = (InputView)item.Target;
             if (!input.IsEnabled || input.IsReadOnly) return "that field does not take text";
             if (input.MaxLength >= 0 && text.Length > input.MaxLength) text = text[..input.MaxLength];
@@ -354,9 +368,10 @@ namespace Pelrevio.Device
 
         private string Submit(string target)
         {
-            var item = Find(ReadItems(), target, i => i.Target is Entry or SearchBar);
+            var item = Find(ReadItems(), target, i => i.Target is Entry or SearchBar or WebPart { Kind: "field" });
             switch (item?.Target)
             {
+                case WebPart field: return field.Browser.Enter(field);
                 case Entry entry: entry.SendCompleted(); return "";
                 case SearchBar search: search.OnSearchButtonPressed(); return "";
                 default: return $"no entry or search bar \"{target}\" on screen";
@@ -415,9 +430,26 @@ namespace Pelrevio.Device
             var dialog = StandInDialog.Top;
             if (dialog != null) { dialog.Dismiss(); return ""; }
             if (BiometricSensor.IsPrompting) { BiometricSensor.Cancel(); return ""; }
-            var top = _activities.Top;
+            if (OtherAppScreenInFront) { GoHome(); return ""; }
+            var top = Front.Top;
             if (top == null) return "no app on screen";
             top.Activity.PerformBackPressed();
+            return "";
+        }
+
+        private string Up()
+        {
+            if (ScreenReader.TopPage(WindowOnMain)?.Parent is not NavigationPage nav || nav.Navigation.NavigationStack.Count < 2)
+                return "no back arrow on this page";
+            _ = nav.PopAsync();
+            return "";
+        }
+
+        private string Scroll()
+        {
+            var list = ReadItems().Select(i => i.Target).OfType<ListView>().FirstOrDefault(l => !l.IsGroupingEnabled && l.TemplatedItems.Count > 0);
+            if (list == null) return "no list to scroll";
+            list.SendCellAppearing(list.TemplatedItems[list.TemplatedItems.Count - 1]);
             return "";
         }
 
@@ -446,7 +478,8 @@ namespace Pelrevio.Device
                 _notices.Clear();
             }
             if (_killed) return sb.AppendLine("(the app's process was killed)").ToString();
-            var top = _activities.Top;
+            if (OtherAppScreenInFront) return sb.Append(OtherAppScreen()).ToString();
+            var top = Front.Top;
             if (top == null) return sb.AppendLine("(home screen: the app has no activity in front)").ToString();
             if (top.State != ActivityState.Resumed) sb.AppendLine($"(the app is in the background: {top.Activity.GetType().Name} {top.State.ToString().ToLowerInvariant()})");
             var window = WindowOnMain;
@@ -487,8 +520,8 @@ namespace Pelrevio.Device
             Notice($"!! crash: {e.GetType().Name}: {ScreenReader.Show(e.Message)}");
         }
 
-        private void OnActivityStartRequested(object sender, Intent intent) => Loop.Post(() => _activities.Start(intent));
-        private void OnFinishRequested(object sender, EventArgs e) => Loop.Post(() => _activities.Finish((Activity)sender));
+        private void OnActivityStartRequested(object sender, Intent intent) => Loop.Post(() => StartActivity(sender, intent));
+        private void OnFinishRequested(object sender, EventArgs e) => Loop.Post(() => FinishActivity((Activity)sender));
         private void OnUriOpened(string uri) => Notice($">> opened: {uri}");
 
         private void OnKillRequested(int pid)

@@ -115,10 +115,14 @@ namespace Pelrevio.Device
                     var name = names.GetValueOrDefault(tool);
                     items.Add(new ScreenItem
                     {
-                        Kind = "toolbar", Name = name, Text = tool.Text, Target = tool, Keys = new[] { name, tool.Text, tool.AutomationId },
+                        Kind = "toolbar", Name = name, Text = tool.Text, Target = tool, Keys = new[] { name, tool.Text, tool.AutomationId, SourceName(tool.IconImageSource) },
                         Line = $"toolbar{N(name)}: {(string.IsNullOrEmpty(tool.Text) ? "(icon " + SourceName(tool.IconImageSource) + ")" : Show(tool.Text))}{(tool.IsEnabled ? "" : " [disabled]")}",
                     });
                 }
+
+            // The navigation bar's own view (NavigationPage.TitleView), shown while the page is in a NavigationPage.
+            if (leaf.Parent is NavigationPage && NavigationPage.GetTitleView(leaf) is { } titleView)
+                Walk(titleView, 0, names, items, null);
 
             if (leaf is ContentPage content && content.Content != null)
                 Walk(content.Content, 0, names, items, null);
@@ -180,14 +184,21 @@ namespace Pelrevio.Device
                     Add("imagebutton", SourceName(imageButton.Source), $"imagebutton{N(name)}: {SourceName(imageButton.Source)}{(imageButton.IsEnabled ? "" : " [disabled]")}");
                     return;
                 case Image image:
-                    if (tap != "") Add("image", SourceName(image.Source), $"image{N(name)}: {SourceName(image.Source)}{tap}");
+                    // A file image is the app's own art; one made from bytes (a downloaded logo) is shown too.
+                    if (tap != "" || image.Source is StreamImageSource) Add("image", SourceName(image.Source), $"image{N(name)}: {SourceName(image.Source)}{tap}");
                     return;
                 case ActivityIndicator busy:
                     if (busy.IsRunning) Add("busy", null, $"busy{N(name)}");
                     return;
                 case WebView web:
-                    Add("webview", null, $"webview{N(name)}: {(web.Source as UrlWebViewSource)?.Url ?? (web.Source is HtmlWebViewSource ? "(html)" : "(none)")}");
+                {
+                    var browser = WebBrowser.For(web);
+                    Add("webview", null, $"webview{N(name)}: {browser.Address ?? (web.Source as UrlWebViewSource)?.Url ?? (web.Source is HtmlWebViewSource ? "(html)" : "(none)")}"
+                        + (browser.Status == null ? "" : $" ({browser.Status})"));
+                    foreach (var part in browser.Parts())
+                        items.Add(new ScreenItem { Kind = "web" + part.Kind, Name = name, Text = part.Text, Target = part, Depth = depth + 1, Owner = owner, Keys = part.Keys, Line = indent + "  " + part.Line });
                     return;
+                }
                 case ListView list:
                     ListRows(list, name, depth, names, items);
                     return;
@@ -220,7 +231,10 @@ namespace Pelrevio.Device
                     var group = (IList)getGroup.Invoke(templated, new object[] { g });
                     var header = (Cell)group.GetType().GetProperty("HeaderContent")?.GetValue(group);
                     var headerText = header != null ? CellText(header, names) : null;
-                    items.Add(new ScreenItem { Kind = "group", Text = headerText, Target = header, Depth = depth + 1, Keys = new[] { headerText }, Line = $"{indent}  group: {Show(headerText)}" });
+                    var groupItem = new ScreenItem { Kind = "group", Text = headerText, Target = header, Depth = depth + 1, Keys = new[] { headerText }.Concat(headerText?.Split(" | ") ?? Array.Empty<string>()), Line = $"{indent}  group: {Show(headerText)}" };
+                    items.Add(groupItem);
+                    // The header's tappable parts, for `tap <group> > <part>`.
+                    if (header is ViewCell { View: not null } headerCell) AddRowInner(headerCell.View, groupItem, names, items);
                     for (var i = 0; i < group.Count; i++)
                         AddListRow(list, (Cell)group[i], g, i, depth + 2, names, items);
                 }

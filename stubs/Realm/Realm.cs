@@ -187,7 +187,7 @@ namespace Realms
         }
 
         // Adds obj and the objects it links to. If one with the same primary key is stored: with
-        // update its values are overwritten and obj becomes the stored instance; without, throws.
+        // update its values are overwritten (a woven obj becomes the stored instance); without, throws.
         public T Add<T>(T obj, bool update = false) where T : RealmObject
         {
             if (obj == null) throw new ArgumentNullException(nameof(obj));

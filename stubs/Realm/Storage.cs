@@ -238,7 +238,7 @@ namespace Realms
                 if (shareRow) obj._row = stored._row;                  // woven: both instances share the row
                 Attach(obj, realm);
                 if (shareRow) meta.Helper.CopyToRealm(obj, true, false);
-                table.Replace(stored, obj);
+                if (meta.Helper != null) table.Replace(stored, obj);   // plain: the stored instance stays, so every holder of it sees the values
             }
             if (meta.HasLinks)
                 foreach (var p in meta.Props.Where(p => p.IsLink))

@@ -23,6 +23,8 @@ public sealed partial class BackendServer : IAsyncDisposable
     private readonly Dictionary<string, Token> _refreshTokens = new();
     private readonly Dictionary<string, Token> _mfaKeys = new();
     private readonly Dictionary<string, Token> _ssoCodes = new();
+    private static readonly JsonSerializerOptions SessionJson = new() { IncludeFields = true };
+    private string _sessionsFile;
     private readonly TimeSpan _tokenLifetime;
     private WebApplication _baseApp;
     private WebApplication _atomApp;
@@ -47,6 +49,7 @@ public sealed partial class BackendServer : IAsyncDisposable
         TimeSpan? tokenLifetime = null)
     {
         var server = new BackendServer(BackendData.Load(dataFile ?? DefaultDataFile), tokenLifetime ?? TimeSpan.FromHours(1));
+        server.KeepSessions(basePort);
         server._baseApp = server.CreateApp(basePort, server.MapBase);
         server._atomApp = server.CreateApp(atomPort, server.MapAtom);
         await server._baseApp.StartAsync();
@@ -124,11 +127,44 @@ public sealed partial class BackendServer : IAsyncDisposable
     /// A random string good for lifetime. Refreshing does not end the older access tokens, so
     /// requests already under way with one still pass.
     /// </summary>
-    private static string Issue(Dictionary<string, Token> tokens, User user, TimeSpan lifetime)
+    private string Issue(Dictionary<string, Token> tokens, User user, TimeSpan lifetime)
     {
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         tokens[token] = new Token { UserId = user.Id, Expiry = DateTime.UtcNow + lifetime };
+        SaveSessions();
         return token;
+    }
+
+    /// <summary>
+    /// The access and refresh tokens are kept in a file per Base port, as a backend keeps its sessions in a store:
+    /// a server started again on the same port (taken down and up) still knows the sessions issued before.
+    /// </summary>
+    private void KeepSessions(int basePort)
+    {
+        _sessionsFile = basePort == 0 ? null : Path.Combine(Path.GetTempPath(), $"pelrevio-server-{basePort}-sessions.json");
+        if (_sessionsFile == null || !File.Exists(_sessionsFile))
+        {
+            return;
+        }
+
+        var sessions = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, Token>>>(File.ReadAllText(_sessionsFile), SessionJson);
+        foreach (var (token, found) in sessions["access"].Where(t => t.Value.Expiry > DateTime.UtcNow))
+        {
+            _accessTokens[token] = found;
+        }
+
+        foreach (var (token, found) in sessions["refresh"].Where(t => t.Value.Expiry > DateTime.UtcNow))
+        {
+            _refreshTokens[token] = found;
+        }
+    }
+
+    private void SaveSessions()
+    {
+        if (_sessionsFile != null)
+        {
+            File.WriteAllText(_sessionsFile, JsonSerializer.Serialize(new { access = _accessTokens, refresh = _refreshTokens }, SessionJson));
+        }
     }
 
     /// <summary>

@@ -69,6 +69,13 @@ public partial class TOTPTimer : ContentView
         {
             SetupTotpTimer();
         }
+        else if (isTotpTimerSetup)
+        {
+            // Hidden, the timer stops, so no new code is written over the masked one.
+            isTotpTimerSetup = false;
+            dispatchtimer.Stop();
+            dispatchtimer.Tick -= Timer_Tick;
+        }
     }
 
     /// <summary>
@@ -80,12 +87,13 @@ public partial class TOTPTimer : ContentView
         if (!isTotpTimerSetup)
         {
             dispatchtimer.Interval = TimeSpan.FromSeconds(1);
-            timer = VALID_CODE_LENGTH;
+            // The count starts at the seconds left in the current 30-second step, so the new code
+            // is asked for as the step changes.
+            timer = VALID_CODE_LENGTH - (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() % VALID_CODE_LENGTH);
 
-            totpTimer.Progress = 1;
-            // The bar drains from 1 to 0 over 30000 ms, matching 30 ticks of one second, so it
-            // empties as the count reaches zero.
-            MainThread.BeginInvokeOnMainThread(() => totpTimer.ProgressTo(0, 30000, Easing.Linear));
+            totpTimer.Progress = (double)timer / VALID_CODE_LENGTH;
+            // The bar drains to 0 over the same seconds, so it empties as the count reaches zero.
+            MainThread.BeginInvokeOnMainThread(() => totpTimer.ProgressTo(0, (uint)timer * 1000, Easing.Linear));
 
             dispatchtimer.Tick += Timer_Tick;
 

@@ -343,13 +343,14 @@ public partial class Credentials : BasePage
     /// <param name="clientId"></param>
     public async Task InitializeCredentials(long clientId){
 
+        BindingContext = this;
+
         // A clientId of -1 means the user has no access to the vault. The list and toolbar are
         // replaced by the no-access message.
         if (clientId == -1) {
             InitializeNoAccessPage();
         }
         else {
-            BindingContext = this;
             await InitializePage(clientId);
         }
     }

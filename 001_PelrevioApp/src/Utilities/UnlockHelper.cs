@@ -60,13 +60,13 @@ namespace Pelrevio.App.Utilities
             case SecurityOptions.PIN:
             {
               dialog = new UnlockDialog(_task){ IsAuthenticating = true };
-              await Application.Current.MainPage.Navigation.PushModalAsync(dialog);
+              await Application.Current.Windows.Last().Page.Navigation.PushModalAsync(dialog);
               break;
             }
             case SecurityOptions.Biometric:
             {
               dialog = new UnlockBiometrics(_task);
-              await Application.Current.MainPage.Navigation.PushModalAsync(dialog);
+              await Application.Current.Windows.Last().Page.Navigation.PushModalAsync(dialog);
               break;
             }
           }

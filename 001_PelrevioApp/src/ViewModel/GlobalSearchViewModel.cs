@@ -82,12 +82,6 @@ namespace Pelrevio.App.ViewModel
                         .OrderByDescending(d => d.SearchDetailDate)
                         .ToList();
 
-                    var requests = distinctDetails
-                        .Select(d => (d.Type, d.ObjectId))
-                        .ToList();
-
-                    var names = await _searchDataService.GetNamesByTypeAndIdsAsync(requests);
-
                     foreach (var entry in history)
                     {
                         _searchHistory.Add(entry);
@@ -100,6 +94,10 @@ namespace Pelrevio.App.ViewModel
                         var type = detail.Type.ToString() == "APIDocument"
                             ? await _searchDataService.GetTemplateTypeForDocument(detail.ObjectId)
                             : detail.Type.ToString();
+
+                        // One item a call: the names come back keyed by id alone, and a credential, a client
+                        // and a document may share an id.
+                        var names = await _searchDataService.GetNamesByTypeAndIdsAsync(new List<(ObjectType, long)> { (detail.Type, detail.ObjectId) });
 
                         _searchHistoryDetails.Add(new SearchHistoryDetailViewModel
                         {

@@ -483,21 +483,9 @@ namespace Pelrevio.Core.Services
             return string.IsNullOrEmpty(lastUnlock) ? default(DateTimeOffset?) : DateTimeOffset.Parse(lastUnlock);
         }
 
-        /// <summary>
-        /// For PIN and Password schemes the time is always stored as null, so GetLastUnlock returns
-        /// null for them. Other schemes keep the given time.
-        /// </summary>
         public async Task SetLastUnlock(DateTimeOffset? unlock)
         {
             await SetStateSecurity();
-
-            var scheme = await GetSecurityOption();
-            switch (scheme)
-            {
-                case SecurityOptions.PIN:
-                    unlock = null;
-                    break;
-            }
 
             var state = await GetActiveState();
             var deviceSecurity = state.Security;
@@ -550,8 +538,7 @@ namespace Pelrevio.Core.Services
         }
 
         /// <summary>
-        /// Only the profile is cleared. Tokens and settings stay in the cached state and in
-        /// storage.
+        /// The profile and tokens are cleared. Settings stay in the cached state and in storage.
         /// </summary>
         public async Task RemoveAccountAsync()
         {
@@ -559,6 +546,7 @@ namespace Pelrevio.Core.Services
             if (state != null)
             {
                 state.AccountProfile = null;
+                state.AccountTokens = null;
             }
             await SaveStateToStorageAsync(state);
         }

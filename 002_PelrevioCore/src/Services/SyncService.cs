@@ -175,6 +175,7 @@ namespace Pelrevio.Core.Services
                     _clientDataService.Reset(),
                     _folderDataService.Reset(),
                     _credentialTypeDataService.Reset(),
+                    _permissionDataService.Reset(),
                     _autofillDataService.Reset(),
                     _documentDataService.Reset(),
                     _searchDataService.Reset(),

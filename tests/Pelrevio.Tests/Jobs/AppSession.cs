@@ -62,6 +62,20 @@ public sealed class AppSession : IAsyncDisposable
         return WaitFor("== MyVault");
     }
 
+    /// <summary>Signs in as the seed user with MFA (the current code of her TOTP secret) and chooses no unlock
+    /// method, ending on My Vault.</summary>
+    public string SignInAsAlice()
+    {
+        WaitFor("== LoginChoiceDialog");
+        SignIn("alice@northwind.example", "Alice#Vault1");
+        WaitFor("Enter your MFA Code");
+        Do($"type tbxMFACode {new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes("JBSWY3DPEHPK3PXP")).ComputeTotp()}");
+        Do("tap btnOK");
+        WaitFor("Choose Unlock Method");
+        Do("tap None");
+        return WaitFor("== MyVault");
+    }
+
     public async ValueTask DisposeAsync()
     {
         Phone?.Dispose();

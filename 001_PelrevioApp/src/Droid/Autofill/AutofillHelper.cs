@@ -104,7 +104,6 @@ namespace Pelrevio.App.Droid.Autofill
                 var newLink = new AutofillAssociation
                 {
                     Username = credential.Username,
-                    Id = newId,
                     Password_Id = credId,
                     URL = url,
                     TimesUsed = 1

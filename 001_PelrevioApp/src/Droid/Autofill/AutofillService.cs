@@ -78,7 +78,7 @@ namespace Pelrevio.App.Droid.Autofill
                 var prospectiveContext = request.FillContexts?.LastOrDefault();
                 var context = prospectiveContext?.Structure;
 
-                if( context.ActivityComponent.PackageName == PelrevioPackageName || AutofillHelper.BlacklistUris.Contains(context.ActivityComponent.PackageName) )
+                if( context.ActivityComponent.PackageName == PelrevioPackageName || AutofillHelper.BlacklistUris.Contains("androidapp://" + context.ActivityComponent.PackageName) )
                 {
                     callback.OnSuccess(null);
                     return;

@@ -128,7 +128,7 @@ namespace Pelrevio.App.Droid.Autofill
                     //Lets attempt an sync
                     var _autofillDataService = ServiceContainer.Resolve<IAutofillDataService>("autofillDataService");
 
-                    var _syncDataService = ServiceContainer.Resolve<ISyncService>("syncDataService");
+                    var _syncDataService = ServiceContainer.Resolve<ISyncService>("syncService");
                     Microsoft.Maui.Controls.Application.Current.MainPage.DisplayAlert("There was a problem", "A problem occured while trying to retrieve your password", "Ok")
                         .ContinueWith(action =>
                         {
@@ -404,7 +404,7 @@ namespace Pelrevio.App.Droid.Autofill
             //app package
             var appName = GetAppName(structure.ActivityComponent.PackageName, context);
             var split = structure.ActivityComponent.PackageName.Split('.');
-            var appId = $"{split[2]}.{split[0]}";
+            var appId = $"{split[Math.Min(2, split.Length - 1)]}.{split[0]}";
 
             var webViewNode = viewNodes.Where(n => n.IdEntry == "url_bar" || string.IsNullOrEmpty(n.WebDomain) == false).FirstOrDefault();
             var tag = webViewNode?.WebDomain;
@@ -423,9 +423,9 @@ namespace Pelrevio.App.Droid.Autofill
             {
                 var appName = GetAppName(structure.ActivityComponent.PackageName, context);
                 var split = structure.ActivityComponent.PackageName.Split('.');
-                var appId = $"{split[2]}.{split[0]}";
+                var appId = $"{split[Math.Min(2, split.Length - 1)]}.{split[0]}";
 
-                tags = new List<string>() { appName?.ToLower().Replace(" ", string.Empty), appId, split[1], split[2] };
+                tags = new List<string>() { appName?.ToLower().Replace(" ", string.Empty), appId, split.ElementAtOrDefault(1), split.ElementAtOrDefault(2) };
             }
             else
             {

@@ -189,7 +189,7 @@ public partial class SSOWebPage
                 // Error logging in with new account.
                 default:
                 {
-                    // Every status other than MFALoginSuccess, including other success values, is
+                    // Every status other than Authenticated, including MFARequired and Locked, is
                     // treated as a failure.
                     await DisplayAlert("Failed to Authenticate", "Account error", "OK");
 

@@ -154,34 +154,12 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
     }
 
     /// <summary>
-    /// Every page of the client's documents of one template type, 20 a page, or null when the
-    /// first page could not be fetched.
+    /// The first page (20) of the client's documents of one template type, or null when it could
+    /// not be fetched. The documents page asks the server for the next pages as they are scrolled to.
     /// </summary>
     public async Task<List<APIDocument>> GetArticlesfromAPI(long clientId, long templateId)
     {
-        var documents = new List<APIDocument>();
-        var ids = new HashSet<long>();
-
-        for (var pageIndex = 1; ; pageIndex++)
-        {
-            var page = await _api.GetDocumentsAsync(clientId, templateId, 0, pageIndex);
-
-            if (page == null)
-                return pageIndex == 1 ? null : documents;
-
-            // A page that brings nothing new ends the paging, even if the server repeats a full
-            // page.
-            var newDocuments = page.Where(x => x != null && ids.Add(x.Id)).ToList();
-            documents.AddRange(newDocuments);
-
-            if (page.Count < DocumentConstants.PageCount || newDocuments.Count == 0)
-                break;
-
-            if (_cancellationToken.IsCancellationRequested)
-                break;
-        }
-
-        return documents;
+        return (await _api.GetDocumentsAsync(clientId, templateId, 0, 1))?.Where(x => x != null).ToList();
     }
     #endregion
 

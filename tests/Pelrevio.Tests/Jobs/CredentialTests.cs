@@ -1,0 +1,148 @@
+using System.Text.RegularExpressions;
+using OtpNet;
+using Xunit;
+
+namespace Pelrevio.Tests.Jobs;
+
+public class CredentialTests
+{
+    /// <summary>Signed in as Alice, on Acme's firewall credential (Network > Firewalls, with a TOTP secret),
+    /// opened through its quick menu's View.</summary>
+    internal static async Task<AppSession> OpenFirewall()
+    {
+        var app = await AppSession.StartAsync();
+        try
+        {
+            app.SignInAsAlice();
+            foreach (var step in new[] { "Clients", "Acme Corporation", "Passwords", "Network", "Firewalls" })
+                app.Do($"tap {step}");
+            app.Do("tap Acme Edge Firewall > ...");
+            app.Do("tap View Credential Button");
+            app.WaitFor("== CredentialDetail");
+            return app;
+        }
+        catch
+        {
+            await app.DisposeAsync();
+            throw;
+        }
+    }
+
+    internal static string Code() => new Totp(Base32Encoding.ToBytes("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ")).ComputeTotp();
+
+    private static string Clipboard(AppSession app) => Regex.Match(app.Do("clipboard"), "clipboard: \"(.*)\"").Groups[1].Value;
+
+    [Fact]
+    public async Task DetailRevealsAndCopiesThenDisablesAfterConfirming()
+    {
+        await using var app = await OpenFirewall();
+
+        var before = Code();
+        var screen = app.Do("tap btnViewPassword");
+        Assert.Contains("lblPassword: F1rew@ll#Acme", screen);
+        Assert.Matches($"totpCode: ({before}|{Code()})", screen);
+        app.Do("tap btnCopyPassword");
+        app.Do("answer OK");
+        Assert.Equal("F1rew@ll#Acme", Clipboard(app));
+        app.Do("tap btnCopyUsername");
+        app.Do("answer OK");
+        Assert.Equal("fwadmin", Clipboard(app));
+        Assert.Contains("opened: https://fw.acme.example", app.Do("tap btnLaunchWebsite"));
+
+        app.Do("tap BtnDelete");
+        Assert.Contains("== CredentialDetail", app.Do("answer No"));
+        app.Do("tap BtnDelete");
+        Assert.DoesNotContain("Acme Edge Firewall", app.Do("answer Yes"));
+        Assert.True(app.Server.Data.Credentials.Single(c => c.Id == 3).Disabled);
+    }
+
+    [Fact]
+    public async Task EditSavesBackToTheDetailAndRemovesTheTotp()
+    {
+        await using var app = await OpenFirewall();
+
+        app.Do("tap BtnEdit");
+        app.Do("type tbxDescription Edge Firewall & VPN");
+        app.Do("tap lblDeleteTOTP");
+        app.Do("answer Remove TOTP");
+        var screen = app.Do("tap btnSave");
+
+        Assert.Contains("label: Edge Firewall & VPN", screen);
+        Assert.DoesNotContain("totpCode", screen);
+        var stored = app.Server.Data.Credentials.Single(c => c.Id == 3);
+        Assert.Equal(("Edge Firewall &amp; VPN", null, "F1rew@ll#Acme"), (stored.Description, stored.TotpSecret, stored.Password));
+    }
+
+    [Fact]
+    public async Task QuickMenuActsOnTheRowAndItsActionsAreUploaded()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.SignInAsAlice();
+        app.Do("tap Personal");
+
+        app.Do("tap Alice Bank > ...");
+        Assert.Contains("The password is: Al1ce-Priv8!", app.Do("tap Show Password Button"));
+        app.Do("answer OK");
+        foreach (var (button, copied) in new[] { ("Password", "Al1ce-Priv8!"), ("Username", "alice.personal"), ("URL", "https://bank.example") })
+        {
+            app.Do($"tap Copy {button} Button");
+            app.Do("answer OK");
+            Assert.Equal(copied, Clipboard(app));
+        }
+        Assert.Contains("opened: https://bank.example", app.Do("tap Launch URL Button"));
+        Assert.Contains("== AddEditCredential: Edit Credential", app.Do("tap Edit Credential Button"));
+        app.Do("up");
+
+        app.Do("tap Alice Bank > ...");
+        app.Do("tap Delete Credential Button");
+        Assert.Contains("== MenuCredential", app.Do("answer No"));
+        app.Do("tap Delete Credential Button");
+        Assert.DoesNotContain("Alice Bank", app.Do("answer Yes"));
+
+        app.Do("tap Clients");
+        app.Do("refresh");
+        var actions = app.Server.Data.UserActions.Where(a => a.ItemId == 7).Select(a => a.Action).ToList();
+        Assert.Contains("ViewPassword", actions);
+        Assert.Contains("DeletePassword", actions);
+    }
+
+    [Fact]
+    public async Task AddSavesWithARandomPasswordANewFolderTypeAndTotp()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.SignInAsAlice();
+        app.Do("tap BtnAdd");
+        app.Do("answer Credential");
+        app.Do("type tbxDescription Shop & Co");
+        app.Do("type tbxUsername alice.web");
+        app.Do("type tbxURL shop.example");
+        Assert.Contains("cmbClient: \"Company Vault\"", app.Do("toggle cbxIsVault"));
+        Assert.Contains("cmbClient: \"My Vault\"", app.Do("toggle cbxIsVault"));
+
+        string Random() => Regex.Match(app.Do("tap btnRandomize") + app.Do("tap toglButton"), "tbxPassword: \"(.{16})\"\n").Groups[1].Value;
+        var first = Random();
+        var password = Random();
+        Assert.NotEqual(first, password);
+
+        app.Do("tap lblAddFolderOnTheFly");
+        Assert.Contains("Folder name can not be empty!", app.Do("tap btnSave"));
+        app.Do("answer OK");
+        app.Do("type tbtFolder Shops & Stores");
+        Assert.Contains("cmbFolder: \"Shops & Stores\"", app.Do("tap btnSave"));
+        app.Do("tap lblAddCredentialTypeOnTheFly");
+        Assert.Contains("Credential Type name can not be empty!", app.Do("tap btnSave"));
+        app.Do("answer OK");
+        app.Do("type tbtCredentialType Shop");
+        Assert.Contains("cmbCredentialType: \"Shop\"", app.Do("tap btnSave"));
+        app.Do("tap lblAddTOTP");
+        app.Do("type entryAddTOTP JBSWY3DPEHPK3PXP");
+        Assert.Contains("== MyVault", app.Do("tap btnSave"));
+
+        var data = app.Server.Data;
+        var saved = data.Credentials.Single(c => c.Username == "alice.web");
+        Assert.Equal(("Shop &amp; Co", "http://shop.example", password, "JBSWY3DPEHPK3PXP", 1L),
+            (saved.Description, saved.Url, saved.Password, saved.TotpSecret, saved.ClientId));
+        Assert.Equal("Shops &amp; Stores", data.Folders.Single(f => f.Id == saved.FolderId).Name);
+        Assert.Equal("Shop", data.CredentialTypes.Single(t => t.Id == saved.CredentialTypeId).Name);
+    }
+}

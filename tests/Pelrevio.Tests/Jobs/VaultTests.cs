@@ -1,0 +1,133 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Pelrevio.Server;
+using Xunit;
+
+namespace Pelrevio.Tests.Jobs;
+
+public class VaultTests
+{
+    private static async Task<AppSession> SignedInAsBob(Action<BackendData> seed = null)
+    {
+        var app = await AppSession.StartAsync();
+        if (seed != null)
+            app.Server.Edit(seed);
+        SignInTests.OpenSignInForm(app);
+        app.SignInAsBob();
+        return app;
+    }
+
+    /// <summary>The rows of the list on screen, in order.</summary>
+    private static List<string> Rows(string screen) =>
+        screen.Split('\n').Where(l => l.TrimStart().StartsWith("row: ")).Select(l => l.Trim()[5..]).ToList();
+
+    [Fact]
+    public async Task EachUserSeesTheVaultsTheirPermissionsAllow()
+    {
+        await using var app = await SignedInAsBob();
+
+        app.WaitFor("You do not have access to this vault.");
+        Assert.Equal(new[] { "Shared Accounts | ...", "sa | Billing Database | ..." }, Rows(app.Do("tap Company Vault")));
+
+        app.Do("tap Settings");
+        app.Do("tap btnLogin");
+        SignInTests.OpenSignInForm(app);
+        app.SignInAsAlice();
+        Assert.Equal(new[] { "Personal | ..." }, Rows(app.WaitFor("Personal")));
+    }
+
+    [Fact]
+    public async Task TheClientsTabSearchesRefreshesAndOpensAClient()
+    {
+        await using var app = await SignedInAsBob();
+
+        app.Do("tap Clients");
+        app.Do("tap search.png");
+        Assert.Single(Rows(app.Do("type srbVault glo")));
+        Assert.Contains("Globex Mail Admin", app.Do("tap Globex Industries"));
+        app.Do("up");
+        app.Server.Edit(d => d.Clients.Add(new ClientRecord { Id = 6, OrganizationId = 1, Name = "Initech", SortOrderId = 2 }));
+        app.Do("type srbVault");
+        Assert.Contains("Initech", app.Do("refresh"));
+    }
+
+    [Fact]
+    public async Task TheClientsTabIsLeftOutWhenThereAreNoClients()
+    {
+        await using var app = await SignedInAsBob(d => d.Clients.RemoveAll(c => c.Id > 3));
+
+        Assert.DoesNotContain("tab: Clients", app.WaitFor("You do not have access to this vault."));
+    }
+
+    [Fact]
+    public async Task TheListShowsFoldersFirstGoesIntoThemAndBackAndSearchesEveryLevel()
+    {
+        await using var app = await SignedInAsBob();
+        app.Do("tap Clients");
+
+        Assert.Equal(new[] { "Network | ...", "administrator | Acme Domain Controller | ..." }, Rows(app.Do("tap Acme Corporation")));
+        Assert.Equal(new[] { "Firewalls | ...", "netadmin | Acme Core Switch | ..." }, Rows(app.Do("tap Network")));
+        Assert.Equal(new[] { "fwadmin | Acme Edge Firewall | ..." }, Rows(app.Do("tap Firewalls")));
+        app.Do("up");
+        Assert.Contains("== Credentials: Acme Corporation", app.Do("up"));
+        app.Do("tap BtnSearch");
+        Assert.Equal(new[] { "fwadmin | Acme Edge Firewall | ..." }, Rows(app.Do("type srbPasswords edge")));
+    }
+
+    [Fact]
+    public async Task TheSortOptionFromSettingsReordersTheList()
+    {
+        await using var app = await SignedInAsBob(d => d.Credentials.Add(new CredentialRecord
+        {
+            Id = 9, ClientId = 3, CredentialTypeId = 1, Username = "wifi", Password = "W1fi!", Description = "Access Points"
+        }));
+
+        Assert.Equal("wifi | Access Points | ...", Rows(app.Do("tap Company Vault"))[1]);
+        app.Do("tap Settings");
+        app.Do("pick pickerCredentialSortOption Username");
+        Assert.Equal("sa | Billing Database | ...", Rows(app.Do("tap Company Vault"))[1]);
+    }
+
+    [Fact]
+    public async Task PullToRefreshDropsACredentialRemovedOnTheServer()
+    {
+        await using var app = await SignedInAsBob();
+        app.Do("tap Company Vault");
+
+        app.Server.Edit(d => d.Credentials.Single(c => c.Id == 6).Disabled = true);
+
+        Assert.DoesNotContain("Billing Database", app.Do("refresh"));
+    }
+
+    [Fact]
+    public async Task ReconnectingSyncsAndTheAddMenuFollowsTheNewPermissions()
+    {
+        await using var app = await SignedInAsBob();
+        app.Do("tap Company Vault");
+
+        // Bob may add credentials but not folders, so Add opens the credential form at once.
+        Assert.Contains("== AddEditCredential", app.Do("tap BtnAdd"));
+        app.Do("up");
+        app.Do("net off");
+        app.Server.Edit(d => d.Users.Single(u => u.Id == 2).PermissionIds.Add(36));
+        app.Do("net on");
+        app.Do("wait 2");
+
+        var sheet = app.Do("tap BtnAdd");
+        Assert.Contains("Credential", sheet);
+        Assert.Contains("Folder", sheet);
+    }
+
+    [Fact]
+    public async Task BrandingColoursAndTheLogoComeAfterSignIn()
+    {
+        await using var app = await AppSession.StartAsync();
+        SignInTests.OpenSignInForm(app);
+        app.SignInAsAlice();
+
+        Assert.Equal("#1B4F72", app.Phone.Invoke(() => ((Color)Application.Current.Resources["ColorPrimary"]).ToArgbHex()));
+        app.Do("tap Settings");
+        app.Do("tap btnLogin");
+        Assert.Contains("image: (image)", app.WaitFor("== LoginChoiceDialog"));
+    }
+}
