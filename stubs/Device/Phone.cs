@@ -183,7 +183,7 @@ namespace Pelrevio.Device
   help                      this list
   show                      print the screen
   tap <text or name>        tap a button, toolbar item, tab, list row, or a label/image/area with a tap gesture
-  tap <row> > <part>        tap a part of a list row (for example its ""..."" label)
+  tap <row> > <part>        tap a part of a list row or group header (for example its ""..."" label)
   type <name or placeholder> [text]   set an entry's, editor's or search bar's text (no text clears it)
   submit <name or placeholder>        the keyboard's enter key on that field (Completed / search)
   pick <picker> <item>      choose a picker's item

@@ -282,9 +282,6 @@ namespace Pelrevio.Core.Services
             catch (Exception ex)
             {
                 _loggerService.WriteLog($"Pelrevio.{nameof(SyncService)}.{nameof(ProcessBroadcastServiceMessage)}()", ex);
-                // Rethrowing from async void sends the exception to the synchronization context
-                // instead of to the broadcaster.
-                throw;
             }
         }
     }

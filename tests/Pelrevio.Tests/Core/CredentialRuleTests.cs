@@ -70,15 +70,13 @@ public class CredentialRuleTests
     {
         await using var app = await AppSession.StartAsync();
         app.Server.Edit(d => d.Users.Single(u => u.Id == 1).PermissionIds.RemoveAll(id => id is 10 or 11 or 13));
-        try { app.SignInAsAlice(); } catch (Exception e) { throw new Exception(app.Do("show"), e); }
+        app.SignInAsAlice();
 
-        app.Do("tap Personal");
-        app.Do("tap Alice Bank");
+        foreach (var step in new[] { "Personal", "Alice Bank" })
+            CredentialTests.Tap(app, step);
         Assert.Contains("lblPassword: Al1ce-Priv8!", app.Do("tap btnViewPassword"));
-        app.Do("tap Clients");
-        app.Do("tap Acme Corporation");
-        app.Do("tap Passwords");
-        app.Do("tap Acme Domain Controller");
+        foreach (var step in new[] { "Clients", "Acme Corporation", "Passwords", "Acme Domain Controller" })
+            CredentialTests.Tap(app, step);
         foreach (var (button, action) in new[] { ("btnViewPassword", "view"), ("btnCopyPassword", "copy"), ("BtnEdit", "edit"), ("BtnDelete", "disable") })
         {
             Assert.Contains($"You do not have access to {action} passwords", app.Do($"tap {button}"));

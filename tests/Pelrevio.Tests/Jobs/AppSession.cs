@@ -40,10 +40,27 @@ public sealed class AppSession : IAsyncDisposable
         return screen;
     }
 
+    /// <summary>Sends one command and waits until the screen shows the text (which may be in its first screen only,
+    /// as a notice is).</summary>
+    public string DoAndWaitFor(string command, string text)
+    {
+        var screen = Do(command);
+        return screen.Contains(text) ? screen : WaitFor(text);
+    }
+
+    /// <summary>Ends the app and starts it again on the same data folder.</summary>
+    public string Restart()
+    {
+        Phone = Phone.Boot(Phone.DataDirectory);
+        return Phone.Screen();
+    }
+
     /// <summary>From the sign-in choice: the Local country (five taps on its label) and the three fields.</summary>
     public string SignIn(string username, string password, string organizationKey = "NWIT-7731")
     {
+        WaitFor("== LoginChoiceDialog");
         Do("tap Pelrevio");
+        WaitFor("== LoginDialog");
         for (var i = 0; i < 5; i++)
             Do("tap Country:");
         Do("pick ddlCountry Local");
@@ -63,17 +80,32 @@ public sealed class AppSession : IAsyncDisposable
     }
 
     /// <summary>Signs in as the seed user with MFA (the current code of her TOTP secret) and chooses no unlock
-    /// method, ending on My Vault.</summary>
+    /// method, ending on My Vault. Each dialog is waited for, as it may open a moment after the tap.</summary>
     public string SignInAsAlice()
     {
         WaitFor("== LoginChoiceDialog");
-        SignIn("alice@northwind.example", "Alice#Vault1");
+        Do("tap Pelrevio");
+        WaitFor("== LoginDialog");
+        for (var i = 0; i < 5; i++)
+            Do("tap Country:");
+        Do("pick ddlCountry Local");
+        Do("type tbxUsername alice@northwind.example");
+        Do("type tbxPassword Alice#Vault1");
+        Do("type tbxPassphrase NWIT-7731");
+        Do("tap BtnLogin");
         WaitFor("Enter your MFA Code");
         Do($"type tbxMFACode {new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes("JBSWY3DPEHPK3PXP")).ComputeTotp()}");
         Do("tap btnOK");
         WaitFor("Choose Unlock Method");
         Do("tap None");
         return WaitFor("== MyVault");
+    }
+
+    /// <summary>Takes the backend down and starts it again on the same ports, its data read from the seed again.</summary>
+    public async Task RestartServerAsync()
+    {
+        await Server.DisposeAsync();
+        Server = await BackendServer.StartAsync(BasePort, AtomPort);
     }
 
     public async ValueTask DisposeAsync()

@@ -12,7 +12,7 @@ public class AutofillTests
     {
         app.Do("tap Settings");
         app.Do("tap Autofill Services");
-        Assert.Contains("switch BtnOpenAutofillSettings: on", app.Do("toggle BtnOpenAutofillSettings"));
+        app.DoAndWaitFor("toggle BtnOpenAutofillSettings", "switch BtnOpenAutofillSettings: on");
     }
 
     [Fact]
@@ -23,14 +23,14 @@ public class AutofillTests
         app.SignInAsBob();
         EnableAutofill(app);
 
-        var screen = app.Do(VendorApp);
+        var screen = app.DoAndWaitFor(VendorApp, "dataset: Vendor Portal");
         Assert.Contains("dataset: Autofill with Pelrevio [opens the app]", screen);
         Assert.Contains("dataset: Vendor Portal | support@northwind.example (fills user \"support@northwind.example\", pass \"Supp0rt#NW\")", screen);
         app.Do("tap Autofill with Pelrevio");
         app.WaitFor("group: Company Vault");
-        Assert.Contains("filled user = \"sa\", pass = \"Sql-Sa!Nw2024\"", app.Do("tap Billing Database"));
+        app.DoAndWaitFor("tap Billing Database", "filled user = \"sa\", pass = \"Sql-Sa!Nw2024\"");
 
-        screen = app.Do(VendorApp);
+        screen = app.DoAndWaitFor(VendorApp, "dataset: Vendor Portal");
         Assert.True(screen.IndexOf("dataset: Billing Database | sa") is var chosen and > 0 && chosen < screen.IndexOf("dataset: Vendor Portal"), screen);
 
         // The settings page (opened anew: it reads the state when it appears) turns the service off; signing out
@@ -38,13 +38,13 @@ public class AutofillTests
         app.Do("resume");
         app.Do("up");
         app.Do("tap Autofill Services");
-        Assert.Contains("switch BtnOpenAutofillSettings: off", app.Do("toggle BtnOpenAutofillSettings"));
-        Assert.Contains("no autofill service is chosen", app.Do(VendorApp));
+        app.DoAndWaitFor("toggle BtnOpenAutofillSettings", "switch BtnOpenAutofillSettings: off");
+        app.DoAndWaitFor(VendorApp, "no autofill service is chosen");
         app.Do("resume");
-        app.Do("toggle BtnOpenAutofillSettings");
+        app.DoAndWaitFor("toggle BtnOpenAutofillSettings", "autofill service set to Pelrevio");
         app.Do("up");
-        app.Do("tap Log Out");
-        Assert.Contains("no autofill service is chosen", app.Do(VendorApp));
+        app.DoAndWaitFor("tap Log Out", "== LoginChoiceDialog");
+        app.DoAndWaitFor(VendorApp, "no autofill service is chosen");
     }
 
     [Fact]
@@ -60,8 +60,7 @@ public class AutofillTests
         app.WaitFor("== MyVault");
         EnableAutofill(app);
 
-        var screen = app.Do(VendorApp);
-        Assert.Contains("dataset: Autofill with Pelrevio [opens the app]", screen);
+        var screen = app.DoAndWaitFor(VendorApp, "dataset: Autofill with Pelrevio [opens the app]");
         Assert.DoesNotContain("Supp0rt#NW", screen);
         app.Do("tap Autofill with Pelrevio");
         app.WaitFor("== UnlockDialog");
@@ -69,6 +68,6 @@ public class AutofillTests
         app.Do("tap OK");
         app.WaitFor("group: Current Application");
 
-        Assert.Contains("returned no dataset (canceled)", app.Do("tap BtnCancel"));
+        app.DoAndWaitFor("tap BtnCancel", "returned no dataset (canceled)");
     }
 }

@@ -14,9 +14,8 @@ public class CredentialTests
         try
         {
             app.SignInAsAlice();
-            foreach (var step in new[] { "Clients", "Acme Corporation", "Passwords", "Network", "Firewalls" })
-                app.Do($"tap {step}");
-            app.Do("tap Acme Edge Firewall > ...");
+            foreach (var step in new[] { "Clients", "Acme Corporation", "Passwords", "Network", "Firewalls", "Acme Edge Firewall > ..." })
+                Tap(app, step);
             app.Do("tap View Credential Button");
             app.WaitFor("== CredentialDetail");
             return app;
@@ -26,6 +25,13 @@ public class CredentialTests
             await app.DisposeAsync();
             throw;
         }
+    }
+
+    /// <summary>Taps once the list shows the row (the lists fill as the sign-in's sync ends).</summary>
+    internal static string Tap(AppSession app, string target)
+    {
+        app.WaitFor(target.Split(" > ")[0]);
+        return app.Do($"tap {target}");
     }
 
     internal static string Code() => new Totp(Base32Encoding.ToBytes("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ")).ComputeTotp();
@@ -78,9 +84,9 @@ public class CredentialTests
     {
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
-        app.Do("tap Personal");
+        Tap(app, "Personal");
 
-        app.Do("tap Alice Bank > ...");
+        Tap(app, "Alice Bank > ...");
         Assert.Contains("The password is: Al1ce-Priv8!", app.Do("tap Show Password Button"));
         app.Do("answer OK");
         foreach (var (button, copied) in new[] { ("Password", "Al1ce-Priv8!"), ("Username", "alice.personal"), ("URL", "https://bank.example") })

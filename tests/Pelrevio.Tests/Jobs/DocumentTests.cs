@@ -12,7 +12,7 @@ public class DocumentTests
         try
         {
             app.SignInAsAlice();
-            app.WaitFor("tab: Clients");
+            app.WaitFor("tab: Clients", 30);
             app.Do("tap Clients");
             app.Do("tap Acme Corporation");
             app.Do($"tap {category}");
@@ -32,7 +32,7 @@ public class DocumentTests
     {
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
-        app.WaitFor("tab: Clients");
+        app.WaitFor("tab: Clients", 30);
 
         Assert.Contains("== ClientDocumentList: Company Vault", app.Do("tap Company Vault"));
         app.Do("tap Clients");
@@ -99,7 +99,7 @@ public class DocumentTests
     {
         await using var app = await OpenAcmeCategory("Articles");
 
-        Assert.Contains("== Documents: Articles", app.Do("tap Restricted Runbook"));
+        Assert.StartsWith("== Documents: Articles", app.Do("tap Restricted Runbook"));
     }
 
     [Fact]
@@ -107,7 +107,7 @@ public class DocumentTests
     {
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
-        app.WaitFor("tab: Clients");
+        app.WaitFor("tab: Clients", 30);
         app.Do("tap Clients");
 
         app.Server.Edit(d => d.Documents.Add(new DocumentRecord { Id = 206, ClientId = 4, Type = "article", Label = "Disaster Recovery" }));

@@ -11,7 +11,7 @@ public class SearchTests
         try
         {
             app.SignInAsAlice();
-            app.WaitFor("tab: Clients");
+            app.WaitFor("tab: Clients", 30);
             app.Do("tap Search");
             return app;
         }

@@ -29,7 +29,7 @@ public class SsoTests
         OpenSsoPage(app, "bob@northwind.example");
 
         app.Do("type password Bob#Sso1");
-        Assert.Contains("Incorrect user name or password.", app.Do("tap Sign in"));
+        app.DoAndWaitFor("tap Sign in", "Incorrect user name or password.");
         app.Do("type password Bob#Sso2");
         app.Do("tap Sign in");
 

@@ -10,11 +10,20 @@ public class VaultTests
     private static async Task<AppSession> SignedInAsBob(Action<BackendData> seed = null)
     {
         var app = await AppSession.StartAsync();
-        if (seed != null)
-            app.Server.Edit(seed);
-        SignInTests.OpenSignInForm(app);
-        app.SignInAsBob();
-        return app;
+        try
+        {
+            if (seed != null)
+                app.Server.Edit(seed);
+            app.SignInAsBob();
+            // Shown once the first sync has stored the clients and permissions.
+            app.WaitFor("You do not have access to this vault.");
+            return app;
+        }
+        catch
+        {
+            await app.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>The rows of the list on screen, in order.</summary>
@@ -26,12 +35,14 @@ public class VaultTests
     {
         await using var app = await SignedInAsBob();
 
-        app.WaitFor("You do not have access to this vault.");
+        Assert.DoesNotContain("Network unavailable", app.Do("show"));
         Assert.Equal(new[] { "Shared Accounts | ...", "sa | Billing Database | ..." }, Rows(app.Do("tap Company Vault")));
 
         app.Do("tap Settings");
         app.Do("tap btnLogin");
-        SignInTests.OpenSignInForm(app);
+        // A reconnect while signed out syncs without a session, which must not bring the app down.
+        app.Do("net off");
+        app.Do("net on");
         app.SignInAsAlice();
         Assert.Equal(new[] { "Personal | ..." }, Rows(app.WaitFor("Personal")));
     }
@@ -41,6 +52,7 @@ public class VaultTests
     {
         await using var app = await SignedInAsBob();
 
+        app.WaitFor("tab: Clients");
         app.Do("tap Clients");
         app.Do("tap search.png");
         Assert.Single(Rows(app.Do("type srbVault glo")));
@@ -56,16 +68,18 @@ public class VaultTests
     {
         await using var app = await SignedInAsBob(d => d.Clients.RemoveAll(c => c.Id > 3));
 
-        Assert.DoesNotContain("tab: Clients", app.WaitFor("You do not have access to this vault."));
+        Assert.DoesNotContain("tab: Clients", app.Do("show"));
     }
 
     [Fact]
     public async Task TheListShowsFoldersFirstGoesIntoThemAndBackAndSearchesEveryLevel()
     {
         await using var app = await SignedInAsBob();
+        app.WaitFor("tab: Clients");
         app.Do("tap Clients");
+        app.Do("tap Acme Corporation");
 
-        Assert.Equal(new[] { "Network | ...", "administrator | Acme Domain Controller | ..." }, Rows(app.Do("tap Acme Corporation")));
+        Assert.Equal(new[] { "Network | ...", "administrator | Acme Domain Controller | ..." }, Rows(app.WaitFor("administrator")));
         Assert.Equal(new[] { "Firewalls | ...", "netadmin | Acme Core Switch | ..." }, Rows(app.Do("tap Network")));
         Assert.Equal(new[] { "fwadmin | Acme Edge Firewall | ..." }, Rows(app.Do("tap Firewalls")));
         app.Do("up");
@@ -82,7 +96,8 @@ public class VaultTests
             Id = 9, ClientId = 3, CredentialTypeId = 1, Username = "wifi", Password = "W1fi!", Description = "Access Points"
         }));
 
-        Assert.Equal("wifi | Access Points | ...", Rows(app.Do("tap Company Vault"))[1]);
+        app.Do("tap Company Vault");
+        Assert.Equal("wifi | Access Points | ...", Rows(app.WaitFor("wifi"))[1]);
         app.Do("tap Settings");
         app.Do("pick pickerCredentialSortOption Username");
         Assert.Equal("sa | Billing Database | ...", Rows(app.Do("tap Company Vault"))[1]);
@@ -100,7 +115,7 @@ public class VaultTests
     }
 
     [Fact]
-    public async Task ReconnectingSyncsAndTheAddMenuFollowsTheNewPermissions()
+    public async Task AfterTheServerAndNetworkComeBackTheAddMenuFollowsTheNewPermissions()
     {
         await using var app = await SignedInAsBob();
         app.Do("tap Company Vault");
@@ -109,20 +124,18 @@ public class VaultTests
         Assert.Contains("== AddEditCredential", app.Do("tap BtnAdd"));
         app.Do("up");
         app.Do("net off");
+        await app.RestartServerAsync();
         app.Server.Edit(d => d.Users.Single(u => u.Id == 2).PermissionIds.Add(36));
         app.Do("net on");
         app.Do("wait 2");
 
-        var sheet = app.Do("tap BtnAdd");
-        Assert.Contains("Credential", sheet);
-        Assert.Contains("Folder", sheet);
+        Assert.Contains("buttons: [Credential] [Folder] [Cancel]", app.Do("tap BtnAdd"));
     }
 
     [Fact]
     public async Task BrandingColoursAndTheLogoComeAfterSignIn()
     {
         await using var app = await AppSession.StartAsync();
-        SignInTests.OpenSignInForm(app);
         app.SignInAsAlice();
 
         Assert.Equal("#1B4F72", app.Phone.Invoke(() => ((Color)Application.Current.Resources["ColorPrimary"]).ToArgbHex()));
