@@ -492,8 +492,8 @@ public partial class App : Application
             await _securityService.Reset();
             var deviceAction = ServiceContainer.Resolve<IDeviceAction>("deviceAction");
             deviceAction.ClearAutofillData();
-            //Stop the sync manager and clear the signed-out user's data
-            _syncService.Reset();
+            //Stop the sync manager
+            _syncService.CancelAllActivities();
         }
         catch (Exception e)
         {

@@ -277,7 +277,9 @@ public partial class MainPage : TabbedPage
 
                 case "LOGOUT":
                 case "FACTORY_RESET":
+                    // The next user's data is synced and loaded afresh.
                     DataLoaded = false;
+                    _syncService.Reset();
                     await MainThread.InvokeOnMainThreadAsync(new Func<Task>(async () =>
                     {
                         CurrentPage = Children[0];

@@ -51,7 +51,8 @@ public class CredentialRuleTests
     public async Task TheShownTotpCodeTurnsWithTheStepAndStaysMaskedOnceHidden()
     {
         await using var app = await CredentialTests.OpenFirewall();
-        // Milliseconds until two seconds into the next 30-second step.
+        // Milliseconds until two seconds into the next 30-second step. The code is revealed at least five
+        // seconds into a step, so a count of a full 30 seconds from the reveal would turn it too late.
         int PastNextStep() => 32000 - (int)(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() % 30000);
         if (PastNextStep() > 27000)
             Thread.Sleep(PastNextStep() - 27000);

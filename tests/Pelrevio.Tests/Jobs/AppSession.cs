@@ -23,7 +23,15 @@ public sealed class AppSession : IAsyncDisposable
         Environment.SetEnvironmentVariable("PELREVIO_LOCAL_BASE", $"http://127.0.0.1:{BasePort}");
         Environment.SetEnvironmentVariable("PELREVIO_LOCAL_ATOM", $"http://127.0.0.1:{AtomPort}");
         var session = new AppSession { Server = await BackendServer.StartAsync(BasePort, AtomPort, null, tokenLifetime) };
-        session.Phone = Phone.Boot(Path.Combine(Path.GetTempPath(), "pelrevio-tests", Guid.NewGuid().ToString("N")));
+        try
+        {
+            session.Phone = Phone.Boot(Path.Combine(Path.GetTempPath(), "pelrevio-tests", Guid.NewGuid().ToString("N")));
+        }
+        catch
+        {
+            await session.DisposeAsync();
+            throw;
+        }
         return session;
     }
 
@@ -58,8 +66,11 @@ public sealed class AppSession : IAsyncDisposable
     /// <summary>From the sign-in choice: the Local country (five taps on its label) and the three fields.</summary>
     public string SignIn(string username, string password, string organizationKey = "NWIT-7731")
     {
-        WaitFor("== LoginChoiceDialog");
-        Do("tap Pelrevio");
+        if (!Phone.Screen().Contains("== LoginDialog"))
+        {
+            WaitFor("== LoginChoiceDialog");
+            Do("tap Pelrevio");
+        }
         WaitFor("== LoginDialog");
         for (var i = 0; i < 5; i++)
             Do("tap Country:");
@@ -83,8 +94,11 @@ public sealed class AppSession : IAsyncDisposable
     /// method, ending on My Vault. Each dialog is waited for, as it may open a moment after the tap.</summary>
     public string SignInAsAlice()
     {
-        WaitFor("== LoginChoiceDialog");
-        Do("tap Pelrevio");
+        if (!Phone.Screen().Contains("== LoginDialog"))
+        {
+            WaitFor("== LoginChoiceDialog");
+            Do("tap Pelrevio");
+        }
         WaitFor("== LoginDialog");
         for (var i = 0; i < 5; i++)
             Do("tap Country:");

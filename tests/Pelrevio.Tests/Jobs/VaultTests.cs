@@ -40,11 +40,15 @@ public class VaultTests
 
         app.Do("tap Settings");
         app.Do("tap btnLogin");
+        app.WaitFor("== LoginChoiceDialog");
         // A reconnect while signed out syncs without a session, which must not bring the app down.
         app.Do("net off");
         app.Do("net on");
+        app.Do("wait 2");
         app.SignInAsAlice();
         Assert.Equal(new[] { "Personal | ..." }, Rows(app.WaitFor("Personal")));
+        // Alice may see documents, so her Company Vault tab is the document list.
+        Assert.Contains("== ClientDocumentList", app.Do("tap Company Vault"));
     }
 
     [Fact]
@@ -108,6 +112,7 @@ public class VaultTests
     {
         await using var app = await SignedInAsBob();
         app.Do("tap Company Vault");
+        app.WaitFor("Billing Database");
 
         app.Server.Edit(d => d.Credentials.Single(c => c.Id == 6).Disabled = true);
 
@@ -119,6 +124,7 @@ public class VaultTests
     {
         await using var app = await SignedInAsBob();
         app.Do("tap Company Vault");
+        app.WaitFor("Billing Database");
 
         // Bob may add credentials but not folders, so Add opens the credential form at once.
         Assert.Contains("== AddEditCredential", app.Do("tap BtnAdd"));

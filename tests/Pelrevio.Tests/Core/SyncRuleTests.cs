@@ -1,0 +1,95 @@
+using System.Reflection;
+using Pelrevio.Core.Abstractions;
+using Pelrevio.Core.Models;
+using Pelrevio.Core.Models.ApiV2;
+using Pelrevio.Core.Services;
+using Pelrevio.Core.Services.DataService;
+using Realms;
+using Xunit;
+
+namespace Pelrevio.Tests.Core;
+
+public class SyncRuleTests
+{
+    /// <summary>The server as the data services see it: each member answers what the test last put under its name.</summary>
+    public class FakeApi : DispatchProxy
+    {
+        public readonly Dictionary<string, object> Answers = new();
+        protected override object Invoke(MethodInfo method, object[] args) => Answers[method.Name];
+    }
+
+    private static (RealmDatabaseService, IApiService, FakeApi) Setup()
+    {
+        TestDevice.Install();
+        var api = DispatchProxy.Create<IApiService, FakeApi>();
+        return (new RealmDatabaseService(Realm.GetInstance(new RealmConfiguration("sync.realm"))), api, (FakeApi)(object)api);
+    }
+
+    [Fact]
+    public async Task ASecondSyncRemovesWhatTheServerNoLongerSendsAndAnUnansweredOneKeepsIt()
+    {
+        var (database, api, server) = Setup();
+        var service = new CredentialDataService(database, api, new Logger(), null, null);
+
+        server.Answers["GetListOfClientWithPasswords"] = new List<List<Credential>>
+        {
+            new() { new Credential { Id = 1, Client_Id = 4, Password = "secret" } },
+            new() { new Credential { Id = 2, Client_Id = 5 } },
+        };
+        await service.SyncFromApi(CancellationToken.None);
+        Assert.Null(service.Find(1).Password);
+
+        server.Answers["GetListOfClientWithPasswords"] = new List<List<Credential>> { new() { new Credential { Id = 1, Client_Id = 4 } } };
+        await service.SyncFromApi(CancellationToken.None);
+        Assert.Equal(new long[] { 1 }, service.All().Select(c => c.Id));
+
+        server.Answers["GetListOfClientWithPasswords"] = null;
+        await service.SyncFromApi(CancellationToken.None);
+        Assert.Single(service.All());
+    }
+
+    [Fact]
+    public async Task SyncedFoldersNestUnderTheirParentAndDocumentFoldersStay()
+    {
+        var (database, api, server) = Setup();
+        var service = new FolderDataService(database, api, new Logger());
+        var realm = (Realm)database.GetConnection();
+        await realm.WriteAsync(() => realm.Add(new Folder { Id = 101, Client_Id = 4, Name = "Procedures", Type = "article" }));
+
+        server.Answers["GetOrgFolders"] = new APIV2FolderList { data = new Data { folders = new List<Folder>
+        {
+            new() { Id = 1, Client_Id = 4, Parent_Id = 0, Name = "Network" },
+            new() { Id = 2, Client_Id = 4, Parent_Id = 1, Name = "Firewalls" },
+        } } };
+        await service.SyncFromApi(CancellationToken.None);
+        Assert.Null(service.Find(1).Parent_Id);
+        Assert.Equal(1, service.Find(2).Parent_Id);
+        Assert.Equal(new long[] { 1, 2 }, service.FromClient(4).Select(f => f.Id).OrderBy(id => id));
+
+        server.Answers["GetOrgFolders"] = new APIV2FolderList { data = new Data { folders = new List<Folder> { new() { Id = 1, Client_Id = 4, Name = "Network" } } } };
+        await service.SyncFromApi(CancellationToken.None);
+        Assert.Null(service.Find(2));
+        Assert.NotNull(service.Find(101));
+    }
+
+    [Fact]
+    public async Task PermissionFlagsFollowTheIdsTheServerGrantsUntilReset()
+    {
+        var (database, api, server) = Setup();
+        var service = new PermissionDataService(database, api, new Logger());
+
+        server.Answers["GetPermissions"] = new APIV2PermissionList { data = new List<Permission> { new() { Id = 57 }, new() { Id = 74 }, new() { Id = 128 } } };
+        await service.SyncFromApi(CancellationToken.None);
+        Assert.True(service.IsDBLoaded);
+        Assert.True(service.MyVaultAccess && service.DocumentAccess && service.PasswordTotpAddRemove);
+        Assert.False(service.PasswordAdd || service.FolderAddEdit || service.CredentialTypesAddEdit);
+
+        server.Answers["GetPermissions"] = new APIV2PermissionList { data = new List<Permission> { new() { Id = 9 }, new() { Id = 36 } } };
+        await service.SyncFromApi(CancellationToken.None);
+        Assert.True(service.PasswordAdd && service.FolderAddEdit);
+        Assert.False(service.MyVaultAccess);
+
+        await service.Reset();
+        Assert.False(service.IsDBLoaded || service.PasswordAdd);
+    }
+}
