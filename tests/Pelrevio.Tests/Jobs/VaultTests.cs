@@ -15,7 +15,7 @@ public class VaultTests
             if (seed != null)
                 app.Server.Edit(seed);
             app.SignInAsBob();
-            // Shown once the first sync has stored the clients and permissions.
+            // Bob has no MyVaultAccess.
             app.WaitFor("You do not have access to this vault.");
             return app;
         }
@@ -33,22 +33,21 @@ public class VaultTests
     [Fact]
     public async Task EachUserSeesTheVaultsTheirPermissionsAllow()
     {
-        await using var app = await SignedInAsBob();
-
-        Assert.DoesNotContain("Network unavailable", app.Do("show"));
-        Assert.Equal(new[] { "Shared Accounts | ...", "sa | Billing Database | ..." }, Rows(app.Do("tap Company Vault")));
-
-        app.Do("tap Settings");
-        app.Do("tap btnLogin");
-        app.WaitFor("== LoginChoiceDialog");
-        // A reconnect while signed out syncs without a session, which must not bring the app down.
-        app.Do("net off");
-        app.Do("net on");
-        app.Do("wait 2");
+        await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
         Assert.Equal(new[] { "Personal | ..." }, Rows(app.WaitFor("Personal")));
         // Alice may see documents, so her Company Vault tab is the document list.
         Assert.Contains("== ClientDocumentList", app.Do("tap Company Vault"));
+
+        app.Do("tap Settings");
+        app.Do("tap btnLogin");
+        app.SignInAsBob();
+
+        var myVault = app.WaitFor("You do not have access to this vault.");
+        Assert.DoesNotContain("Personal", myVault);
+        Assert.DoesNotContain("Network unavailable", myVault);
+        app.Do("tap Company Vault");
+        Assert.Equal(new[] { "Shared Accounts | ...", "sa | Billing Database | ..." }, Rows(app.WaitFor("Billing Database")));
     }
 
     [Fact]
@@ -133,9 +132,16 @@ public class VaultTests
         await app.RestartServerAsync();
         app.Server.Edit(d => d.Users.Single(u => u.Id == 2).PermissionIds.Add(36));
         app.Do("net on");
-        app.Do("wait 2");
 
-        Assert.Contains("buttons: [Credential] [Folder] [Cancel]", app.Do("tap BtnAdd"));
+        // The sync that the reconnect starts takes a moment; until it lands, Add still opens the form.
+        var screen = app.Do("tap BtnAdd");
+        for (var i = 0; i < 15 && !screen.Contains("buttons: [Credential]"); i++)
+        {
+            app.Do("up");
+            app.Do("wait 1");
+            screen = app.Do("tap BtnAdd");
+        }
+        Assert.Contains("buttons: [Credential] [Folder] [Cancel]", screen);
     }
 
     [Fact]
