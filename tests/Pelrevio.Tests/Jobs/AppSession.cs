@@ -94,19 +94,7 @@ public sealed class AppSession : IAsyncDisposable
     /// method, ending on My Vault. Each dialog is waited for, as it may open a moment after the tap.</summary>
     public string SignInAsAlice()
     {
-        if (!Phone.Screen().Contains("== LoginDialog"))
-        {
-            WaitFor("== LoginChoiceDialog");
-            Do("tap Pelrevio");
-        }
-        WaitFor("== LoginDialog");
-        for (var i = 0; i < 5; i++)
-            Do("tap Country:");
-        Do("pick ddlCountry Local");
-        Do("type tbxUsername alice@northwind.example");
-        Do("type tbxPassword Alice#Vault1");
-        Do("type tbxPassphrase NWIT-7731");
-        Do("tap BtnLogin");
+        SignIn("alice@northwind.example", "Alice#Vault1");
         WaitFor("Enter your MFA Code");
         Do($"type tbxMFACode {new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes("JBSWY3DPEHPK3PXP")).ComputeTotp()}");
         Do("tap btnOK");
