@@ -125,6 +125,32 @@ public class VaultTests
     }
 
     [Fact]
+    public async Task AfterTheServerAndNetworkComeBackTheAddMenuFollowsTheNewPermissions()
+    {
+        await using var app = await SignedInAsBob();
+        app.Do("tap Company Vault");
+        app.WaitFor("Billing Database");
+
+        // Bob may add credentials but not folders, so Add opens the credential form at once.
+        Assert.Contains("== AddEditCredential", app.Do("tap BtnAdd"));
+        app.Do("up");
+        app.Do("net off");
+        await app.RestartServerAsync();
+        app.Server.Edit(d => d.Users.Single(u => u.Id == 2).PermissionIds.Add(36));
+        app.Do("net on");
+
+        // The sync that the reconnect starts takes a moment; until it lands, Add still opens the form.
+        var screen = app.Do("tap BtnAdd");
+        for (var i = 0; i < 15 && !screen.Contains("buttons: [Credential]"); i++)
+        {
+            app.Do("up");
+            app.Do("wait 1");
+            screen = app.Do("tap BtnAdd");
+        }
+        Assert.Contains("buttons: [Credential] [Folder] [Cancel]", screen);
+    }
+
+    [Fact]
     public async Task BrandingColoursAndTheLogoComeAfterSignIn()
     {
         await using var app = await AppSession.StartAsync();
