@@ -56,6 +56,16 @@ public sealed class AppSession : IAsyncDisposable
         return screen.Contains(text) ? screen : WaitFor(text);
     }
 
+    /// <summary>Pulls the list on screen to refresh and waits until it has stopped refreshing.</summary>
+    public string Refresh()
+    {
+        var screen = Do("refresh");
+        for (var i = 0; i < 30 && screen.Contains("refreshing"); i++)
+            screen = Do("wait 1");
+        Assert.DoesNotContain("refreshing", screen);
+        return screen;
+    }
+
     /// <summary>Ends the app and starts it again on the same data folder.</summary>
     public string Restart()
     {

@@ -106,7 +106,7 @@ public class CredentialTests
         Assert.DoesNotContain("Alice Bank", app.Do("answer Yes"));
 
         app.Do("tap Clients");
-        app.Do("refresh");
+        app.Refresh();
         var actions = app.Server.Data.UserActions.Where(a => a.ItemId == 7).Select(a => a.Action).ToList();
         Assert.Contains("ViewPassword", actions);
         Assert.Contains("DeletePassword", actions);

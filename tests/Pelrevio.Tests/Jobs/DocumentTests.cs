@@ -62,7 +62,7 @@ public class DocumentTests
 
         app.Server.Edit(d => d.Documents.Add(new DocumentRecord { Id = 206, ClientId = 4, Type = "article", Label = "Disaster Recovery" }));
 
-        Assert.Contains("Disaster Recovery", app.Do("refresh"));
+        Assert.Contains("Disaster Recovery", app.Refresh());
     }
 
     [Fact]
@@ -77,7 +77,7 @@ public class DocumentTests
         Assert.Equal(1, Count(both, "Workstation 21"));
         Assert.Equal(1, Count(app.Do("scroll"), "Workstation 21"));
         // A refresh shows the first page again, and the next page comes again.
-        Assert.DoesNotContain("Workstation 21", app.Do("refresh"));
+        Assert.DoesNotContain("Workstation 21", app.Refresh());
         Assert.Equal(1, Count(app.Do("scroll"), "Workstation 21"));
     }
 
@@ -111,7 +111,7 @@ public class DocumentTests
         app.Do("tap Clients");
 
         app.Server.Edit(d => d.Documents.Add(new DocumentRecord { Id = 206, ClientId = 4, Type = "article", Label = "Disaster Recovery" }));
-        app.Do("refresh");
+        app.Refresh();
         app.Do("tap Acme Corporation");
 
         Assert.Contains("Disaster Recovery", app.Do("tap Articles"));

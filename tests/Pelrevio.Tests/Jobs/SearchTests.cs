@@ -70,7 +70,7 @@ public class SearchTests
 
         app.Server.Edit(d => d.Credentials.RemoveAll(c => c.Description == "Billing Database"));
         app.Do("tap Clients");
-        app.Do("refresh");
+        app.Refresh();
         app.Do("tap Search");
 
         Assert.Contains("-- alert: Item Deleted --", app.Do("tap Billing Database"));

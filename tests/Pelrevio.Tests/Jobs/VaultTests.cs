@@ -69,7 +69,7 @@ public class VaultTests
         app.Do("up");
         app.Server.Edit(d => d.Clients.Add(new ClientRecord { Id = 6, OrganizationId = 1, Name = "Initech", SortOrderId = 2 }));
         app.Do("type srbVault");
-        Assert.Contains("Initech", app.Do("refresh"));
+        Assert.Contains("Initech", app.Refresh());
     }
 
     [Fact]
@@ -121,7 +121,7 @@ public class VaultTests
 
         app.Server.Edit(d => d.Credentials.Single(c => c.Id == 6).Disabled = true);
 
-        Assert.DoesNotContain("Billing Database", app.Do("refresh"));
+        Assert.DoesNotContain("Billing Database", app.Refresh());
     }
 
     [Fact]
