@@ -55,7 +55,7 @@ namespace Android.StandIn
             Directory.CreateDirectory(SharedPrefsDirectory);
             FileStore.ForgetAll();
             lock (Gate) Opened.Clear();
-            Network.NetworkAccess = NetworkAccess.Internet;
+            Network.Reset();
             Clipboard.SetTextAsync(null);
             Android.StandIn.MainLoop.Current = new MainLoop();
 
@@ -170,6 +170,13 @@ namespace Android.StandIn
             _access == NetworkAccess.None ? Array.Empty<ConnectionProfile>() : new[] { ConnectionProfile.WiFi };
 
         public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
+
+        /// <summary>A new app process: the network is on and the earlier process's listeners are gone.</summary>
+        internal void Reset()
+        {
+            _access = NetworkAccess.Internet;
+            ConnectivityChanged = null;
+        }
     }
 
     /// <summary>The clipboard's text (one primary clip).</summary>

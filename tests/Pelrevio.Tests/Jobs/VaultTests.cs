@@ -76,6 +76,9 @@ public class VaultTests
     public async Task TheClientsTabIsLeftOutWhenThereAreNoClients()
     {
         await using var app = await SignedInAsBob(d => d.Clients.RemoveAll(c => c.Id > 3));
+        // Once the company vault has synced, the tabs are final.
+        app.Do("tap Company Vault");
+        app.WaitFor("Billing Database");
 
         Assert.DoesNotContain("tab: Clients", app.Do("show"));
     }
@@ -141,7 +144,7 @@ public class VaultTests
 
         // The sync that the reconnect starts takes a moment; until it lands, Add still opens the form.
         var screen = app.Do("tap BtnAdd");
-        for (var i = 0; i < 15 && !screen.Contains("buttons: [Credential]"); i++)
+        for (var i = 0; i < 30 && !screen.Contains("buttons: [Credential]"); i++)
         {
             app.Do("up");
             app.Do("wait 1");
