@@ -34,7 +34,7 @@ namespace Android.StandIn
 
         public static DeviceState Device { get; } = new DeviceState();
         public static AppState App { get; } = new AppState();
-        public static NetworkState Network { get; } = new NetworkState();
+        public static NetworkState Network { get; private set; } = new NetworkState();
         public static ClipboardState Clipboard { get; } = new ClipboardState();
 
         /// <summary>The main thread's loop; the phone runs it.</summary>
@@ -55,7 +55,11 @@ namespace Android.StandIn
             Directory.CreateDirectory(SharedPrefsDirectory);
             FileStore.ForgetAll();
             lock (Gate) Opened.Clear();
-            Network.Reset();
+            // A new process: the earlier one's network is gone with it (its listeners hear no more changes, and
+            // what it still runs finds no network), and this one starts online.
+            Network.ProcessEnded();
+            Network = new NetworkState();
+            SetInternal(typeof(Connectivity), "SetCurrent", Network);
             Clipboard.SetTextAsync(null);
             Android.StandIn.MainLoop.Current = new MainLoop();
 
@@ -66,7 +70,6 @@ namespace Android.StandIn
             SetInternal(typeof(SecureStorage), "SetDefault", new FileSecureStorage());
             SetInternal(typeof(DeviceInfo), "SetCurrent", Device);
             SetInternal(typeof(AppInfo), "SetCurrent", App);
-            SetInternal(typeof(Connectivity), "SetCurrent", Network);
             SetInternal(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard), "SetDefault", Clipboard);
             SetInternal(typeof(Launcher), "SetDefault", new UriOpener());
             SetInternal(typeof(Browser), "SetDefault", new UriOpener());
@@ -171,10 +174,10 @@ namespace Android.StandIn
 
         public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
 
-        /// <summary>A new app process: the network is on and the earlier process's listeners are gone.</summary>
-        internal void Reset()
+        /// <summary>The app process that used this state has ended: no network, and no change is raised.</summary>
+        internal void ProcessEnded()
         {
-            _access = NetworkAccess.Internet;
+            _access = NetworkAccess.None;
             ConnectivityChanged = null;
         }
     }

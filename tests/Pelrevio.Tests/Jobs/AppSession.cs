@@ -44,7 +44,7 @@ public sealed class AppSession : IAsyncDisposable
         var screen = Phone.Screen();
         for (var i = 0; i < tries && !screen.Contains(text); i++)
             screen = Do("wait 1");
-        Assert.Contains(text, screen);
+        Assert.True(screen.Contains(text), $"not on screen: {text}\n{screen}");
         return screen;
     }
 
