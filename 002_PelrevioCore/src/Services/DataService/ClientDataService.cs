@@ -15,11 +15,8 @@ namespace Pelrevio.Core.Services.DataService;
 /// the server sends as clients with IsVault or Is_Company_Vault set. Clients are only read here;
 /// the table is replaced by each sync.
 /// </summary>
-public class ClientDataService : BaseDataService, IClientDataService
+public class ClientDataService : BaseDataService<Client>, IClientDataService
 {
-    private ILogger _logger;
-    private CancellationToken _cancellationToken;
-
     /// <summary>
     /// Set once a sync has stored the server's client list, and cleared by Reset.
     /// </summary>
@@ -27,27 +24,11 @@ public class ClientDataService : BaseDataService, IClientDataService
 
     public ClientDataService(IDatabase database, IApiService api, ILogger logger) : base(database, api, logger)
     {
-        _logger = logger;
     }
 
     public bool IsDBLoaded => _isDBLoaded;
 
     #region Load
-    public List<Client> All()
-    {
-        // Returns an empty list when the database is not a Realm instance.
-        return (db as Realm)?.All<Client>().ToList() ?? new List<Client>();
-    }
-
-    public async Task<List<Client>> AllAsync() => await Task.FromResult(All());
-
-    public Client Find(long id)
-    {
-        return (db as Realm)?.Find<Client>(id);
-    }
-
-    public async Task<Client> FindAsync(long id) => await Task.FromResult(Find(id));
-
     /// <summary>
     /// Clients of the Clients tab: those that are neither the personal vault nor the company
     /// vault.
@@ -72,41 +53,6 @@ public class ClientDataService : BaseDataService, IClientDataService
     {
         return All().FirstOrDefault(x => !x.IsVault && x.Is_Company_Vault);
     }
-
-    public List<Client> FromClient(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task<List<Client>> FromClientAsync(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-    #endregion
-
-    #region Save
-    public async Task<long?> Add(Client obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<long?> Update(Client obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<bool> Delete(Client obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task WriteAsync(Action action)
-    {
-        if (db is Realm realm)
-            return realm.WriteAsync(action, _cancellationToken);
-
-        return Task.CompletedTask;
-    }
     #endregion
 
     #region Sync
@@ -115,7 +61,7 @@ public class ClientDataService : BaseDataService, IClientDataService
     /// the new clients are upserted and the stored ones the server no longer sends are removed.
     /// Errors reach the caller, so a failed sync leaves the stored clients as they were.
     /// </summary>
-    public async Task SyncFromApi(CancellationToken cancellationToken)
+    public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
         _cancellationToken = cancellationToken;
 
@@ -128,37 +74,18 @@ public class ClientDataService : BaseDataService, IClientDataService
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        var newClients = clients.Where(x => x != null).ToList();
-        var newIds = new HashSet<long>(newClients.Select(x => x.Id));
-
-        var realmDB = GetRealmDB();
-        // The models do not override Equals, so the removed clients are chosen by Id here.
-        var removedClients = realmDB.All<Client>().ToList().Where(x => !newIds.Contains(x.Id)).ToList();
-
-        await realmDB.WriteAsync(() =>
-        {
-            foreach (var client in newClients)
-            {
-                realmDB.Add(client, update: true);
-            }
-        }, cancellationToken);
-
-        RemoveDeletedItems(realmDB, removedClients, newClients);
+        await ReplaceStoredAsync(clients.Where(x => x != null).ToList(), x => x.Id, cancellationToken);
 
         _isDBLoaded = true;
     }
     #endregion
 
     #region Reset
-    public async Task Reset()
+    public override async Task Reset()
     {
         _isDBLoaded = false;
 
-        var realmDB = GetRealmDB();
-        await realmDB.WriteAsync(() =>
-        {
-            realmDB.RemoveAll<Client>();
-        });
+        await base.Reset();
     }
     #endregion
 }

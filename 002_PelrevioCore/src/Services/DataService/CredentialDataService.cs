@@ -16,12 +16,10 @@ namespace Pelrevio.Core.Services.DataService;
 /// each one is fetched from the server when asked for, and each view, add, edit and disable is
 /// recorded as a UserAction for the next upload.
 /// </summary>
-public class CredentialDataService : BaseDataService, ICredentialDataService
+public class CredentialDataService : BaseDataService<Credential>, ICredentialDataService
 {
-    private ILogger _logger;
     private IEnvironmentService _environmentService;
     private IDataService<UserAction> _userActionDataService;
-    private CancellationToken _cancellationToken;
 
     public CredentialDataService(
         IDatabase database,
@@ -31,39 +29,21 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
         IDataService<UserAction> userActionDataService)
         : base(database, api, logger)
     {
-        _logger = logger;
         _environmentService = environmentService;
         _userActionDataService = userActionDataService;
     }
 
     #region Load
-    public List<Credential> All()
-    {
-        // Returns an empty list when the database is not a Realm instance.
-        return (db as Realm)?.All<Credential>().ToList() ?? new List<Credential>();
-    }
-
-    public async Task<List<Credential>> AllAsync() => await Task.FromResult(All());
-
-    public Credential Find(long id)
-    {
-        return (db as Realm)?.Find<Credential>(id);
-    }
-
-    public async Task<Credential> FindAsync(long id) => await Task.FromResult(Find(id));
-
     /// <summary>
     /// Client id 0 stands for no particular client and returns the credentials of every client.
     /// </summary>
-    public List<Credential> FromClient(long clientId)
+    public override List<Credential> FromClient(long clientId)
     {
         if (clientId == 0)
             return All();
 
         return All().Where(x => x.Client_Id == clientId).ToList();
     }
-
-    public async Task<List<Credential>> FromClientAsync(long clientId) => await Task.FromResult(FromClient(clientId));
     #endregion
 
     #region Passwords
@@ -87,7 +67,7 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to get password", ex);
+            _loggerService.WriteLog("Failed to get password", ex);
         }
 
         return null;
@@ -117,7 +97,7 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to get password", ex);
+            _loggerService.WriteLog("Failed to get password", ex);
         }
 
         return null;
@@ -129,75 +109,31 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
     /// Creates the credential on the server and stores it under the id the server returns. Null
     /// when the server did not save it.
     /// </summary>
-    public async Task<long?> Add(Credential obj)
+    public override async Task<long?> Add(Credential obj)
     {
         if (obj == null)
             return default;
 
-        try
-        {
-            var result = await _api.SavePassword(obj);
-
-            if (result == null || !result.Success || result.Id < 1)
-            {
-                _logger.WriteLog($"Failed to save credential: {result?.Message}");
-                return default;
-            }
-
-            obj.Id = result.Id;
-            await Store(obj);
-            await AddUserAction(obj.Id, UserActionType.AddPassword);
-
-            return obj.Id;
-        }
-        catch (Exception ex)
-        {
-            _logger.WriteLog("Failed to save credential", ex);
-        }
-
-        return default;
+        return await SaveAsync(() => _api.SavePassword(obj), true, id => Store(obj, id, UserActionType.AddPassword), "credential");
     }
 
     /// <summary>
     /// Saves the edited credential on the server and then over the stored one. Null when the
     /// server did not save it.
     /// </summary>
-    public async Task<long?> Update(Credential obj)
+    public override async Task<long?> Update(Credential obj)
     {
         if (obj == null || obj.Id < 1)
             return default;
 
-        try
-        {
-            var result = await _api.SavePassword(obj);
-
-            if (result == null || !result.Success)
-            {
-                _logger.WriteLog($"Failed to update credential: {result?.Message}");
-                return default;
-            }
-
-            if (result.Id > 0)
-                obj.Id = result.Id;
-
-            await Store(obj);
-            await AddUserAction(obj.Id, UserActionType.EditPassword);
-
-            return obj.Id;
-        }
-        catch (Exception ex)
-        {
-            _logger.WriteLog("Failed to update credential", ex);
-        }
-
-        return default;
+        return await SaveAsync(() => _api.SavePassword(obj), false, id => Store(obj, id, UserActionType.EditPassword), "credential");
     }
 
     /// <summary>
     /// Disables the credential on the server and, once that succeeds, removes it locally. Errors
     /// from the server reach the caller.
     /// </summary>
-    public async Task<bool> Delete(Credential obj)
+    public override async Task<bool> Delete(Credential obj)
     {
         if (obj == null || obj.Id < 1)
             return false;
@@ -225,45 +161,39 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to remove disabled credential", ex);
+            _loggerService.WriteLog("Failed to remove disabled credential", ex);
         }
 
         return true;
     }
 
-    public Task WriteAsync(Action action)
-    {
-        if (db is Realm realm)
-            return realm.WriteAsync(action, _cancellationToken);
-
-        return Task.CompletedTask;
-    }
-
     /// <summary>
     /// Upserts a saved credential, without its password and with the client and credential type
-    /// names taken from the stored client and type.
+    /// names taken from the stored client and type, and records the action.
     /// </summary>
-    private async Task Store(Credential obj)
+    private async Task<long> Store(Credential obj, long id, UserActionType actionType)
     {
-        if (db is not Realm conn)
-            return;
+        if (id > 0)
+            obj.Id = id;
 
-        obj.Password = null;
-
-        var client = conn.Find<Client>(obj.Client_Id);
-        if (client != null)
-            obj.Client_Name = client.Name;
-
-        var credentialType = conn.Find<CredentialType>(obj.CredentialId);
-        if (credentialType != null)
-            obj.Credential_Name = credentialType.Name;
-
-        // Not tied to a sync's cancellation: the server has already saved it.
-        await conn.WriteAsync(() =>
+        if (db is Realm conn)
         {
-            conn.Add(obj, update: true);
-            conn.Refresh();
-        });
+            obj.Password = null;
+
+            var client = conn.Find<Client>(obj.Client_Id);
+            if (client != null)
+                obj.Client_Name = client.Name;
+
+            var credentialType = conn.Find<CredentialType>(obj.CredentialId);
+            if (credentialType != null)
+                obj.Credential_Name = credentialType.Name;
+
+            await StoreAsync(obj);
+        }
+
+        await AddUserAction(obj.Id, actionType);
+
+        return obj.Id;
     }
 
     private async Task AddUserAction(long credentialId, UserActionType actionType)
@@ -283,7 +213,7 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to record user action", ex);
+            _loggerService.WriteLog("Failed to record user action", ex);
         }
     }
     #endregion
@@ -294,7 +224,7 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
     /// table. Passwords are dropped before storing. Errors reach the caller, so a failed sync
     /// leaves the stored credentials as they were.
     /// </summary>
-    public async Task SyncFromApi(CancellationToken cancellationToken)
+    public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
         _cancellationToken = cancellationToken;
 
@@ -318,32 +248,7 @@ public class CredentialDataService : BaseDataService, ICredentialDataService
             credential.Password = null;
         }
 
-        var newIds = new HashSet<long>(newCredentials.Select(x => x.Id));
-
-        var realmDB = GetRealmDB();
-        // The models do not override Equals, so the removed credentials are chosen by Id here.
-        var removedCredentials = realmDB.All<Credential>().ToList().Where(x => !newIds.Contains(x.Id)).ToList();
-
-        await realmDB.WriteAsync(() =>
-        {
-            foreach (var credential in newCredentials)
-            {
-                realmDB.Add(credential, update: true);
-            }
-        }, cancellationToken);
-
-        RemoveDeletedItems(realmDB, removedCredentials, newCredentials);
-    }
-    #endregion
-
-    #region Reset
-    public async Task Reset()
-    {
-        var realmDB = GetRealmDB();
-        await realmDB.WriteAsync(() =>
-        {
-            realmDB.RemoveAll<Credential>();
-        });
+        await ReplaceStoredAsync(newCredentials, x => x.Id, cancellationToken);
     }
     #endregion
 }

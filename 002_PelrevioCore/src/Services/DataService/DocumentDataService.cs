@@ -18,10 +18,8 @@ namespace Pelrevio.Core.Services.DataService;
 /// with the template's folder type in Type; attributes are stored per document as key and value
 /// text.
 /// </summary>
-public class DocumentDataService : BaseDataService, IDocumentDataService
+public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataService
 {
-    private ILogger _logger;
-    private CancellationToken _cancellationToken;
 
     /// <summary>
     /// The client list's rows: Passwords (70) opens the client's credentials, and every other id
@@ -59,35 +57,9 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
 
     public DocumentDataService(IDatabase database, IApiService api, ILogger logger) : base(database, api, logger)
     {
-        _logger = logger;
     }
 
     #region Load
-    public List<APIDocument> All()
-    {
-        // Returns an empty list when the database is not a Realm instance.
-        return (db as Realm)?.All<APIDocument>().ToList() ?? new List<APIDocument>();
-    }
-
-    public async Task<List<APIDocument>> AllAsync() => await Task.FromResult(All());
-
-    public APIDocument Find(long id)
-    {
-        return (db as Realm)?.Find<APIDocument>(id);
-    }
-
-    public async Task<APIDocument> FindAsync(long id) => await Task.FromResult(Find(id));
-
-    public List<APIDocument> FromClient(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task<List<APIDocument>> FromClientAsync(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-
     public List<TemplateType> GetTemplateTypes()
     {
         // A copy, so a caller changing the list does not change the next caller's.
@@ -147,7 +119,7 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to get document attributes", ex);
+            _loggerService.WriteLog("Failed to get document attributes", ex);
         }
 
         return null;
@@ -164,29 +136,6 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
     #endregion
 
     #region Save
-    public async Task<long?> Add(APIDocument obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<long?> Update(APIDocument obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<bool> Delete(APIDocument obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task WriteAsync(Action action)
-    {
-        if (db is Realm realm)
-            return realm.WriteAsync(action, _cancellationToken);
-
-        return Task.CompletedTask;
-    }
-
     /// <summary>
     /// Fetches the client's documents, their folders and their attributes from the server and
     /// stores them, for one template type or, without one, for every document type. A type that
@@ -221,7 +170,7 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
             }
             catch (Exception ex)
             {
-                _logger.WriteLog($"Failed to save documents of type {template.Name} for client {clientID}", ex);
+                _loggerService.WriteLog($"Failed to save documents of type {template.Name} for client {clientID}", ex);
             }
         }
     }
@@ -368,7 +317,7 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
             }
             catch (Exception ex)
             {
-                _logger.WriteLog($"Failed to get attributes of document {id}", ex);
+                _loggerService.WriteLog($"Failed to get attributes of document {id}", ex);
             }
         }
 
@@ -464,7 +413,7 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
     /// Saves the documents of every stored client, so it runs after the client sync. It is started
     /// without being awaited, so every failure is logged here rather than thrown.
     /// </summary>
-    public async Task SyncFromApi(CancellationToken cancellationToken)
+    public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
         _cancellationToken = cancellationToken;
 
@@ -484,7 +433,7 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to sync documents", ex);
+            _loggerService.WriteLog("Failed to sync documents", ex);
         }
         finally
         {
@@ -499,7 +448,7 @@ public class DocumentDataService : BaseDataService, IDocumentDataService
     /// Removes the documents, their attributes and the document folders; the credential folders
     /// are cleared by FolderDataService.
     /// </summary>
-    public async Task Reset()
+    public override async Task Reset()
     {
         var realmDB = GetRealmDB();
         await realmDB.WriteAsync(() =>

@@ -15,41 +15,25 @@ namespace Pelrevio.Core.Services.DataService;
 /// carry a Type and belong to DocumentDataService; credential folders have no Type. A top-level
 /// folder is stored with a null Parent_Id, a nested one with its parent folder's id.
 /// </summary>
-public class FolderDataService : BaseDataService, IDataService<Folder>
+public class FolderDataService : BaseDataService<Folder>
 {
-    private ILogger _logger;
-    private CancellationToken _cancellationToken;
-
     public FolderDataService(IDatabase database, IApiService api, ILogger logger) : base(database, api, logger)
     {
-        _logger = logger;
     }
 
     #region Load
     /// <summary>
     /// The credential folders of every client; document folders are left out.
     /// </summary>
-    public List<Folder> All()
+    public override List<Folder> All()
     {
-        // Returns an empty list when the database is not a Realm instance.
-        return (db as Realm)?.All<Folder>().ToList().Where(x => x.Type is null).ToList() ?? new List<Folder>();
+        return base.All().Where(x => x.Type is null).ToList();
     }
 
-    public async Task<List<Folder>> AllAsync() => await Task.FromResult(All());
-
-    public Folder Find(long id)
-    {
-        return (db as Realm)?.Find<Folder>(id);
-    }
-
-    public async Task<Folder> FindAsync(long id) => await Task.FromResult(Find(id));
-
-    public List<Folder> FromClient(long clientId)
+    public override List<Folder> FromClient(long clientId)
     {
         return All().Where(x => x.Client_Id == clientId).ToList();
     }
-
-    public async Task<List<Folder>> FromClientAsync(long clientId) => await Task.FromResult(FromClient(clientId));
     #endregion
 
     #region Save
@@ -57,101 +41,43 @@ public class FolderDataService : BaseDataService, IDataService<Folder>
     /// Creates the folder on the server and stores it under the id the server returns. Null when
     /// the server did not save it.
     /// </summary>
-    public async Task<long?> Add(Folder obj)
+    public override async Task<long?> Add(Folder obj)
     {
         if (obj == null)
             return default;
 
-        try
-        {
-            var result = await _api.SaveFolder(obj);
-
-            if (result == null || !result.Success || result.Id < 1)
-            {
-                _logger.WriteLog($"Failed to save folder: {result?.Message}");
-                return default;
-            }
-
-            obj.Id = result.Id;
-            await Store(obj);
-
-            return obj.Id;
-        }
-        catch (Exception ex)
-        {
-            _logger.WriteLog("Failed to save folder", ex);
-        }
-
-        return default;
+        return await SaveAsync(() => _api.SaveFolder(obj), true, id => Store(obj, id), "folder");
     }
 
     /// <summary>
     /// Saves the edited folder on the server and then over the stored one. Null when the server
     /// did not save it.
     /// </summary>
-    public async Task<long?> Update(Folder obj)
+    public override async Task<long?> Update(Folder obj)
     {
         if (obj == null || obj.Id < 1)
             return default;
 
-        try
-        {
-            var result = await _api.SaveFolder(obj);
-
-            if (result == null || !result.Success)
-            {
-                _logger.WriteLog($"Failed to update folder: {result?.Message}");
-                return default;
-            }
-
-            if (result.Id > 0)
-                obj.Id = result.Id;
-
-            await Store(obj);
-
-            return obj.Id;
-        }
-        catch (Exception ex)
-        {
-            _logger.WriteLog("Failed to update folder", ex);
-        }
-
-        return default;
-    }
-
-    public async Task<bool> Delete(Folder obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task WriteAsync(Action action)
-    {
-        if (db is Realm realm)
-            return realm.WriteAsync(action, _cancellationToken);
-
-        return Task.CompletedTask;
+        return await SaveAsync(() => _api.SaveFolder(obj), false, id => Store(obj, id), "folder");
     }
 
     /// <summary>
     /// Upserts a saved folder with the client name taken from the stored client.
     /// </summary>
-    private async Task Store(Folder obj)
+    private async Task<long> Store(Folder obj, long id)
     {
-        if (db is not Realm conn)
-            return;
+        if (id > 0)
+            obj.Id = id;
 
         Normalize(obj);
 
-        var client = conn.Find<Client>(obj.Client_Id);
+        var client = (db as Realm)?.Find<Client>(obj.Client_Id);
         if (client != null)
             obj.Client_Name = client.Name;
 
-        // Not tied to a sync's cancellation: the server has already saved it.
-        await conn.WriteAsync(() =>
-        {
-            conn.Add(obj, update: true);
-            conn.Refresh();
-        });
+        await StoreAsync(obj);
+
+        return obj.Id;
     }
 
     /// <summary>
@@ -175,7 +101,7 @@ public class FolderDataService : BaseDataService, IDataService<Folder>
     /// not touched. Errors reach the caller, so a failed sync leaves the stored folders as they
     /// were.
     /// </summary>
-    public async Task SyncFromApi(CancellationToken cancellationToken)
+    public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
         _cancellationToken = cancellationToken;
 
@@ -195,22 +121,7 @@ public class FolderDataService : BaseDataService, IDataService<Folder>
             Normalize(folder);
         }
 
-        var newIds = new HashSet<long>(newFolders.Select(x => x.Id));
-
-        var realmDB = GetRealmDB();
-        // The models do not override Equals, so the removed folders are chosen by Id here.
-        var removedFolders = realmDB.All<Folder>().ToList()
-            .Where(x => x.Type is null && !newIds.Contains(x.Id)).ToList();
-
-        await realmDB.WriteAsync(() =>
-        {
-            foreach (var folder in newFolders)
-            {
-                realmDB.Add(folder, update: true);
-            }
-        }, cancellationToken);
-
-        RemoveDeletedItems(realmDB, removedFolders, newFolders);
+        await ReplaceStoredAsync(newFolders, x => x.Id, cancellationToken, x => x.Type is null);
     }
     #endregion
 
@@ -218,7 +129,7 @@ public class FolderDataService : BaseDataService, IDataService<Folder>
     /// <summary>
     /// Removes the credential folders; the document folders are cleared by DocumentDataService.
     /// </summary>
-    public async Task Reset()
+    public override async Task Reset()
     {
         var realmDB = GetRealmDB();
         await realmDB.WriteAsync(() =>

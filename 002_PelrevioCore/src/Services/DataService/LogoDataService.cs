@@ -14,42 +14,11 @@ namespace Pelrevio.Core.Services.DataService;
 /// Keeps downloaded logo images in Realm, one row per URL. AppSettings.LogoId names the row of the
 /// organization's current logo, and -1 means there is none.
 /// </summary>
-public class LogoDataService : BaseDataService, ILogoDataService
+public class LogoDataService : BaseDataService<Logo>, ILogoDataService
 {
-    private ILogger _logger;
-    private CancellationToken _cancellationToken;
-
     public LogoDataService(IDatabase database, IApiService api, ILogger logger) : base(database, api, logger)
     {
-        _logger = logger;
     }
-
-    #region Load
-    public List<Logo> All()
-    {
-        // Returns an empty list when the database is not a Realm instance.
-        return (db as Realm)?.All<Logo>().ToList() ?? new List<Logo>();
-    }
-
-    public async Task<List<Logo>> AllAsync() => await Task.FromResult(All());
-
-    public Logo Find(long id)
-    {
-        return (db as Realm)?.Find<Logo>(id);
-    }
-
-    public async Task<Logo> FindAsync(long id) => await Task.FromResult(Find(id));
-
-    public List<Logo> FromClient(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task<List<Logo>> FromClientAsync(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-    #endregion
 
     #region Download
     /// <summary>
@@ -112,38 +81,13 @@ public class LogoDataService : BaseDataService, ILogoDataService
     }
     #endregion
 
-    #region Save
-    public async Task<long?> Add(Logo obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<long?> Update(Logo obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<bool> Delete(Logo obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task WriteAsync(Action action)
-    {
-        if (db is Realm realm)
-            return realm.WriteAsync(action, _cancellationToken);
-
-        return Task.CompletedTask;
-    }
-    #endregion
-
     #region Sync
     /// <summary>
     /// Downloads the logo named by the stored branding and points AppSettings.LogoId at it, or at
     /// -1 when the branding names no logo. Without stored branding, or when the download fails,
     /// the current logo is kept; a failure is only logged.
     /// </summary>
-    public async Task SyncFromApi(CancellationToken cancellationToken)
+    public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
         _cancellationToken = cancellationToken;
 
@@ -167,19 +111,8 @@ public class LogoDataService : BaseDataService, ILogoDataService
         }
         catch (Exception ex)
         {
-            _logger.WriteLog("Failed to download the organization logo", ex);
+            _loggerService.WriteLog("Failed to download the organization logo", ex);
         }
-    }
-    #endregion
-
-    #region Reset
-    public async Task Reset()
-    {
-        var realmDB = GetRealmDB();
-        await realmDB.WriteAsync(() =>
-        {
-            realmDB.RemoveAll<Logo>();
-        });
     }
     #endregion
 }

@@ -15,11 +15,8 @@ namespace Pelrevio.Core.Services.DataService;
 /// Keeps the permissions granted to the signed-in user. A permission is held when a row with its
 /// PermissionConstants id is stored; each flag reads the constant of the same name.
 /// </summary>
-public class PermissionDataService : BaseDataService, IPermissionDataService
+public class PermissionDataService : BaseDataService<Permission>, IPermissionDataService
 {
-    private ILogger _logger;
-    private CancellationToken _cancellationToken;
-
     /// <summary>
     /// Set once a sync has stored the server's permission list, and cleared by Reset.
     /// </summary>
@@ -27,7 +24,6 @@ public class PermissionDataService : BaseDataService, IPermissionDataService
 
     public PermissionDataService(IDatabase database, IApiService api, ILogger logger) : base(database, api, logger)
     {
-        _logger = logger;
     }
 
     #region Permissions
@@ -57,65 +53,13 @@ public class PermissionDataService : BaseDataService, IPermissionDataService
     }
     #endregion
 
-    #region Load
-    public List<Permission> All()
-    {
-        // Returns an empty list when the database is not a Realm instance.
-        return (db as Realm)?.All<Permission>().ToList() ?? new List<Permission>();
-    }
-
-    public async Task<List<Permission>> AllAsync() => await Task.FromResult(All());
-
-    public Permission Find(long id)
-    {
-        return (db as Realm)?.Find<Permission>(id);
-    }
-
-    public async Task<Permission> FindAsync(long id) => await Task.FromResult(Find(id));
-
-    public List<Permission> FromClient(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task<List<Permission>> FromClientAsync(long clientId)
-    {
-        throw new NotSupportedException();
-    }
-    #endregion
-
-    #region Save
-    public async Task<long?> Add(Permission obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<long?> Update(Permission obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public async Task<bool> Delete(Permission obj)
-    {
-        throw new NotSupportedException();
-    }
-
-    public Task WriteAsync(Action action)
-    {
-        if (db is Realm realm)
-            return realm.WriteAsync(action, _cancellationToken);
-
-        return Task.CompletedTask;
-    }
-    #endregion
-
     #region Sync
     /// <summary>
     /// Pulls the user's permissions and replaces the table: the new ones are upserted and the
     /// stored ones the server no longer grants are removed. Errors reach the caller, so a failed
     /// sync leaves the stored permissions as they were.
     /// </summary>
-    public async Task SyncFromApi(CancellationToken cancellationToken)
+    public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
         _cancellationToken = cancellationToken;
 
@@ -128,37 +72,18 @@ public class PermissionDataService : BaseDataService, IPermissionDataService
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        var newPermissions = permissionList.data.Where(x => x != null).ToList();
-        var newIds = new HashSet<long>(newPermissions.Select(x => x.Id));
-
-        var realmDB = GetRealmDB();
-        // The models do not override Equals, so the removed permissions are chosen by Id here.
-        var removedPermissions = realmDB.All<Permission>().ToList().Where(x => !newIds.Contains(x.Id)).ToList();
-
-        await realmDB.WriteAsync(() =>
-        {
-            foreach (var permission in newPermissions)
-            {
-                realmDB.Add(permission, update: true);
-            }
-        }, cancellationToken);
-
-        RemoveDeletedItems(realmDB, removedPermissions, newPermissions);
+        await ReplaceStoredAsync(permissionList.data.Where(x => x != null).ToList(), x => x.Id, cancellationToken);
 
         _isDBLoaded = true;
     }
     #endregion
 
     #region Reset
-    public async Task Reset()
+    public override async Task Reset()
     {
         _isDBLoaded = false;
 
-        var realmDB = GetRealmDB();
-        await realmDB.WriteAsync(() =>
-        {
-            realmDB.RemoveAll<Permission>();
-        });
+        await base.Reset();
     }
     #endregion
 }
