@@ -58,6 +58,9 @@ public class AutofillTests
         app.Do("type txtPIN 1234");
         app.Do("tap OK");
         app.WaitFor("== MyVault");
+        // The picker lists the stored credentials, so the first sync is let finish.
+        app.Do("tap Company Vault");
+        app.WaitFor("Billing Database");
         EnableAutofill(app);
 
         var screen = app.DoAndWaitFor(VendorApp, "dataset: Autofill with Pelrevio [opens the app]");
