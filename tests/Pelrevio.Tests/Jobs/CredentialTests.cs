@@ -117,6 +117,8 @@ public class CredentialTests
     {
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
+        // Add offers the folder choice once her permissions have synced.
+        app.WaitFor("Personal");
         app.Do("tap BtnAdd");
         app.Do("answer Credential");
         app.Do("type tbxDescription Shop & Co");

@@ -159,7 +159,10 @@ public class VaultTests
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
 
-        Assert.Equal("#1B4F72", app.Phone.Invoke(() => ((Color)Application.Current.Resources["ColorPrimary"]).ToArgbHex()));
+        string Primary() => app.Phone.Invoke(() => ((Color)Application.Current.Resources["ColorPrimary"]).ToArgbHex());
+        for (var i = 0; i < 10 && Primary() != "#1B4F72"; i++)
+            app.Do("wait 1");
+        Assert.Equal("#1B4F72", Primary());
         app.Do("tap Settings");
         app.Do("tap btnLogin");
         Assert.Contains("image: (image)", app.WaitFor("== LoginChoiceDialog"));
