@@ -1,3 +1,5 @@
+using Pelrevio.Core.Abstractions.DataService;
+using Pelrevio.Core.Utilities;
 using Xunit;
 
 namespace Pelrevio.Tests.Jobs;
@@ -12,6 +14,10 @@ public class SearchTests
         {
             app.SignInAsAlice();
             app.WaitFor("tab: Clients", 30);
+            // The documents sync last, in the background, and the search reads them from the device.
+            var documents = ServiceContainer.Resolve<IDocumentDataService>("documentDataService");
+            for (var i = 0; i < 30 && !app.Phone.Invoke(() => documents.All().Any(d => d.Label == "Network Overview")); i++)
+                app.Do("wait 1");
             app.Do("tap Search");
             return app;
         }
