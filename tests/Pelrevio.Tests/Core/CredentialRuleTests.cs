@@ -74,10 +74,10 @@ public class CredentialRuleTests
         app.SignInAsAlice();
 
         foreach (var step in new[] { "Personal", "Alice Bank" })
-            CredentialTests.Tap(app, step);
+            app.Tap(step);
         Assert.Contains("lblPassword: Al1ce-Priv8!", app.Do("tap btnViewPassword"));
         foreach (var step in new[] { "Clients", "Acme Corporation", "Passwords", "Acme Domain Controller" })
-            CredentialTests.Tap(app, step);
+            app.Tap(step);
         foreach (var (button, action) in new[] { ("btnViewPassword", "view"), ("btnCopyPassword", "copy"), ("BtnEdit", "edit"), ("BtnDelete", "disable") })
         {
             Assert.Contains($"You do not have access to {action} passwords", app.Do($"tap {button}"));

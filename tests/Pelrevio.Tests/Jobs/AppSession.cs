@@ -56,6 +56,13 @@ public sealed class AppSession : IAsyncDisposable
         return screen.Contains(text) ? screen : WaitFor(text);
     }
 
+    /// <summary>Waits until the row (or the part's row) is on screen, then taps it.</summary>
+    public string Tap(string target)
+    {
+        WaitFor(target.Split(" > ")[0]);
+        return Do($"tap {target}");
+    }
+
     /// <summary>Pulls the list on screen to refresh and waits until it has stopped refreshing.</summary>
     public string Refresh()
     {

@@ -15,7 +15,7 @@ public class CredentialTests
         {
             app.SignInAsAlice();
             foreach (var step in new[] { "Clients", "Acme Corporation", "Passwords", "Network", "Firewalls", "Acme Edge Firewall > ..." })
-                Tap(app, step);
+                app.Tap(step);
             app.Do("tap View Credential Button");
             app.WaitFor("== CredentialDetail");
             return app;
@@ -28,12 +28,6 @@ public class CredentialTests
     }
 
     /// <summary>Taps once the list shows the row (the lists fill as the sign-in's sync ends).</summary>
-    internal static string Tap(AppSession app, string target)
-    {
-        app.WaitFor(target.Split(" > ")[0]);
-        return app.Do($"tap {target}");
-    }
-
     internal static string Code() => new Totp(Base32Encoding.ToBytes("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ")).ComputeTotp();
 
     private static string Clipboard(AppSession app) => Regex.Match(app.Do("clipboard"), "clipboard: \"(.*)\"").Groups[1].Value;
@@ -84,9 +78,9 @@ public class CredentialTests
     {
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
-        Tap(app, "Personal");
+        app.Tap("Personal");
 
-        Tap(app, "Alice Bank > ...");
+        app.Tap("Alice Bank > ...");
         Assert.Contains("The password is: Al1ce-Priv8!", app.Do("tap Show Password Button"));
         app.Do("answer OK");
         foreach (var (button, copied) in new[] { ("Password", "Al1ce-Priv8!"), ("Username", "alice.personal"), ("URL", "https://bank.example") })

@@ -86,7 +86,7 @@ public class DocumentTests
     {
         await using var app = await OpenAcmeCategory("Asset");
 
-        var detail = CredentialTests.Tap(app, "Domain Controller");
+        var detail = app.Tap("Domain Controller");
 
         Assert.Contains("== DocumentDetail: Domain Controller", detail);
         Assert.Contains("label: SN-4471-DC", detail);
@@ -99,7 +99,7 @@ public class DocumentTests
     {
         await using var app = await OpenAcmeCategory("Articles");
 
-        Assert.StartsWith("== Documents: Articles", CredentialTests.Tap(app, "Restricted Runbook"));
+        Assert.StartsWith("== Documents: Articles", app.Tap("Restricted Runbook"));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public class UnlockSettingsTests
     {
         await using var app = await SignedInWithPin();
         app.Do("tap Company Vault");
-        CredentialTests.Tap(app, "Billing Database");
+        app.Tap("Billing Database");
         app.DoAndWaitFor("tap btnViewPassword", "Sql-Sa!Nw2024");
 
         await Service<IStateService>("stateService").SetLastUnlock(DateTimeOffset.Now.AddMinutes(-11));

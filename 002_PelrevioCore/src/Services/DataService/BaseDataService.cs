@@ -96,7 +96,7 @@ public abstract class BaseDataService<T> : BaseDataService, IDataService<T> wher
         throw new NotSupportedException();
     }
 
-    public virtual async Task<List<T>> FromClientAsync(long clientId) => await Task.FromResult(FromClient(clientId));
+    public async Task<List<T>> FromClientAsync(long clientId) => await Task.FromResult(FromClient(clientId));
 
     public virtual async Task<long?> Add(T obj)
     {
