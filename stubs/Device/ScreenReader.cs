@@ -141,7 +141,10 @@ namespace Pelrevio.Device
             void Add(string kind, string text, string line) => items.Add(new ScreenItem
             {
                 Kind = kind, Name = name, Text = text, Target = element, Depth = depth, Owner = owner,
-                Keys = new[] { name, text, description }, Line = indent + line,
+                Keys = new[] { name, text, description },
+                // With no name or text of its own, the line shows the description, which is what `tap` takes.
+                Line = indent + (string.IsNullOrEmpty(name) && string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(description)
+                    ? $"{kind} \"{Show(description)}\"{line[kind.Length..]}" : line),
             });
 
             switch (element)
