@@ -124,7 +124,8 @@ namespace Android.StandIn
             return tcs.Task;
         }
 
-        /// <summary>The window's services: the app's, plus the three keyed dialog services.</summary>
+        /// <summary>The window's services: the app's, plus the three keyed dialog services and an animation manager
+        /// on the main thread's ticker (MAUI's Android one ticks there; its plain net10.0 one on a thread-pool timer).</summary>
         public sealed class WindowServices : IServiceProvider, IKeyedServiceProvider
         {
             private const string AlertKey = "Microsoft.Maui.Controls.DisplayAlert";
@@ -132,9 +133,12 @@ namespace Android.StandIn
             private const string PromptKey = "Microsoft.Maui.Controls.DisplayPrompt";
 
             private readonly IServiceProvider _inner;
+            private Microsoft.Maui.Animations.IAnimationManager _animations;
             public WindowServices(IServiceProvider inner) { _inner = inner; }
 
-            public object GetService(Type serviceType) => _inner.GetService(serviceType);
+            public object GetService(Type serviceType) => serviceType == typeof(Microsoft.Maui.Animations.IAnimationManager)
+                ? _animations ??= new Microsoft.Maui.Animations.AnimationManager(new MainLoopTicker(MainLoop.Current))
+                : _inner.GetService(serviceType);
 
             public object GetKeyedService(Type serviceType, object serviceKey)
             {

@@ -1,7 +1,8 @@
 // Stand-in for Android's main thread (its Looper and message queue) and for MAUI's Android dispatcher over it
-// (IDispatcherProvider, IDispatcher, IDispatcherTimer), which the Microsoft.Maui package leaves unimplemented on
-// plain net10.0. The thread that calls MainLoop.Run is the main (UI) thread: it runs the posted work in order,
-// delayed work when due, and `await` continuations through its SynchronizationContext, as Android's looper does.
+// (IDispatcherProvider, IDispatcher, IDispatcherTimer) and animation ticker, which the Microsoft.Maui package leaves
+// unimplemented on plain net10.0 (its ticker there is a thread-pool timer). The thread that calls MainLoop.Run is the
+// main (UI) thread: it runs the posted work in order, delayed work when due, animation frames, and `await`
+// continuations through its SynchronizationContext, as Android's looper does.
 using Microsoft.Maui.Dispatching;
 
 namespace Android.StandIn
@@ -11,6 +12,7 @@ namespace Android.StandIn
     {
         private readonly object _gate = new object();
         private readonly PriorityQueue<Action, (long Due, long Seq)> _queue = new PriorityQueue<Action, (long, long)>();
+        private readonly HashSet<Action> _frames = new HashSet<Action>(ReferenceEqualityComparer.Instance);
         private long _seq;
         private Thread _thread;
         private long _lastActivity = Environment.TickCount64;
@@ -34,7 +36,7 @@ namespace Android.StandIn
         /// <summary>Whether work is due now.</summary>
         public bool HasDueWork
         {
-            get { lock (_gate) return _queue.TryPeek(out _, out var key) && key.Due <= Environment.TickCount64; }
+            get { lock (_gate) return _queue.TryPeek(out var next, out var key) && key.Due <= Environment.TickCount64 && !_frames.Contains(next); }
         }
 
         public void Post(Action action) => PostDelayed(TimeSpan.Zero, action);
@@ -42,13 +44,26 @@ namespace Android.StandIn
         public void PostDelayed(TimeSpan delay, Action action)
         {
             ArgumentNullException.ThrowIfNull(action);
+            Enqueue(delay, action);
+            Touch();
+        }
+
+        /// <summary>An animation frame: run like other work, but not counted as activity (an animation that runs
+        /// on, as a progress bar does, leaves the app idle); what the animation finishes posts work of its own.</summary>
+        public void PostFrame(TimeSpan delay, Action frame)
+        {
+            lock (_gate) _frames.Add(frame);
+            Enqueue(delay, frame);
+        }
+
+        private void Enqueue(TimeSpan delay, Action action)
+        {
             var due = Environment.TickCount64 + (long)Math.Max(0, delay.TotalMilliseconds);
             lock (_gate)
             {
                 _queue.Enqueue(action, (due, _seq++));
                 Monitor.PulseAll(_gate);
             }
-            Touch();
         }
 
         /// <summary>Runs the action on the main thread and waits for it (inline when already there).</summary>
@@ -75,21 +90,22 @@ namespace Android.StandIn
             while (!cancellationToken.IsCancellationRequested)
             {
                 Action next = null;
+                var frame = false;
                 lock (_gate)
                 {
                     if (_queue.TryPeek(out _, out var key))
                     {
                         var wait = key.Due - Environment.TickCount64;
-                        if (wait <= 0) next = _queue.Dequeue();
+                        if (wait <= 0) frame = _frames.Remove(next = _queue.Dequeue());
                         else Monitor.Wait(_gate, (int)Math.Min(wait, int.MaxValue));
                     }
                     else Monitor.Wait(_gate);
                 }
                 if (next == null) continue;
-                Touch();
+                if (!frame) Touch();
                 try { next(); }
                 catch (Exception e) { Report(e); }
-                Touch();
+                if (!frame) Touch();
             }
         }
 
@@ -153,9 +169,11 @@ namespace Android.StandIn
     internal sealed class MainLoopTimer : IDispatcherTimer
     {
         private readonly MainLoop _loop;
+        private readonly bool _frames;
         private int _generation;
 
-        public MainLoopTimer(MainLoop loop) { _loop = loop; }
+        /// <summary><paramref name="frames"/>: ticks are animation frames (MainLoop.PostFrame).</summary>
+        public MainLoopTimer(MainLoop loop, bool frames = false) { _loop = loop; _frames = frames; }
 
         public TimeSpan Interval { get; set; }
         public bool IsRepeating { get; set; } = true;
@@ -175,12 +193,38 @@ namespace Android.StandIn
             _generation++;
         }
 
-        private void Schedule(int generation) => _loop.PostDelayed(Interval, () =>
+        private void Schedule(int generation) => (_frames ? (Action<TimeSpan, Action>)_loop.PostFrame : _loop.PostDelayed)(Interval, () =>
         {
             if (!IsRunning || generation != _generation) return;
             if (!IsRepeating) IsRunning = false;
             Tick?.Invoke(this, EventArgs.Empty);
             if (IsRunning && IsRepeating && generation == _generation) Schedule(generation);
         });
+    }
+
+    /// <summary>MAUI's Android ticker fires on the main thread (the Choreographer's frames); this one runs a main-loop
+    /// timer of frames (16 ms at 60 a second) while started, so that animations step and finish there, as on the phone.</summary>
+    internal sealed class MainLoopTicker : Microsoft.Maui.Animations.ITicker
+    {
+        private readonly MainLoopTimer _timer;
+
+        public MainLoopTicker(MainLoop loop)
+        {
+            _timer = new MainLoopTimer(loop, frames: true);
+            _timer.Tick += (_, _) => Fire?.Invoke();
+        }
+
+        public int MaxFps { get; set; } = 60;
+        public bool IsRunning => _timer.IsRunning;
+        public bool SystemEnabled => true;
+        public Action Fire { get; set; }
+
+        public void Start()
+        {
+            _timer.Interval = TimeSpan.FromMilliseconds(1000 / MaxFps);
+            _timer.Start();
+        }
+
+        public void Stop() => _timer.Stop();
     }
 }
