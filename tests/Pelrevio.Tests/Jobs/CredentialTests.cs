@@ -27,7 +27,6 @@ public class CredentialTests
         }
     }
 
-    /// <summary>Taps once the list shows the row (the lists fill as the sign-in's sync ends).</summary>
     internal static string Code() => new Totp(Base32Encoding.ToBytes("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ")).ComputeTotp();
 
     private static string Clipboard(AppSession app) => Regex.Match(app.Do("clipboard"), "clipboard: \"(.*)\"").Groups[1].Value;

@@ -20,7 +20,6 @@ namespace Pelrevio.Core.Services.DataService;
 /// </summary>
 public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataService
 {
-
     /// <summary>
     /// The client list's rows: Passwords (70) opens the client's credentials, and every other id
     /// is a document type of DocumentConstants.DocumentTypes. Asset (1) and Articles (30) are the
