@@ -131,9 +131,9 @@ public partial class App : Application
                     break;
                 case "FACTORY_RESET":
                     // FactoryReset runs on the main thread with deleteAllData true, which cancels
-                    // sync activity instead of resetting the database; success is broadcast before
-                    // the login choice dialog appears.
-                    await MainThread.InvokeOnMainThreadAsync(() => { FactoryReset(true); });
+                    // sync activity and resets the database; success is broadcast once it has
+                    // finished, before the login choice dialog appears.
+                    await MainThread.InvokeOnMainThreadAsync(() => FactoryReset(true));
                     _broadcasterService.Send("FACTORY_RESET_SUCCESS");
                     await PushModalPage(new Pages.Auth.LoginChoiceDialog());
                     break;
@@ -197,14 +197,13 @@ public partial class App : Application
                     await _securityService.Lock();
                     break;
                 case "SYNC_STARTED":
-                    await MainThread.InvokeOnMainThreadAsync(() => { UnlockingAsync(); });
+                    await MainThread.InvokeOnMainThreadAsync(() => UnlockingAsync());
                     break;
             }
         }
         catch (Exception ex)
         {
             _loggerService.WriteLog("Pelrevio.App.ProcessBroadcastServiceMessage()", ex);
-            throw;
         }
     }
 
@@ -370,7 +369,7 @@ public partial class App : Application
             }
             else
             {
-                Logout();
+                await Logout();
             }
 
             // Recorded after setup so IsUpgrading is true only until the first completed Init for
@@ -438,8 +437,8 @@ public partial class App : Application
     }
     
     /// <summary>
-    /// deleteAllData chooses between cancelling sync activity and resetting the database; either
-    /// way, accounts, tokens, security and settings are cleared.
+    /// deleteAllData also cancels sync activity first; either way the database is reset, and
+    /// accounts, tokens, security and settings are cleared.
     /// </summary>
     private async Task FactoryReset(bool deleteAllData = false)
     {
@@ -449,10 +448,7 @@ public partial class App : Application
             {
                 _syncService.CancelAllActivities();
             }
-            else
-            {
-                _databaseService.ResetDatabase();
-            }
+            _databaseService.ResetDatabase();
 
             await _stateService.Reset();
             await _authenticationService.ClearAccounts();

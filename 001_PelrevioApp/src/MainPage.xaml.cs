@@ -96,7 +96,6 @@ public partial class MainPage : TabbedPage
         catch (Exception ex)
         {
             _loggerService.WriteLog("Pelrevio.MainPage.OnAppearing()", ex);
-            throw;
         }
     }
 

@@ -72,6 +72,7 @@ namespace Java.Lang
         internal Process(System.Diagnostics.Process process) { OsProcess = process; }
         public System.Diagnostics.Process OsProcess { get; }
         public int WaitFor() { OsProcess.WaitForExit(); return OsProcess.ExitCode; }
+        public void Destroy() { if (!OsProcess.HasExited) OsProcess.Kill(); OsProcess.Dispose(); }
     }
 }
 

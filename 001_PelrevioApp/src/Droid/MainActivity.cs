@@ -14,11 +14,11 @@ namespace Pelrevio.App.Droid;
 public class MainActivity : MauiAppCompatActivity
 {
     public static MainActivity CurrentActivity { get; private set; }
-    public override void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState)
+    protected override void OnCreate(Bundle savedInstanceState)
     {
         CurrentActivity = this;
 
-        base.OnCreate(savedInstanceState, persistentState);
+        base.OnCreate(savedInstanceState);
 
         SetTheme(Resource.Style.MainTheme);
     }
@@ -27,7 +27,7 @@ public class MainActivity : MauiAppCompatActivity
     {
         base.OnResume();
 
-        if (CurrentActivity != null)
+        if (CurrentActivity != null && CurrentActivity != this)
         {
             StartActivity(new Intent(CurrentActivity, typeof(MainActivity)));
         }

@@ -85,7 +85,7 @@ namespace Pelrevio.App.Models
             }
         }
 
-        public bool IsUserNotEmpty => !string.IsNullOrEmpty(Username);
+        public bool IsUserNotEmpty => !string.IsNullOrEmpty(_username);
 
         public string Password { get; set; }
         

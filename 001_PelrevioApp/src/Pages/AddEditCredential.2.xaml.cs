@@ -81,6 +81,7 @@ public partial class AddEditCredential : BasePage
             lblLoading.IsVisible = !lblLoading.IsVisible;
             btnSave.IsVisible = !btnSave.IsVisible;
             lblStatus.IsVisible = true;
+            return;
         }
         UpdateUI();
         lblLoading.IsVisible = !lblLoading.IsVisible;
@@ -89,7 +90,7 @@ public partial class AddEditCredential : BasePage
 
     private void tbxPassword_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (e.NewTextValue != "" || string.IsNullOrWhiteSpace(e.NewTextValue))
+        if (!string.IsNullOrWhiteSpace(e.NewTextValue))
             Credential.Password = e.NewTextValue;
     }
 

@@ -489,8 +489,8 @@ public partial class AddEditCredential : BasePage
 			return false;
 		}
 
-		// ^1 is the last character, so both ends of the password are checked for a space.
-		if (password[0] == ' ' || password[^1] == ' ')
+		// Both ends of the password are checked for a space; an empty password has neither.
+		if (password.StartsWith(' ') || password.EndsWith(' '))
 		{
 			errorMessage = "Password cannot have leading or trailing white space.";
 

@@ -52,9 +52,8 @@ public partial class AddEditCredentialType : BasePage
         //if no id returned from create then display error and exit
         if (id == null)
         {
-            // This flips the current visibility instead of setting it, so the result depends on
-            // its state before the click.
-            btnSave.IsVisible = !btnSave.IsVisible;
+            // The button stays shown, so the user can try again.
+            btnSave.IsVisible = true;
             lblStatus.Text = "Failed to save credential type.";
             lblStatus.IsVisible = true;
             return;

@@ -335,18 +335,18 @@ public partial class ClientVault : BasePage, IPage
         Client targetVault;
 
         // With MyVault access a new credential goes to the personal vault; otherwise it goes to
-        // the company vault, or to the first client if there is none. With MyVault access and no
-        // personal vault, targetVault is null; First throws when there are no clients at all.
+        // the company vault, or to the first client if there is none. With no vault found the form
+        // opens with no client chosen, and the user picks one.
         if (_permissionDataService.MyVaultAccess)
         {
             targetVault = clients.FirstOrDefault(x => x.IsVault && !x.Is_Company_Vault);
         }
         else
         {
-            targetVault = clients.FirstOrDefault(x => !x.IsVault && x.Is_Company_Vault) ?? clients.First();
+            targetVault = clients.FirstOrDefault(x => !x.IsVault && x.Is_Company_Vault) ?? clients.FirstOrDefault();
         }
 
-        var credEditPage = new AddEditCredential(new Credential() { Client_Id = targetVault.Id });
+        var credEditPage = new AddEditCredential(new Credential() { Client_Id = targetVault?.Id ?? 0 });
         await Navigation.PushAsync(credEditPage);
     }
 

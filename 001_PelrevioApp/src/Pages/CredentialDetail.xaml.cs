@@ -136,10 +136,11 @@ public partial class CredentialDetail : BasePage
         // The button is hidden while work runs so repeated taps do nothing, then shown again; the
         // second toggle restores the original state.
         btnLaunchWebsite.IsVisible = !btnLaunchWebsite.IsVisible;
-        if (AppSettings.URLAlwaysCopyPassword)
+        // The copy takes the same permission and unlock checks as the copy and view buttons.
+        if (AppSettings.URLAlwaysCopyPassword
+            && (ViewItem.IsMyVault || _permissionDataService.PasswordView || _permissionDataService.PasswordEdit)
+            && await new UnlockHelper().ProcessDeviceStatus() != UserStatus.Locked)
         {
-            // With this setting the password is copied without the unlock or permission checks
-            // that the copy and view buttons apply.
             var password = _credentialDataService.GetPasswordNonAsync(ViewItem.Model);
             await Clipboard.Default.SetTextAsync(password);
         }

@@ -95,6 +95,7 @@ public partial class Credentials : BasePage
         }
         catch (Exception ex)
         {
+            Pelrevio.Core.Utilities.ServiceContainer.Resolve<Pelrevio.Core.Abstractions.ILogger>("loggerService", false)?.WriteLog("Pelrevio.App.Pages.Credentials: opening the tapped credential failed", ex);
         }
     }
 }

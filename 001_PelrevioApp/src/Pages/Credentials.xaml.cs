@@ -368,8 +368,8 @@ public partial class Credentials : BasePage
         CredentialsContainer.IsVisible = false;
         IsNoAccess.IsVisible = true;
         lblNoAccessText.Text = "You do not have access to this vault.";
-        // Both toolbar items are removed here, but OnAppearing adds them back the next time the
-        // page appears.
+        // Both toolbar items are removed here, and OnAppearing leaves them out while the page
+        // shows no access.
         ToolbarItems.Remove(BtnSearch);
         ToolbarItems.Remove(BtnAdd);
     }
@@ -403,6 +403,8 @@ public partial class Credentials : BasePage
         
         UpdateNetworkStatus();
         
+        if (IsNoAccess.IsVisible)
+            return;
         if (!ToolbarItems.Contains(BtnAdd))
         {
             ToolbarItems.Add(BtnAdd);

@@ -73,7 +73,7 @@ public partial class DocumentDetail : Controls.BasePage
                     
 
                     // Name and tags entries and empty keys are never shown as detail rows.
-                    if (p.Key.ToString() == "name" || item.Key.ToString() == "" || item.Key.ToString() == "tags" || item.Value.ToString() == null)
+                    if (p.Key.ToString() == "name" || p.Key.ToString() == "" || p.Key.ToString() == "tags" || p.Value == null)
                         continue;
 
                     var docAttribute = JsonSerializer.Deserialize<DocumentAttribute>(p.Value.ToString(), _jsonSerializationOptions);

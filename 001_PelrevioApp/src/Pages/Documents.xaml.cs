@@ -169,7 +169,10 @@ public partial class Documents : BasePage
         }
         catch (Exception ex)
         {
-            Console.Write(ex.ToString());
+            // The failure is logged and the page shows its empty state.
+            _loggerService.WriteLog("Pelrevio.Documents.UpdateDocumentList()", ex);
+            EmptyList.IsVisible = lblemptylbl.IsVisible = lblHelpText.IsVisible = true;
+            lblHelpText.Text = EmptyDocumentText;
         }
     }
 

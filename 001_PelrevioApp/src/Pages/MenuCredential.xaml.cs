@@ -170,7 +170,7 @@ public partial class MenuCredential : ContentPage
         // for them.
         if (_credentialItem.URL == "") return;
 
-        if (AppSettings.URLAlwaysCopyPassword)
+        if (AppSettings.URLAlwaysCopyPassword && (IsMyVaultItem() || _permissionDataService.PasswordView))
         {
             // Copy the Credential password if the user has enabled
             ShowSuccessPopup(lblURLName, "Fetching Credential", "Copying Credential");
@@ -322,8 +322,8 @@ public partial class MenuCredential : ContentPage
         // This is not awaited, so the tap returns at once. Both fades run together on the same
         // background colour.
         Task.WhenAll(
-            targetName.ColorTo(Colors.Transparent, new Color(52F, 143F, 226F, 0.5F), c => targetName.BackgroundColor = c),
-            targetName.ColorTo(new Color(52F, 143F, 226F, 0.5F), Colors.Transparent, c => targetName.BackgroundColor = c));
+            targetName.ColorTo(Colors.Transparent, Color.FromRgba(52, 143, 226, 128), c => targetName.BackgroundColor = c),
+            targetName.ColorTo(Color.FromRgba(52, 143, 226, 128), Colors.Transparent, c => targetName.BackgroundColor = c));
     }
 
     private async void ShowSuccessPopup(Label targetName, string Message, string OrginalText)

@@ -82,8 +82,10 @@ namespace Pelrevio.App.Pages
                     if (this.BaseClient != null)
                     {
                         // Credential loading is marshalled to the main thread because sync events
-                        // may arrive on a background thread.
-                        MainThread.BeginInvokeOnMainThread(() => { InitializeCredentials(this.BaseClient.Id); });
+                        // may arrive on a background thread; the id is read now, as a reset may
+                        // clear the client before the callback runs.
+                        var baseClientId = this.BaseClient.Id;
+                        MainThread.BeginInvokeOnMainThread(() => { InitializeCredentials(baseClientId); });
                     }
                     else
                     {

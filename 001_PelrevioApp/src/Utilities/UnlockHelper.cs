@@ -77,6 +77,8 @@ namespace Pelrevio.App.Utilities
             nameof(Pelrevio) + ".UnloackHelper." + nameof(this.Unlock) + "()",
             ex
           );
+          // No dialog is there to settle the task, so the unlock counts as failed.
+          _task.TrySetResult(false);
         }
       }
       else

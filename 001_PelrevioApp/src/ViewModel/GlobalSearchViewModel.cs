@@ -98,12 +98,15 @@ namespace Pelrevio.App.ViewModel
                         // One item a call: the names come back keyed by id alone, and a credential, a client
                         // and a document may share an id.
                         var names = await _searchDataService.GetNamesByTypeAndIdsAsync(new List<(ObjectType, long)> { (detail.Type, detail.ObjectId) });
+                        // An item whose name no longer comes back (it was removed) is left out.
+                        if (!names.TryGetValue(detail.ObjectId, out var name))
+                            continue;
 
                         _searchHistoryDetails.Add(new SearchHistoryDetailViewModel
                         {
                             ObjectId = detail.ObjectId,
                             Type = type,
-                            Name = WebUtility.HtmlDecode(names[detail.ObjectId]),
+                            Name = WebUtility.HtmlDecode(name),
                             Icon = GetIconForType(type),
                             SearchDetailDate = detail.SearchDetailDate
                         });
@@ -131,10 +134,12 @@ namespace Pelrevio.App.ViewModel
                     );
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure empties the details so the caller gets an empty list. It is not
-                // logged here, and _searchHistory is not reset.
+                // Any failure is logged and empties the details so the caller gets an empty list;
+                // the history cache is dropped, so the next call loads it afresh.
+                _logger?.WriteLog("Error loading search history", ex);
+                _searchHistory = null;
                 _searchHistoryDetails = new ObservableCollection<SearchHistoryDetailViewModel>();
             }
 

@@ -46,11 +46,6 @@ namespace Pelrevio.App.Droid.Autofill
         private static readonly KeyValuePair<string, string> WithoutAuth = new KeyValuePair<string, string>("Autofill with Pelrevio", "Autofill with Pelrevio");
         private static readonly KeyValuePair<string, string> VaultIsLocked = new KeyValuePair<string, string>("Autofill with Pelrevio", "DEFAULT VALUE");
 
-        private string? _currentUrl;
-        private List<string>? _currentTags;
-        private AutofillId? _usernameNode;
-        private List<AutofillId>? _passwordAutofillIds;
-
         private ISecurityService? _securityService;
 
         private AutofillHelper? _autofillHelper;
@@ -73,6 +68,11 @@ namespace Pelrevio.App.Droid.Autofill
 
         public override async void OnFillRequest(FillRequest request, Android.OS.CancellationSignal cancellationSignal, FillCallback callback)
         {
+            // Per request, so a request that fails early or overlaps another uses only its own fields.
+            var currentUrl = "";
+            var currentTags = new List<string>();
+            AutofillId? usernameNode = null;
+            var passwordAutofillIds = new List<AutofillId>();
             try
             {
                 var prospectiveContext = request.FillContexts?.LastOrDefault();
@@ -85,35 +85,32 @@ namespace Pelrevio.App.Droid.Autofill
                 }
 
                 List<ViewNode> nodes = StructureParser.ParseStructure(context, 0);
-                _passwordAutofillIds = new List<AutofillId>();
-                _usernameNode = null;
                 foreach (ViewNode node in nodes)
                 {
                     if (StructureParser.IsValid(node))
                     {
                         if (StructureParser.IsUsername(node))
                         {
-                            _usernameNode = node.AutofillId;
+                            usernameNode = node.AutofillId;
                         }
                         else if(StructureParser.IsPassword(node))
                         {
-                            _passwordAutofillIds.Add(node.AutofillId);
+                            passwordAutofillIds.Add(node.AutofillId);
                         }
                     }
                 }
 
-                if (_passwordAutofillIds.Any() == false && _usernameNode == null)
+                if (passwordAutofillIds.Any() == false && usernameNode == null)
                 {
                     callback.OnSuccess(null);
                     return;
                 }
 
-                _currentUrl = "";
-                _currentUrl = StructureParser.GetURL(nodes, context, this);
+                currentUrl = StructureParser.GetURL(nodes, context, this);
 
-                var isApp = !_currentUrl.Contains(".");
+                var isApp = !currentUrl.Contains(".");
 
-                _currentTags = StructureParser.GetTags(nodes, context, isApp, this);
+                currentTags = StructureParser.GetTags(nodes, context, isApp, this);
 
                 if (isApp == false && AutofillHelper.Browsers.Contains(context.ActivityComponent.PackageName) == false)
                 {
@@ -121,14 +118,14 @@ namespace Pelrevio.App.Droid.Autofill
                     return;
                 }
 
-                PendingIntent? pendingIntent = _autofillHelper.CreateAutofillPageIntent(this, _currentUrl, _currentTags);
+                PendingIntent? pendingIntent = _autofillHelper.CreateAutofillPageIntent(this, currentUrl, currentTags);
 
                 // Vault is unlocked
                 if (await _securityService.IsLocked() == false)
                 {
-                    var credentials = await _autofillHelper.GetCredentialsForAutofill(_currentTags);
+                    var credentials = await _autofillHelper.GetCredentialsForAutofill(currentTags);
 
-                    FillResponse response = _autofillHelper.CreateFillResponse(pendingIntent, _usernameNode, _passwordAutofillIds, credentials);
+                    FillResponse response = _autofillHelper.CreateFillResponse(pendingIntent, usernameNode, passwordAutofillIds, credentials);
 
                     // Returns the data back android
                     callback.OnSuccess(response);
@@ -137,17 +134,23 @@ namespace Pelrevio.App.Droid.Autofill
                 }
 
                 // Vault is locked 
-                FillResponse lockedResponse = _autofillHelper.CreateFillResponseWithoutCredentials(pendingIntent, _usernameNode, _passwordAutofillIds, WithoutAuth);
+                FillResponse lockedResponse = _autofillHelper.CreateFillResponseWithoutCredentials(pendingIntent, usernameNode, passwordAutofillIds, WithoutAuth);
 
                 // Returns the data back android
                 callback.OnSuccess(lockedResponse);
             }
             catch (System.Exception ex)
             {
-                PendingIntent? pendingIntent = _autofillHelper.CreateAutofillPageIntent(this, _currentUrl, _currentTags);
+                if (passwordAutofillIds.Any() == false && usernameNode == null)
+                {
+                    callback.OnSuccess(null);
+                    return;
+                }
+
+                PendingIntent? pendingIntent = _autofillHelper.CreateAutofillPageIntent(this, currentUrl, currentTags);
 
                 //there was an issue
-                FillResponse lockedResponse = _autofillHelper.CreateFillResponseWithoutCredentials(pendingIntent, _usernameNode, _passwordAutofillIds, VaultIsLocked);
+                FillResponse lockedResponse = _autofillHelper.CreateFillResponseWithoutCredentials(pendingIntent, usernameNode, passwordAutofillIds, VaultIsLocked);
 
                 // Returns the data back android
                 callback.OnSuccess(lockedResponse);

@@ -141,6 +141,12 @@ namespace Pelrevio.App.Droid.Autofill
             }
             catch (Exception)
             {
+                // The autofill screen is closed with no result, so the request ends instead of hanging.
+                if (Microsoft.Maui.ApplicationModel.Platform.CurrentActivity is AutofillActivity autofillActivity)
+                {
+                    autofillActivity.SetResult(Android.App.Result.Canceled);
+                    autofillActivity.Finish();
+                }
             }
 
 
@@ -222,7 +228,7 @@ namespace Pelrevio.App.Droid.Autofill
                 foreach (var credential in associatedCredentials)
                 {
 
-                    if (allCredentials.Any(x => x.Id == credential.Password_Id) == false || associatedCredentials.Any(x => x.Id != credential.Id && x.Password_Id == credential.Password_Id && x.URL.Contains(credential.URL)))
+                    if (allCredentials.Any(x => x.Id == credential.Password_Id) == false || associatedCredentials.Any(x => x.IsValid && x.Id != credential.Id && x.Password_Id == credential.Password_Id && x.URL.Contains(credential.URL)))
                         realmDB.Remove(credential);
 
                 }
@@ -321,7 +327,7 @@ namespace Pelrevio.App.Droid.Autofill
             var matched = UsernameHints.Any(n => nodeHint.Contains(n.ToLower()) || nodeIdEntry.Contains(n.ToLower()));
 
             //If not matched yet, lets see if the HTML attribute value type=email is true
-            if (node.HtmlInfo != null)
+            if (node.HtmlInfo?.Attributes != null)
             {
                 foreach (var pair in node.HtmlInfo.Attributes)
                 {

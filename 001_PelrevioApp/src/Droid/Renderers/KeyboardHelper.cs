@@ -10,9 +10,10 @@ namespace Pelrevio.App.Droid.Renderers
         public void HideKeyboard()
         {
             var inputMethodManager = Android.App.Application.Context.GetSystemService(Context.InputMethodService) as InputMethodManager;
-            if (inputMethodManager != null && Android.App.Application.Context is Activity)
+            var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
+            if (inputMethodManager != null && activity != null)
             {
-                var token = (Android.App.Application.Context as Activity)?.CurrentFocus?.WindowToken;
+                var token = activity.CurrentFocus?.WindowToken;
                 inputMethodManager.HideSoftInputFromWindow(token, 0);
             }
         }

@@ -44,8 +44,12 @@ namespace Pelrevio.App.Droid.Services
         {
             try
             {
-                Java.Lang.Runtime.GetRuntime().Exec(command);
-                return true;
+                // Counts only a command that succeeds, as which does when it finds su; the process is
+                // then released.
+                var process = Java.Lang.Runtime.GetRuntime().Exec(command);
+                var succeeded = process.WaitFor() == 0;
+                process.Destroy();
+                return succeeded;
             }
             catch (Exception e)
             {

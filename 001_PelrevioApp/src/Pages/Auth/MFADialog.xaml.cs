@@ -79,10 +79,11 @@ namespace Pelrevio.App.Pages.Auth
             await Navigation.PushModalAsync(new LoadingData());
             try
             {
-                // This check runs after the loading modal was pushed, so returning here still
-                // reaches the PopModalAsync below and leaves no modal behind.
+                // This check runs after the loading modal was pushed, so that modal is popped
+                // before returning and none is left behind.
                 if (_checkingTFA)
                 {
+                    await Navigation.PopModalAsync();
                     return;
                 }
 
@@ -164,7 +165,17 @@ namespace Pelrevio.App.Pages.Auth
             });
 
             // An empty code asks the server to send a Duo push instead of checking a passcode.
-            var result = await _apiService.MFAChallenge("");
+            Pelrevio.Core.Models.Results result;
+            try
+            {
+                result = await _apiService.MFAChallenge("");
+            }
+            catch (Exception ex)
+            {
+                // A failed request counts as a failed push, so the buttons come back.
+                _loggerService.WriteLog("Failed to send the Duo push", ex);
+                result = new Pelrevio.Core.Models.Results { Success = false };
+            }
             if (result.Success)
             {
                 _isAuthenticated = true;
@@ -209,8 +220,9 @@ namespace Pelrevio.App.Pages.Auth
             }
             catch (SessionException)
             {
-                // On an expired session the user is logged out here, yet _isAuthenticated is still
-                // true, so the caller will still broadcast MFA_SUCCESS.
+                // On an expired session the user is logged out here, so the caller must not
+                // broadcast MFA_SUCCESS.
+                _isAuthenticated = false;
                 await DisplayAlert("Session Expired", "Please login again.", "OK");
 
                 var authHelper = new AuthenticationHelper(ServiceContainer.Resolve<IAuthenticationService>("authenticationService", false), _apiService, _syncService);

@@ -116,8 +116,21 @@ public partial class SSOWebPage
             _environmentService.GetDatacenter(
             _environmentService.GetCountry(_userInfo.Settings.Region));
 
-        // Get SSO login page url.
-        _ssoLoginPageUrl = await _apiService.GetSSOLoginPage(datacenter);
+        // Get SSO login page url; without one the sign-in is cancelled with an alert.
+        try
+        {
+            _ssoLoginPageUrl = await _apiService.GetSSOLoginPage(datacenter);
+        }
+        catch (Exception)
+        {
+            _ssoLoginPageUrl = null;
+        }
+        if (string.IsNullOrEmpty(_ssoLoginPageUrl))
+        {
+            await DisplayAlert("Failed to Authenticate", "The sign-in page could not be loaded.", "OK");
+            _broadcasterService.Send("SSO_LOGIN_CANCEL");
+            return;
+        }
 
         // Get Redirect URL.
         _redirectUrl = SSOHelper.GetRedirectURL(_ssoLoginPageUrl);
@@ -125,9 +138,9 @@ public partial class SSOWebPage
         // w/o this the Login email may ask MSFA for the identity provide.
         if (_userInfo.Profile.Username != null)
         {
-            // The username is appended without URL-encoding, and the base URL must already carry a
-            // query string for "&" to form a valid parameter.
-            _ssoLoginPageUrl += $"&login_hint={_userInfo.Profile.Username}";
+            // The username is URL-encoded, and the base URL must already carry a query string for
+            // "&" to form a valid parameter.
+            _ssoLoginPageUrl += $"&login_hint={Uri.EscapeDataString(_userInfo.Profile.Username)}";
         }
 
         webPage.Source = _ssoLoginPageUrl;

@@ -88,6 +88,8 @@ public partial class UnlockDialog : ContentPage
             if (await _securityService.ValidatePIN(PIN))
             {
                 await _securityService.Unlock();
+                // The caller hears first, then the broadcast closes the remaining modals.
+                _taskSource?.TrySetResult(true);
                 _broadcasterService.Send("UNLOCK_SUCCESS", null);
             }
             else
@@ -102,6 +104,7 @@ public partial class UnlockDialog : ContentPage
             // without any validation.
             await _securityService.Setup(SecurityOptions.PIN);
             await _securityService.SetPIN(PIN);
+            _taskSource?.TrySetResult(true);
             _broadcasterService.Send("UNLOCK_SUCCESS", null);
         }
         lblLoading.IsVisible = !lblLoading.IsVisible;
