@@ -127,17 +127,16 @@ namespace Pelrevio.Core
                 {
                     // Move over our old One Time Password (OTP) setting value into secure storage and remove to completely migrate over to new method of obtaining it
                     var tempOTP = CurrentSettings.Get<string>(KEY_APIKEY, "");
-                    // This write is not awaited, so the GetAsync below can run before it
-                    // completes.
-                    SecureStorage.SetAsync(KEY_APIKEY, tempOTP);
+                    // The write is waited for, so the GetAsync below reads the moved key.
+                    SecureStorage.SetAsync(KEY_APIKEY, tempOTP).Wait();
                     CurrentSettings.Remove(KEY_APIKEY);
                 }
                 // Blocks on the async read with .Result, so this getter waits on the calling
                 // thread.
                 return SecureStorage.GetAsync(KEY_APIKEY).Result;
             }
-            // Fire-and-forget write; a read right after setting may not see the new value yet.
-            set => SecureStorage.SetAsync(KEY_APIKEY, value);
+            // The write is waited for, so a read right after setting sees the new value.
+            set => SecureStorage.SetAsync(KEY_APIKEY, value).Wait();
         }
 
         /// <summary>
@@ -239,7 +238,7 @@ namespace Pelrevio.Core
         }
 
         /// <summary>
-        /// Follows the same move-to-SecureStorage path as ApiKey, with the same unawaited write
+        /// Follows the same move-to-SecureStorage path as ApiKey, with the same waited write
         /// before the blocking read.
         /// </summary>
         public static string RealmDBEncryptionKey
@@ -250,12 +249,12 @@ namespace Pelrevio.Core
                 {
                     // Move over our old RealmDB Encryption Key setting value into secure storage and remove to completely migrate over to new method of obtaining it
                     var tempRDBEK = CurrentSettings.Get<string>(KEY_REALMDB_ENCRYPTION, "");
-                    SecureStorage.SetAsync(KEY_REALMDB_ENCRYPTION, tempRDBEK);
+                    SecureStorage.SetAsync(KEY_REALMDB_ENCRYPTION, tempRDBEK).Wait();
                     CurrentSettings.Remove(KEY_REALMDB_ENCRYPTION);
                 }
                 return SecureStorage.GetAsync(KEY_REALMDB_ENCRYPTION).Result;
             }
-            set => SecureStorage.SetAsync(KEY_REALMDB_ENCRYPTION, value);
+            set => SecureStorage.SetAsync(KEY_REALMDB_ENCRYPTION, value).Wait();
         }
         
         public static bool IsLocalBox

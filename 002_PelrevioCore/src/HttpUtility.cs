@@ -78,8 +78,7 @@ namespace Pelrevio.Core
                 }
 
                 string name;
-                // A segment without '=' gets a null name, and Dictionary.Add then throws
-                // ArgumentNullException.
+                // A segment without '=' (an empty one too) gets a null name and is skipped below.
                 if (valuePosition == -1)
                 {
                     name = null;
@@ -103,9 +102,9 @@ namespace Pelrevio.Core
 
                 string value = WebUtility.UrlDecode(decoded.Substring(valuePosition, valueEnd - valuePosition));
 
-                // Add throws on a repeated name, so "a=1&a=2" fails instead of keeping either
-                // value.
-                result.Add(name, value);
+                // A repeated name keeps its last value, so "a=1&a=2" gives a→2.
+                if (name != null)
+                    result[name] = value;
                 if (namePosition == -1)
                     break;
             }

@@ -91,8 +91,10 @@ public class DocumentFolderView
             // back to the default of 0.
             long DocTypeId = DocumentConstants.DocumentTypes.FirstOrDefault(x => x.Value.Contains(DocumentItem.Type)).Key;
             TemplateType docType = ServiceContainer.Resolve<IDocumentDataService>("documentDataService", false).GetTemplateTypes().Find((x) => x.Id == DocTypeId);
-            // Icon must hold exactly one character, because char.Parse throws otherwise. The
-            // template type must also have been found.
+            // A type that is not known, or not cached, shows no icon.
+            if (docType == null)
+                return ' ';
+            // Icon must hold exactly one character, because char.Parse throws otherwise.
             return char.Parse(docType.Icon);
         }
     }

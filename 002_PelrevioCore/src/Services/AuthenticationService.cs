@@ -20,12 +20,12 @@ namespace Pelrevio.Core.Services
         }
 
         /// <summary>
-        /// SetUser is not awaited, so the account may not be stored yet when this returns, and its
-        /// exceptions are not observed. The result is always NoneOrFailed.
+        /// The account is stored before this returns, and SetUser's errors reach the caller. No
+        /// sign-in is made here, so the result is always NoneOrFailed.
         /// </summary>
         public async Task<LoginStatus> Init(string username, string password, string passphrase, string country, AccountType accountType, bool rememberMe)
         {
-            SetUser(username, password, passphrase, country, accountType, rememberMe);
+            await SetUser(username, password, passphrase, country, accountType, rememberMe);
             return LoginStatus.NoneOrFailed;
         }
 

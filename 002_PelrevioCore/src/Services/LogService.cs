@@ -91,7 +91,8 @@ namespace Pelrevio.Core.Services
             if (value.InnerException != null)
             {
                 writer.WritePropertyName("InnerException");
-                System.Text.Json.JsonSerializer.Serialize(writer, value.InnerException, options);
+                // Written by this converter too, whatever converters the options hold.
+                Write(writer, value.InnerException, options);
             }
 
             writer.WriteEndObject();

@@ -119,8 +119,7 @@ namespace Pelrevio.Core.Services
             }
             else // Defaults to the US
             {
-                // Not awaited, so the region change may still be pending when the event is sent.
-                environmentService.SetRegionAsync(Enums.Region.US);
+                // Only the event is sent to the US datacenter; the region the user chose stays.
                 logEvent.Datacenter = environmentService.GetDatacenter(Models.Data.EnvironmentUrlData.DefaultUS.Name);
             }
 

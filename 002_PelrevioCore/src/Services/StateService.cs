@@ -161,7 +161,8 @@ namespace Pelrevio.Core.Services
 
         public async Task SetPassphraseAsync(string value)
         {
-            var account = await GetAccountTokensAsync();
+            // Saving copies the tokens into the state, so a new object serves when none exists yet.
+            var account = await GetAccountTokensAsync() ?? new AccountTokens();
             account.Passphrase = value;
             await SaveAccountAsync(account);
         }

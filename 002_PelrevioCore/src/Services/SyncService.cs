@@ -106,8 +106,8 @@ namespace Pelrevio.Core.Services
 
         public CancellationToken SyncCancellationToken
         {
-            // Throws until CancelOnSync has been created by a sync or a broadcast message.
-            get { return CancelOnSync.Token; }
+            // Before any sync or broadcast message has made CancelOnSync, no sync can be cancelled.
+            get { return CancelOnSync?.Token ?? CancellationToken.None; }
         }
 
         /// <summary>
@@ -176,6 +176,7 @@ namespace Pelrevio.Core.Services
                     _folderDataService.Reset(),
                     _credentialTypeDataService.Reset(),
                     _permissionDataService.Reset(),
+                    _organizationBrandingDataService.Reset(),
                     _autofillDataService.Reset(),
                     _documentDataService.Reset(),
                     _searchDataService.Reset(),
@@ -248,6 +249,12 @@ namespace Pelrevio.Core.Services
                 _broadcasterService.Send("SYNC_COMPLETED");
                 ResetDataServices();
             }
+            catch (Exception)
+            {
+                // Listeners still hear that the sync ended; the caller gets the error.
+                _broadcasterService.Send("SYNC_COMPLETED");
+                throw;
+            }
         }
 
         /// <summary>
@@ -263,9 +270,9 @@ namespace Pelrevio.Core.Services
         {
             try
             {
-                // A new source is made for every message, so on disconnect this cancels only the
-                // new source and not the one a running sync is using.
-                CancelOnSync = new CancellationTokenSource();
+                // A source is made only when none exists yet, so on disconnect this cancels the one
+                // a running sync is using.
+                CancelOnSync ??= new CancellationTokenSource();
 
                 switch (message.Command)
                 {

@@ -55,9 +55,9 @@ public abstract class BaseDataService
                 {
                     realmDB.Remove(item as RealmObject);
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    _loggerService?.WriteLog("Failed to remove a deleted item", ex);
                 }
             }
         });

@@ -63,8 +63,6 @@ public class ClientDataService : BaseDataService<Client>, IClientDataService
     /// </summary>
     public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
-        _cancellationToken = cancellationToken;
-
         // The call is synchronous, so it runs on the thread pool to keep a calling UI thread free.
         var clients = await Task.Run(() => _api.GetListOfClients(null, cancellationToken), cancellationToken);
 

@@ -226,8 +226,6 @@ public class CredentialDataService : BaseDataService<Credential>, ICredentialDat
     /// </summary>
     public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
-        _cancellationToken = cancellationToken;
-
         // The call is synchronous, so it runs on the thread pool to keep a calling UI thread free.
         var clientCredentials = await Task.Run(() => _api.GetListOfClientWithPasswords(cancellationToken), cancellationToken);
 

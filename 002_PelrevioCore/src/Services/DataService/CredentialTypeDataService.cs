@@ -64,8 +64,6 @@ public class CredentialTypeDataService : BaseDataService<CredentialType>
     /// </summary>
     public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
-        _cancellationToken = cancellationToken;
-
         // The call is synchronous, so it runs on the thread pool to keep a calling UI thread free.
         var typeList = await Task.Run(() => _api.GetCredentialTypes(), cancellationToken);
 

@@ -103,8 +103,6 @@ public class FolderDataService : BaseDataService<Folder>
     /// </summary>
     public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
-        _cancellationToken = cancellationToken;
-
         // The call is synchronous, so it runs on the thread pool to keep a calling UI thread free.
         var folderList = await Task.Run(() => _api.GetOrgFolders(), cancellationToken);
 

@@ -89,8 +89,6 @@ public class LogoDataService : BaseDataService<Logo>, ILogoDataService
     /// </summary>
     public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
-        _cancellationToken = cancellationToken;
-
         var branding = AppSettings.OrganizationBranding;
 
         // Without stored branding nothing is known about the logo, so the current one is kept.

@@ -61,8 +61,6 @@ public class PermissionDataService : BaseDataService<Permission>, IPermissionDat
     /// </summary>
     public override async Task SyncFromApi(CancellationToken cancellationToken)
     {
-        _cancellationToken = cancellationToken;
-
         // The call is synchronous, so it runs on the thread pool to keep a calling UI thread free.
         var permissionList = await Task.Run(() => _api.GetPermissions(), cancellationToken);
 

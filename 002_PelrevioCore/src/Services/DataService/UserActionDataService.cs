@@ -33,7 +33,7 @@ public class UserActionDataService : BaseDataService, IDataService<UserAction>
     /// </summary>
     public async Task Reset()
     {
-        var realmDB = GetRealmDB();
+        using var realmDB = GetRealmDB();
         await realmDB.WriteAsync(() =>
         {
             realmDB.RemoveAll<UserAction>();
@@ -148,10 +148,11 @@ public class UserActionDataService : BaseDataService, IDataService<UserAction>
         await _syncLock.WaitAsync(cancellationToken);
         try
         {
-            // Later Add writes pick up this token, so cancelling a sync can also cancel them.
+            // Add writes made during this sync pick up its token, so cancelling the sync also
+            // cancels them; the finally below frees later writes from it.
             _cancellationToken = cancellationToken;
             
-            var realmDB = GetRealmDB();
+            using var realmDB = GetRealmDB();
             var unloggedActions = realmDB.All<UserAction>().ToList();
             if (unloggedActions.Count == 0)
                 return;
@@ -182,6 +183,7 @@ public class UserActionDataService : BaseDataService, IDataService<UserAction>
         }
         finally
         {
+            _cancellationToken = default;
             _syncLock.Release();
         }
     }

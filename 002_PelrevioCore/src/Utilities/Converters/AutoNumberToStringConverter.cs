@@ -20,7 +20,7 @@ namespace Pelrevio.Core.Utilities.Converters
             {
                 if (!reader.TryGetInt64(out long l))
                 {
-                    return reader.GetDouble().ToString();
+                    return reader.GetDouble().ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
                 return l.ToString();
             }

@@ -64,7 +64,9 @@ namespace Pelrevio.Core.Utilities.Legacy
 			foreach (var association in associations)
 			{
 				var credential = credentials.FirstOrDefault(x => x.Id == association.Password_Id);
-				associationsCredentials.Add(credential);
+				// An association whose credential is gone adds nothing.
+				if (credential != null)
+					associationsCredentials.Add(credential);
 			}
 
 			return associationsCredentials.Concat(tagsCredentials).ToList();

@@ -37,18 +37,18 @@ namespace Pelrevio.Core.Utilities.Legacy
 			}
 			catch (UriFormatException)
 			{
-				await _credentialDataService.WriteAsync(() =>
-				{
-					// The URL is malformed, so we append 'http://' at the start of the URL.
-					_credential.URL = "http://" + _credential.URL;
-					_credential.Realm?.Add(_credential, true);
-					_credential.Realm?.Refresh();
-				});
-
-				// We need to try opening the URL again. Now it should be correctly formatted.
+				// The URL is malformed, so we try it again with 'http://' at the start, and store that
+				// only once it opens.
+				var url = "http://" + _credential.URL;
 				try
 				{
-					await Launcher.OpenAsync(new Uri(_credential.URL));
+					await Launcher.OpenAsync(new Uri(url));
+					await _credentialDataService.WriteAsync(() =>
+					{
+						_credential.URL = url;
+						_credential.Realm?.Add(_credential, true);
+						_credential.Realm?.Refresh();
+					});
 				}
 				catch (Exception e)
 				{

@@ -13,12 +13,18 @@ namespace Pelrevio.Core.Utilities.Legacy
                 return "";
             }
 
-            if (!url.Contains("https://") && !url.Contains("http://"))
+            if (!url.Contains("https://", StringComparison.OrdinalIgnoreCase) && !url.Contains("http://", StringComparison.OrdinalIgnoreCase))
             {
                 url = url.Insert(0, "https://");
             }
 
-            var authority = new Uri(url).Authority;
+            // Text that is no address (spaces, invalid host characters) has no domain.
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+            {
+                return "";
+            }
+
+            var authority = uri.Authority;
 
             if (authority.Contains("www."))
             {
