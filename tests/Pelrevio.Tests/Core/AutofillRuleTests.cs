@@ -17,6 +17,7 @@ public class AutofillRuleTests
         Assert.Equal("vendor.example", RootDomain.Get("portal.vendor.example"));
         Assert.Equal("example.co.uk", RootDomain.Get("https://www.login.example.co.uk/sign-in"));
         Assert.Equal("", RootDomain.Get(null));
+        Assert.Equal("", RootDomain.Get("vendor portal login"));
     }
 
     [Fact]
@@ -34,6 +35,7 @@ public class AutofillRuleTests
             realm.Add(new AutofillAssociation { Id = 2, Password_Id = 3, URL = "vendorportal", TimesUsed = 4 });
             realm.Add(new AutofillAssociation { Id = 3, Password_Id = 1, URL = "vendorportal", TimesUsed = 2 });
             realm.Add(new AutofillAssociation { Id = 4, Password_Id = 2, URL = "globexmail", TimesUsed = 9 });
+            realm.Add(new AutofillAssociation { Id = 5, Password_Id = 99, URL = "vendorportal", TimesUsed = 3 });
         });
         var helper = new AutofillHelper(new AutofillDataService(database, null, new Logger()),
             new CredentialDataService(database, null, new Logger(), null, null));
@@ -48,8 +50,6 @@ public class AutofillRuleTests
     {
         TestDevice.Install();
         var realm = RealmDBFactory.GetInstance();
-        // The database's key reaches secure storage without waiting, as on the phone.
-        SpinWait.SpinUntil(() => !string.IsNullOrEmpty(Pelrevio.Core.AppSettings.RealmDBEncryptionKey), 2000);
         realm.Write(() =>
         {
             realm.Add(new Credential { Id = 1 });
@@ -57,10 +57,13 @@ public class AutofillRuleTests
             realm.Add(new AutofillAssociation { Id = 2, Password_Id = 1, URL = "vendorportal" });
             realm.Add(new AutofillAssociation { Id = 3, Password_Id = 9, URL = "forum" });
             realm.Add(new AutofillAssociation { Id = 4, Password_Id = 1, URL = "forum" });
+            realm.Add(new AutofillAssociation { Id = 5, Password_Id = 1, URL = "wiki" });
+            realm.Add(new AutofillAssociation { Id = 6, Password_Id = 1, URL = "wiki" });
         });
 
         new DeviceAction_Android().SyncAutofillAssociations();
 
-        Assert.Equal(new long[] { 2, 4 }, realm.All<AutofillAssociation>().Select(a => a.Id).OrderBy(id => id));
+        // Of two equal associations one stays.
+        Assert.Equal(new long[] { 2, 4, 6 }, realm.All<AutofillAssociation>().Select(a => a.Id).OrderBy(id => id));
     }
 }

@@ -38,6 +38,12 @@ public class DataServiceTests
         await service.Reset();
         Assert.Empty(service.All());
         Assert.Single(realm.All<SearchHistory>());
+
+        // A cancelled sync does not cancel the actions stored after it.
+        var sync = new CancellationTokenSource();
+        await service.SyncFromApi(sync.Token);
+        sync.Cancel();
+        Assert.NotNull(await service.Add(new UserAction { ItemId = 6, ItemType = "Credential", Action = "View", ActionDate = at }));
     }
 
     [Fact]
@@ -58,8 +64,6 @@ public class DataServiceTests
         TestDevice.Install();
         var first = RealmDBFactory.GetInstance();
         first.Write(() => first.Add(new Client { Id = 1, Name = "Acme" }));
-        // The key is written to secure storage without waiting, as on the phone.
-        SpinWait.SpinUntil(() => !string.IsNullOrEmpty(AppSettings.RealmDBEncryptionKey), 2000);
         var key = AppSettings.RealmDBEncryptionKey;
 
         Assert.Equal(64, Convert.FromBase64String(key).Length);
@@ -68,7 +72,6 @@ public class DataServiceTests
 
         RealmDBFactory.ResetDatabase();
 
-        SpinWait.SpinUntil(() => AppSettings.RealmDBEncryptionKey != key, 2000);
         Assert.NotEqual(key, AppSettings.RealmDBEncryptionKey);
         Assert.Null(RealmDBFactory.GetInstance().Find<Client>(1));
     }

@@ -1,4 +1,5 @@
 using Pelrevio.App.ViewModel;
+using Pelrevio.Core.Abstractions.DataService;
 using Pelrevio.Core.Models;
 using Pelrevio.Core.Services;
 using Pelrevio.Core.Services.DataService;
@@ -52,6 +53,15 @@ public class DocumentSearchRuleTests
     }
 
     [Fact]
+    public void ADocumentOfATypeWithNoTemplateShowsNoIcon()
+    {
+        var (search, realm) = NewSearch();
+        ServiceContainer.Register("documentDataService", new DocumentDataService(new RealmDatabaseService(realm), null, new Logger()));
+
+        Assert.Equal(' ', new DocumentFolderView(new APIDocument { Id = 9, Type = "spreadsheet" }).TypeIcon);
+    }
+
+    [Fact]
     public void DocumentsAreAskedForTwentyAPageAndFoldersAllAtOnceWhenSaving()
     {
         var query = ApiHelper.GetDocumentParameters(4, 30, 0, 2);
@@ -102,5 +112,21 @@ public class DocumentSearchRuleTests
 
         Assert.Equal(new[] { "mail", "admin", "acme", "t4", "t3" }, viewModel.SearchHistory.Select(x => x.SearchTerm));
         Assert.Equal(new[] { "Credential Mail Admin", "Client Acme" }, items.Select(x => $"{x.Type} {x.Name}"));
+    }
+
+    [Fact]
+    public async Task AHistoryThatFailedToLoadIsLoadedAgain()
+    {
+        var (search, _) = NewSearch();
+        await search.SaveSearchDataAsync("mail", new List<ISearchable> { new Credential { Id = 4, Description = "Mail Admin" } });
+        var failures = 1;
+        var flaky = SyncRuleTests.Fake<ISearchDataService>((m, a) => m.Name == "GetSearchHistoryAsync" && failures-- > 0
+            ? throw new InvalidOperationException("storage busy")
+            : m.Invoke(search, a));
+        var viewModel = new GlobalSearchViewModel(flaky, new Logger());
+
+        Assert.Empty(await viewModel.LoadSearchHistoryAsync());
+        await viewModel.LoadSearchHistoryAsync(true);
+        Assert.Equal("mail", viewModel.SearchHistory.Single().SearchTerm);
     }
 }

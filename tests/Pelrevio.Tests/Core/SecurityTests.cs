@@ -42,6 +42,16 @@ public class SecurityTests
     }
 
     [Fact]
+    public async Task APassphraseIsKeptBeforeAnyTokensAre()
+    {
+        var state = NewState();
+
+        await state.SetPassphraseAsync("NWIT-7731");
+
+        Assert.Equal("NWIT-7731", await state.GetPassphraseAsync());
+    }
+
+    [Fact]
     public async Task OnlyTheStoredPinOfAPinUserIsValid()
     {
         var security = new SecurityService(NewState());

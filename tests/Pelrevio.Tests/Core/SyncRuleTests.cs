@@ -1,5 +1,9 @@
 using System.Reflection;
+using Pelrevio.App.Services;
 using Pelrevio.Core.Abstractions;
+using Pelrevio.Core.Abstractions.DataService;
+using Pelrevio.Core.Models.Legacy;
+using Pelrevio.Core.Utilities;
 using Pelrevio.Core.Models;
 using Pelrevio.Core.Models.ApiV2;
 using Pelrevio.Core.Services;
@@ -16,6 +20,52 @@ public class SyncRuleTests
     {
         public readonly Dictionary<string, object> Answers = new();
         protected override object Invoke(MethodInfo method, object[] args) => Answers[method.Name];
+    }
+
+    /// <summary>Any other service: each call answers what On gives, or a finished task (a default value for other
+    /// types).</summary>
+    public class FakeService : DispatchProxy
+    {
+        public Func<MethodInfo, object[], object> On = (_, _) => null;
+        protected override object Invoke(MethodInfo method, object[] args) => On(method, args)
+            ?? (method.ReturnType == typeof(Task) ? Task.CompletedTask : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null);
+    }
+
+    public static T Fake<T>(Func<MethodInfo, object[], object> on = null)
+    {
+        var fake = DispatchProxy.Create<T, FakeService>();
+        if (on != null)
+            ((FakeService)(object)fake).On = on;
+        return fake;
+    }
+
+    /// <summary>A sync over fakes, the network up, with the credential service's sync given; the broadcaster is real.</summary>
+    private static (SyncService, BroadcasterService) NewSync(Func<CancellationToken, Task> credentialSync)
+    {
+        var broadcaster = new BroadcasterService(new Logger());
+        ServiceContainer.Register("deviceAction", Fake<IDeviceAction>());
+        var sync = new SyncService(Fake<IEnvironmentService>((m, _) => m.Name == "get_IsNetworkAvailable" ? true : null), Fake<IApiService>(),
+            Fake<IClientDataService>(), Fake<IDataService<Credential>>((m, a) => m.Name == "SyncFromApi" ? credentialSync((CancellationToken)a[0]) : null),
+            Fake<IDataService<CredentialType>>(), Fake<IDataService<Folder>>(), Fake<IDataService<Logo>>(), Fake<IDataService<OrganizationBranding>>(),
+            Fake<IDataService<UserAction>>(), Fake<IPermissionDataService>(), Fake<IAutofillDataService>(), Fake<IDocumentDataService>(),
+            Fake<ISearchDataService>(), broadcaster, new Logger());
+        return (sync, broadcaster);
+    }
+
+    [Fact]
+    public async Task ADisconnectCancelsTheRunningSyncAndAFailedSyncStillSaysItEnded()
+    {
+        var (sync, broadcaster) = NewSync(token => Task.Delay(Timeout.Infinite, token));
+        Assert.False(sync.SyncCancellationToken.IsCancellationRequested);
+        var running = sync.SyncDatabaseAsync();
+        broadcaster.Send("NETWORK_DISCONNECTED");
+        await running.WaitAsync(TimeSpan.FromSeconds(10));
+
+        (sync, broadcaster) = NewSync(_ => throw new InvalidOperationException("server down"));
+        var completed = new TaskCompletionSource();
+        broadcaster.Subscribe("test", m => { if (m.Command == "SYNC_COMPLETED") completed.TrySetResult(); });
+        await Assert.ThrowsAsync<InvalidOperationException>(sync.SyncDatabaseAsync);
+        await completed.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     private static (RealmDatabaseService, IApiService, FakeApi) Setup()
