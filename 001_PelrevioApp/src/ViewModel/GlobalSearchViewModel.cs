@@ -98,15 +98,12 @@ namespace Pelrevio.App.ViewModel
                         // One item a call: the names come back keyed by id alone, and a credential, a client
                         // and a document may share an id.
                         var names = await _searchDataService.GetNamesByTypeAndIdsAsync(new List<(ObjectType, long)> { (detail.Type, detail.ObjectId) });
-                        // An item whose name no longer comes back (it was removed) is left out.
-                        if (!names.TryGetValue(detail.ObjectId, out var name))
-                            continue;
 
                         _searchHistoryDetails.Add(new SearchHistoryDetailViewModel
                         {
                             ObjectId = detail.ObjectId,
                             Type = type,
-                            Name = WebUtility.HtmlDecode(name),
+                            Name = WebUtility.HtmlDecode(names[detail.ObjectId]),
                             Icon = GetIconForType(type),
                             SearchDetailDate = detail.SearchDetailDate
                         });
