@@ -77,11 +77,9 @@ public partial class AddEditCredential : BasePage
         }
         else if (totpElement.HasChanges() && !HandleTOTP(id.ToString()))
         {
+            // The toggles below restore the button and the label for this path too.
             lblStatus.Text = "Credential saved but failed to update TOTP Code";
-            lblLoading.IsVisible = !lblLoading.IsVisible;
-            btnSave.IsVisible = !btnSave.IsVisible;
             lblStatus.IsVisible = true;
-            return;
         }
         UpdateUI();
         lblLoading.IsVisible = !lblLoading.IsVisible;
@@ -90,7 +88,7 @@ public partial class AddEditCredential : BasePage
 
     private void tbxPassword_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (!string.IsNullOrWhiteSpace(e.NewTextValue))
+        if (e.NewTextValue != "" || string.IsNullOrWhiteSpace(e.NewTextValue))
             Credential.Password = e.NewTextValue;
     }
 
