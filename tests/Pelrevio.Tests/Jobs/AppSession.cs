@@ -120,11 +120,12 @@ public sealed class AppSession : IAsyncDisposable
         return WaitFor("== MyVault");
     }
 
-    /// <summary>Takes the backend down and starts it again on the same ports, its data read from the seed again.</summary>
-    public async Task RestartServerAsync()
+    /// <summary>Takes the backend down and starts it again on the same ports, its data read from the seed again;
+    /// without the Atom, the app's Atom port stays closed.</summary>
+    public async Task RestartServerAsync(bool withAtom = true)
     {
         await Server.DisposeAsync();
-        Server = await BackendServer.StartAsync(BasePort, AtomPort);
+        Server = await BackendServer.StartAsync(BasePort, withAtom ? AtomPort : FreePort());
     }
 
     public async ValueTask DisposeAsync()

@@ -56,6 +56,22 @@ public class CredentialTests
     }
 
     [Fact]
+    public async Task LaunchingASiteCopiesThePasswordOnlyForWhoMayViewIt()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Server.Edit(d => d.Users.Single(u => u.Id == 2).PermissionIds.RemoveAll(id => id is 10 or 13));
+        app.SignInAsBob();
+        app.Do("tap Settings");
+        app.Do("toggle switchURLAlwaysCopyPassword");
+        app.Do("tap Company Vault");
+        app.Tap("Shared Accounts");
+        app.Tap("Vendor Portal");
+
+        Assert.Contains("opened: https://portal.vendor.example", app.Do("tap btnLaunchWebsite"));
+        Assert.NotEqual("Supp0rt#NW", Clipboard(app));
+    }
+
+    [Fact]
     public async Task EditSavesBackToTheDetailAndRemovesTheTotp()
     {
         await using var app = await OpenFirewall();

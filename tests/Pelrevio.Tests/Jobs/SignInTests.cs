@@ -24,6 +24,8 @@ public class SignInTests
         var screen = app.SignIn("bob@northwind.example", "Bob#Vault2");
 
         app.WaitFor("Choose Unlock Method");
+        // The launched activity took the app's theme.
+        Assert.Equal(Pelrevio.App.Resource.Style.MainTheme, Pelrevio.App.Droid.MainActivity.CurrentActivity.ThemeResId);
     }
 
     [Fact]
@@ -43,6 +45,25 @@ public class SignInTests
         app.Do("tap btnOK");
 
         app.WaitFor("Choose Unlock Method");
+    }
+
+    [Fact]
+    public async Task AFailedDuoPushCanBeSentAgain()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Server.Edit(d => d.Users.Single(u => u.Id == 2).MfaMethod = "duo");
+        OpenSignInForm(app);
+        app.SignIn("bob@northwind.example", "Bob#Vault2");
+        app.WaitFor("btnDuoPush");
+
+        app.Do("net off");
+        app.DoAndWaitFor("tap btnDuoPush", "Duo Push Failed");
+        app.Do("answer Ok");
+        app.Do("net on");
+        app.Do("tap btnDuoPush");
+
+        app.WaitFor("Choose Unlock Method");
+        Assert.Empty(app.Phone.Crashes);
     }
 
     [Fact]

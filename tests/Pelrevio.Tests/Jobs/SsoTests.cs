@@ -11,6 +11,12 @@ public class SsoTests
     /// <summary>From the sign-in choice through the datacenter selector (Local) to the SSO web page.</summary>
     private static string OpenSsoPage(AppSession app, string username)
     {
+        SubmitDatacenter(app, username);
+        return app.WaitFor("field password");
+    }
+
+    private static void SubmitDatacenter(AppSession app, string username)
+    {
         app.WaitFor("== LoginChoiceDialog");
         app.Do("tap Branovik SSO");
         app.Do($"type tbxUsername {username}");
@@ -19,7 +25,19 @@ public class SsoTests
             app.Do("tap Country:");
         app.Do("pick ddlCountry Local");
         app.Do("tap btnLogin");
-        return app.WaitFor("field password");
+    }
+
+    [Fact]
+    public async Task AnSsoPageThatCannotBeFetchedIsReported()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.RestartServerAsync(withAtom: false);
+
+        SubmitDatacenter(app, "bob@northwind.example");
+
+        app.WaitFor("The sign-in page could not be loaded.");
+        app.Do("answer OK");
+        Assert.Empty(app.Phone.Crashes);
     }
 
     [Fact]

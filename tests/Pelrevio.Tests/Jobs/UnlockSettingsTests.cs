@@ -49,7 +49,7 @@ public class UnlockSettingsTests
         app.WaitFor("== MyVault");
 
         app.Do("sleep");
-        app.Do("resume");
+        Assert.DoesNotContain("keeps starting itself", app.Do("resume"));
         EnterPin(app, "1111");
         app.WaitFor("Incorrect PIN");
         app.Do("answer OK");

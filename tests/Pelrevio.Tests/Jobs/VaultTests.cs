@@ -54,6 +54,22 @@ public class VaultTests
             companyVault = app.Do("tap Company Vault");
         }
         Assert.Equal(new[] { "Shared Accounts | ...", "sa | Billing Database | ..." }, Rows(companyVault));
+        // Back on the vault he may not open, no Add or Search is offered.
+        Assert.DoesNotContain("toolbar BtnAdd", app.Do("tap My Vault"));
+    }
+
+    [Fact]
+    public async Task AddOnTheClientsTabOpensTheFormWithoutAPersonalVault()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Server.Edit(d => d.Clients.RemoveAll(c => c.Id == 1));
+        app.SignInAsAlice();
+        app.WaitFor("tab: Clients");
+        app.Do("tap Clients");
+        app.WaitFor("Acme Corporation");
+
+        app.DoAndWaitFor("tap add.png", "== AddEditCredential");
+        Assert.Empty(app.Phone.Crashes);
     }
 
     [Fact]
