@@ -136,7 +136,13 @@ public class CredentialTests
         Assert.Contains("cmbClient: \"Company Vault\"", app.Do("toggle cbxIsVault"));
         Assert.Contains("cmbClient: \"My Vault\"", app.Do("toggle cbxIsVault"));
 
-        string Random() => Regex.Match(app.Do("tap btnRandomize") + app.Do("tap toglButton"), "tbxPassword: \"(.{16})\"\n").Groups[1].Value;
+        // A generated password arrives from the server masked (the reply may come after the tap settles); the eye shows it.
+        string Random()
+        {
+            app.Do("tap btnRandomize");
+            app.WaitFor("tbxPassword: \"****************\" (password)");
+            return Regex.Match(app.Do("tap toglButton"), "tbxPassword: \"(.{16})\"\n").Groups[1].Value;
+        }
         var first = Random();
         var password = Random();
         Assert.NotEqual(first, password);
