@@ -80,9 +80,9 @@ public class CredentialTests
         app.Do("type tbxDescription Edge Firewall & VPN");
         app.Do("tap lblDeleteTOTP");
         app.Do("answer Remove TOTP");
-        var screen = app.Do("tap btnSave");
+        // Saving and removing the TOTP are two requests; the detail shows once both are answered.
+        var screen = app.DoAndWaitFor("tap btnSave", "label: Edge Firewall & VPN");
 
-        Assert.Contains("label: Edge Firewall & VPN", screen);
         Assert.DoesNotContain("totpCode", screen);
         var stored = app.Server.Data.Credentials.Single(c => c.Id == 3);
         Assert.Equal(("Edge Firewall &amp; VPN", null, "F1rew@ll#Acme"), (stored.Description, stored.TotpSecret, stored.Password));
@@ -159,7 +159,7 @@ public class CredentialTests
         Assert.Contains("cmbCredentialType: \"Shop\"", app.Do("tap btnSave"));
         app.Do("tap lblAddTOTP");
         app.Do("type entryAddTOTP JBSWY3DPEHPK3PXP");
-        Assert.Contains("== MyVault", app.Do("tap btnSave"));
+        app.DoAndWaitFor("tap btnSave", "== MyVault");
 
         var data = app.Server.Data;
         var saved = data.Credentials.Single(c => c.Username == "alice.web");

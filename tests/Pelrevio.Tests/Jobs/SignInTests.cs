@@ -60,7 +60,14 @@ public class SignInTests
         app.DoAndWaitFor("tap btnDuoPush", "Duo Push Failed");
         app.Do("answer Ok");
         app.Do("net on");
-        app.Do("tap btnDuoPush");
+        // The app hears that the network is back a moment later; until then a push fails the same way.
+        var screen = app.Do("tap btnDuoPush");
+        for (var i = 0; i < 10 && screen.Contains("Duo Push Failed"); i++)
+        {
+            app.Do("answer Ok");
+            app.Do("wait 1");
+            screen = app.Do("tap btnDuoPush");
+        }
 
         app.WaitFor("Choose Unlock Method");
         Assert.Empty(app.Phone.Crashes);
