@@ -23,6 +23,8 @@ public class CredentialRuleTests
     {
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
+        // Add offers the folder choice once her permissions have synced.
+        app.WaitFor("Personal");
         app.Do("tap BtnAdd");
         app.Do("answer Credential");
         string Save() => Regex.Match(app.Do("tap btnSave"), "lblStatus: (.*)").Groups[1].Value;
