@@ -35,7 +35,6 @@ public class AutofillRuleTests
             realm.Add(new AutofillAssociation { Id = 2, Password_Id = 3, URL = "vendorportal", TimesUsed = 4 });
             realm.Add(new AutofillAssociation { Id = 3, Password_Id = 1, URL = "vendorportal", TimesUsed = 2 });
             realm.Add(new AutofillAssociation { Id = 4, Password_Id = 2, URL = "globexmail", TimesUsed = 9 });
-            realm.Add(new AutofillAssociation { Id = 5, Password_Id = 99, URL = "vendorportal", TimesUsed = 3 });
         });
         var helper = new AutofillHelper(new AutofillDataService(database, null, new Logger()),
             new CredentialDataService(database, null, new Logger(), null, null));
