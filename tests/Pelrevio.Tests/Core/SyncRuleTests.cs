@@ -15,14 +15,7 @@ namespace Pelrevio.Tests.Core;
 
 public class SyncRuleTests
 {
-    /// <summary>The server as the data services see it: each member answers what the test last put under its name.</summary>
-    public class FakeApi : DispatchProxy
-    {
-        public readonly Dictionary<string, object> Answers = new();
-        protected override object Invoke(MethodInfo method, object[] args) => Answers[method.Name];
-    }
-
-    /// <summary>Any other service: each call answers what On gives, or a finished task (a default value for other
+    /// <summary>A service as the code under test sees it: each call answers what On gives, or a finished task (a default value for other
     /// types).</summary>
     public class FakeService : DispatchProxy
     {
@@ -68,11 +61,13 @@ public class SyncRuleTests
         await completed.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
-    private static (RealmDatabaseService, IApiService, FakeApi) Setup()
+    /// <summary>The server as the data services see it: each member answers what the test last put under its name.</summary>
+    private static (RealmDatabaseService, IApiService, Dictionary<string, object>) Setup()
     {
         TestDevice.Install();
-        var api = DispatchProxy.Create<IApiService, FakeApi>();
-        return (new RealmDatabaseService(Realm.GetInstance(new RealmConfiguration("sync.realm"))), api, (FakeApi)(object)api);
+        var answers = new Dictionary<string, object>();
+        var api = Fake<IApiService>((method, _) => answers[method.Name]);
+        return (new RealmDatabaseService(Realm.GetInstance(new RealmConfiguration("sync.realm"))), api, answers);
     }
 
     [Fact]
@@ -81,7 +76,7 @@ public class SyncRuleTests
         var (database, api, server) = Setup();
         var service = new CredentialDataService(database, api, new Logger(), null, null);
 
-        server.Answers["GetListOfClientWithPasswords"] = new List<List<Credential>>
+        server["GetListOfClientWithPasswords"] = new List<List<Credential>>
         {
             new() { new Credential { Id = 1, Client_Id = 4, Password = "secret" } },
             new() { new Credential { Id = 2, Client_Id = 5 } },
@@ -89,11 +84,11 @@ public class SyncRuleTests
         await service.SyncFromApi(CancellationToken.None);
         Assert.Null(service.Find(1).Password);
 
-        server.Answers["GetListOfClientWithPasswords"] = new List<List<Credential>> { new() { new Credential { Id = 1, Client_Id = 4 } } };
+        server["GetListOfClientWithPasswords"] = new List<List<Credential>> { new() { new Credential { Id = 1, Client_Id = 4 } } };
         await service.SyncFromApi(CancellationToken.None);
         Assert.Equal(new long[] { 1 }, service.All().Select(c => c.Id));
 
-        server.Answers["GetListOfClientWithPasswords"] = null;
+        server["GetListOfClientWithPasswords"] = null;
         await service.SyncFromApi(CancellationToken.None);
         Assert.Single(service.All());
     }
@@ -106,7 +101,7 @@ public class SyncRuleTests
         var realm = (Realm)database.GetConnection();
         await realm.WriteAsync(() => realm.Add(new Folder { Id = 101, Client_Id = 4, Name = "Procedures", Type = "article" }));
 
-        server.Answers["GetOrgFolders"] = new APIV2FolderList { data = new Data { folders = new List<Folder>
+        server["GetOrgFolders"] = new APIV2FolderList { data = new Data { folders = new List<Folder>
         {
             new() { Id = 1, Client_Id = 4, Parent_Id = 0, Name = "Network" },
             new() { Id = 2, Client_Id = 4, Parent_Id = 1, Name = "Firewalls" },
@@ -116,7 +111,7 @@ public class SyncRuleTests
         Assert.Equal(1, service.Find(2).Parent_Id);
         Assert.Equal(new long[] { 1, 2 }, service.FromClient(4).Select(f => f.Id).OrderBy(id => id));
 
-        server.Answers["GetOrgFolders"] = new APIV2FolderList { data = new Data { folders = new List<Folder> { new() { Id = 1, Client_Id = 4, Name = "Network" } } } };
+        server["GetOrgFolders"] = new APIV2FolderList { data = new Data { folders = new List<Folder> { new() { Id = 1, Client_Id = 4, Name = "Network" } } } };
         await service.SyncFromApi(CancellationToken.None);
         Assert.Null(service.Find(2));
         Assert.NotNull(service.Find(101));
@@ -128,13 +123,13 @@ public class SyncRuleTests
         var (database, api, server) = Setup();
         var service = new PermissionDataService(database, api, new Logger());
 
-        server.Answers["GetPermissions"] = new APIV2PermissionList { data = new List<Permission> { new() { Id = 57 }, new() { Id = 74 }, new() { Id = 128 } } };
+        server["GetPermissions"] = new APIV2PermissionList { data = new List<Permission> { new() { Id = 57 }, new() { Id = 74 }, new() { Id = 128 } } };
         await service.SyncFromApi(CancellationToken.None);
         Assert.True(service.IsDBLoaded);
         Assert.True(service.MyVaultAccess && service.DocumentAccess && service.PasswordTotpAddRemove);
         Assert.False(service.PasswordAdd || service.FolderAddEdit || service.CredentialTypesAddEdit);
 
-        server.Answers["GetPermissions"] = new APIV2PermissionList { data = new List<Permission> { new() { Id = 9 }, new() { Id = 36 } } };
+        server["GetPermissions"] = new APIV2PermissionList { data = new List<Permission> { new() { Id = 9 }, new() { Id = 36 } } };
         await service.SyncFromApi(CancellationToken.None);
         Assert.True(service.PasswordAdd && service.FolderAddEdit);
         Assert.False(service.MyVaultAccess);

@@ -55,7 +55,7 @@ public class VaultTests
         }
         Assert.Equal(new[] { "Shared Accounts | ...", "sa | Billing Database | ..." }, Rows(companyVault));
         // Back on the vault he may not open, no Add or Search is offered.
-        Assert.DoesNotContain("toolbar BtnAdd", app.Do("tap My Vault"));
+        Assert.DoesNotContain("toolbar Btn", app.Do("tap My Vault"));
     }
 
     [Fact]
