@@ -13,7 +13,7 @@ namespace Pelrevio.Tests.Jobs;
 public sealed class AppSession : IAsyncDisposable
 {
     // The app reads the Local environment's addresses once per process, so every session uses the same ports.
-    private static readonly int BasePort = FreePort(), AtomPort = FreePort();
+    private static readonly int BasePort = FreePort(Random.Shared.Next(20000, 30000)), AtomPort = FreePort(BasePort + 1);
 
     public BackendServer Server { get; private set; }
     public Phone Phone { get; private set; }
@@ -125,7 +125,7 @@ public sealed class AppSession : IAsyncDisposable
     public async Task RestartServerAsync(bool withAtom = true)
     {
         await Server.DisposeAsync();
-        Server = await BackendServer.StartAsync(BasePort, withAtom ? AtomPort : FreePort());
+        Server = await BackendServer.StartAsync(BasePort, withAtom ? AtomPort : FreePort(AtomPort + 1));
     }
 
     public async ValueTask DisposeAsync()
@@ -135,12 +135,22 @@ public sealed class AppSession : IAsyncDisposable
             await Server.DisposeAsync();
     }
 
-    private static int FreePort()
+    /// <summary>The first free port from the one given. The ports are taken below the system's range for outgoing
+    /// connections (32768 and up), so no connection made between two sessions can hold one.</summary>
+    private static int FreePort(int from)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        for (var port = from; ; port++)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            try
+            {
+                listener.Start();
+                listener.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 }
