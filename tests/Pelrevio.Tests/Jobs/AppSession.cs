@@ -56,6 +56,20 @@ public sealed class AppSession : IAsyncDisposable
         return screen.Contains(text) ? screen : WaitFor(text);
     }
 
+    /// <summary>Sends the command again, a second apart, until the screen shows the text: for a tab that the app
+    /// rebuilds once its data has loaded, which a tap before that leaves.</summary>
+    public string DoUntil(string command, string text)
+    {
+        var screen = Do(command);
+        for (var i = 0; i < 15 && !screen.Contains(text); i++)
+        {
+            Do("wait 1");
+            screen = Do(command);
+        }
+        Assert.True(screen.Contains(text), $"not on screen: {text}\n{screen}");
+        return screen;
+    }
+
     /// <summary>Waits until the row (or the part's row) is on screen, then taps it.</summary>
     public string Tap(string target)
     {

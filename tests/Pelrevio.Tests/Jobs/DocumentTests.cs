@@ -34,7 +34,7 @@ public class DocumentTests
         app.SignInAsAlice();
         app.WaitFor("tab: Clients", 30);
 
-        Assert.Contains("== ClientDocumentList: Company Vault", app.Do("tap Company Vault"));
+        app.DoUntil("tap Company Vault", "== ClientDocumentList: Company Vault");
         app.Do("tap Clients");
         Assert.Contains("Articles", app.Do("tap Acme Corporation"));
         Assert.Contains("== Credentials: Acme Corporation", app.Do("tap Passwords"));

@@ -36,8 +36,8 @@ public class VaultTests
         await using var app = await AppSession.StartAsync();
         app.SignInAsAlice();
         Assert.Equal(new[] { "Personal | ..." }, Rows(app.WaitFor("Personal")));
-        // Alice may see documents, so her Company Vault tab is the document list.
-        Assert.Contains("== ClientDocumentList", app.Do("tap Company Vault"));
+        // Alice may see documents, so her Company Vault tab is rebuilt as the document list once her data loads.
+        app.DoUntil("tap Company Vault", "== ClientDocumentList");
 
         app.Do("tap Settings");
         app.Do("tap btnLogin");
@@ -47,12 +47,7 @@ public class VaultTests
         Assert.DoesNotContain("Personal", myVault);
         Assert.DoesNotContain("Network unavailable", myVault);
         // The Company Vault tab is rebuilt for Bob once his permissions load, so it is tapped until it shows his vault.
-        var companyVault = app.Do("tap Company Vault");
-        for (var i = 0; i < 15 && !companyVault.Contains("Billing Database"); i++)
-        {
-            app.Do("wait 1");
-            companyVault = app.Do("tap Company Vault");
-        }
+        var companyVault = app.DoUntil("tap Company Vault", "Billing Database");
         Assert.Equal(new[] { "Shared Accounts | ...", "sa | Billing Database | ..." }, Rows(companyVault));
         // Back on the vault he may not open, no Add or Search is offered.
         Assert.DoesNotContain("toolbar Btn", app.Do("tap My Vault"));
