@@ -12,12 +12,20 @@ public class UnlockSettingsTests
     private static async Task<AppSession> AtUnlockChoice(bool rememberMe = false)
     {
         var app = await AppSession.StartAsync();
-        SignInTests.OpenSignInForm(app);
-        if (rememberMe)
-            app.Do("toggle cbxRememberMe");
-        app.SignIn("bob@northwind.example", "Bob#Vault2");
-        app.WaitFor("Choose Unlock Method");
-        return app;
+        try
+        {
+            SignInTests.OpenSignInForm(app);
+            if (rememberMe)
+                app.Do("toggle cbxRememberMe");
+            app.SignIn("bob@northwind.example", "Bob#Vault2");
+            app.WaitFor("Choose Unlock Method");
+            return app;
+        }
+        catch
+        {
+            await app.DisposeAsync();
+            throw;
+        }
     }
 
     private static void EnterPin(AppSession app, string pin)
@@ -30,10 +38,18 @@ public class UnlockSettingsTests
     private static async Task<AppSession> SignedInWithPin(bool rememberMe = false)
     {
         var app = await AtUnlockChoice(rememberMe);
-        app.Do("tap Pin");
-        EnterPin(app, "4321");
-        app.WaitFor("== MyVault");
-        return app;
+        try
+        {
+            app.Do("tap Pin");
+            EnterPin(app, "4321");
+            app.WaitFor("== MyVault");
+            return app;
+        }
+        catch
+        {
+            await app.DisposeAsync();
+            throw;
+        }
     }
 
     private static T Service<T>(string name) where T : class => ServiceContainer.Resolve<T>(name);
