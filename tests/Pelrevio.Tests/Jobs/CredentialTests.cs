@@ -40,7 +40,7 @@ public class CredentialTests
         var screen = app.Do("tap btnViewPassword");
         Assert.Contains("lblPassword: F1rew@ll#Acme", screen);
         Assert.Matches($"totpCode: ({before}|{Code()})", screen);
-        app.Do("tap btnCopyPassword");
+        app.DoAndWaitFor("tap btnCopyPassword", "Password copied to clipboard");
         app.Do("answer OK");
         Assert.Equal("F1rew@ll#Acme", Clipboard(app));
         app.Do("tap btnCopyUsername");
@@ -100,7 +100,7 @@ public class CredentialTests
         app.Do("answer OK");
         foreach (var (button, copied) in new[] { ("Password", "Al1ce-Priv8!"), ("Username", "alice.personal"), ("URL", "https://bank.example") })
         {
-            app.Do($"tap Copy {button} Button");
+            app.DoAndWaitFor($"tap Copy {button} Button", $"{button} copied to clipboard");
             app.Do("answer OK");
             Assert.Equal(copied, Clipboard(app));
         }
