@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using Pelrevio.Device;
 using Pelrevio.Server;
 using Xunit;
@@ -18,10 +19,17 @@ public sealed class AppSession : IAsyncDisposable
     public BackendServer Server { get; private set; }
     public Phone Phone { get; private set; }
 
-    public static async Task<AppSession> StartAsync(TimeSpan? tokenLifetime = null)
+    /// <summary>Points the Local environment at the sessions' ports as the tests load, since a rule test may make the
+    /// app read its addresses before any session starts.</summary>
+    [ModuleInitializer]
+    internal static void PointLocalAtTheSessions()
     {
         Environment.SetEnvironmentVariable("PELREVIO_LOCAL_BASE", $"http://127.0.0.1:{BasePort}");
         Environment.SetEnvironmentVariable("PELREVIO_LOCAL_ATOM", $"http://127.0.0.1:{AtomPort}");
+    }
+
+    public static async Task<AppSession> StartAsync(TimeSpan? tokenLifetime = null)
+    {
         var session = new AppSession { Server = await BackendServer.StartAsync(BasePort, AtomPort, null, tokenLifetime) };
         try
         {
