@@ -64,6 +64,16 @@ public sealed class AppSession : IAsyncDisposable
         return screen.Contains(text) ? screen : WaitFor(text);
     }
 
+    /// <summary>Sends one command and waits until the screen no longer shows the text, within a few tries.</summary>
+    public string DoAndWaitForGone(string command, string text)
+    {
+        var screen = Do(command);
+        for (var i = 0; i < 10 && screen.Contains(text); i++)
+            screen = Do("wait 1");
+        Assert.DoesNotContain(text, screen);
+        return screen;
+    }
+
     /// <summary>Sends the command again, a second apart, until the screen shows the text: for a tab that the app
     /// rebuilds once its data has loaded, which a tap before that leaves.</summary>
     public string DoUntil(string command, string text)

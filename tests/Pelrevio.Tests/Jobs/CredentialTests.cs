@@ -51,7 +51,7 @@ public class CredentialTests
         app.Do("tap BtnDelete");
         Assert.Contains("== CredentialDetail", app.Do("answer No"));
         app.Do("tap BtnDelete");
-        Assert.DoesNotContain("Acme Edge Firewall", app.Do("answer Yes"));
+        app.DoAndWaitForGone("answer Yes", "Acme Edge Firewall");
         Assert.True(app.Server.Data.Credentials.Single(c => c.Id == 3).Disabled);
     }
 
@@ -112,7 +112,7 @@ public class CredentialTests
         app.Do("tap Delete Credential Button");
         Assert.Contains("== MenuCredential", app.Do("answer No"));
         app.Do("tap Delete Credential Button");
-        Assert.DoesNotContain("Alice Bank", app.Do("answer Yes"));
+        app.DoAndWaitForGone("answer Yes", "Alice Bank");
 
         app.Do("tap Clients");
         app.Refresh();
