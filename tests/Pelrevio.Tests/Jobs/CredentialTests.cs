@@ -151,12 +151,12 @@ public class CredentialTests
         Assert.Contains("Folder name can not be empty!", app.Do("tap btnSave"));
         app.Do("answer OK");
         app.Do("type tbtFolder Shops & Stores");
-        Assert.Contains("cmbFolder: \"Shops & Stores\"", app.Do("tap btnSave"));
+        app.DoAndWaitFor("tap btnSave", "cmbFolder: \"Shops & Stores\"");
         app.Do("tap lblAddCredentialTypeOnTheFly");
         Assert.Contains("Credential Type name can not be empty!", app.Do("tap btnSave"));
         app.Do("answer OK");
         app.Do("type tbtCredentialType Shop");
-        Assert.Contains("cmbCredentialType: \"Shop\"", app.Do("tap btnSave"));
+        app.DoAndWaitFor("tap btnSave", "cmbCredentialType: \"Shop\"");
         app.Do("tap lblAddTOTP");
         app.Do("type entryAddTOTP JBSWY3DPEHPK3PXP");
         app.DoAndWaitFor("tap btnSave", "== MyVault");
