@@ -64,6 +64,22 @@ public sealed class AppSession : IAsyncDisposable
         return screen.Contains(text) ? screen : WaitFor(text);
     }
 
+    /// <summary>Takes the session through a helper's steps and returns it; if a step fails, the session is disposed, so
+    /// its server does not keep the ports from the tests after it.</summary>
+    public async Task<AppSession> Through(Action<AppSession> steps)
+    {
+        try
+        {
+            steps(this);
+            return this;
+        }
+        catch
+        {
+            await DisposeAsync();
+            throw;
+        }
+    }
+
     /// <summary>Sends one command and waits until the screen no longer shows the text, within a few tries.</summary>
     public string DoAndWaitForGone(string command, string text)
     {

@@ -10,21 +10,14 @@ public class CredentialTests
     /// opened through its quick menu's View.</summary>
     internal static async Task<AppSession> OpenFirewall()
     {
-        var app = await AppSession.StartAsync();
-        try
+        return await (await AppSession.StartAsync()).Through(app =>
         {
             app.SignInAsAlice();
             foreach (var step in new[] { "Clients", "Acme Corporation", "Passwords", "Network", "Firewalls", "Acme Edge Firewall > ..." })
                 app.Tap(step);
             app.Do("tap View Credential Button");
             app.WaitFor("== CredentialDetail");
-            return app;
-        }
-        catch
-        {
-            await app.DisposeAsync();
-            throw;
-        }
+        });
     }
 
     internal static string Code() => new Totp(Base32Encoding.ToBytes("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ")).ComputeTotp();

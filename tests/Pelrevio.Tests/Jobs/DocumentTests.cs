@@ -8,21 +8,14 @@ public class DocumentTests
     /// <summary>Signed in as Alice (who may view documents), on one of Acme's document categories.</summary>
     private static async Task<AppSession> OpenAcmeCategory(string category)
     {
-        var app = await AppSession.StartAsync();
-        try
+        return await (await AppSession.StartAsync()).Through(app =>
         {
             app.SignInAsAlice();
             app.WaitFor("tab: Clients", 30);
             app.Do("tap Clients");
             app.Do("tap Acme Corporation");
             app.Do($"tap {category}");
-            return app;
-        }
-        catch
-        {
-            await app.DisposeAsync();
-            throw;
-        }
+        });
     }
 
     private static int Count(string screen, string text) => screen.Split(text).Length - 1;

@@ -9,8 +9,7 @@ public class SearchTests
     /// <summary>Signed in as Alice with everything synced, on the Search tab.</summary>
     private static async Task<AppSession> OpenSearch()
     {
-        var app = await AppSession.StartAsync();
-        try
+        return await (await AppSession.StartAsync()).Through(app =>
         {
             app.SignInAsAlice();
             app.WaitFor("tab: Clients", 30);
@@ -19,13 +18,7 @@ public class SearchTests
             for (var i = 0; i < 30 && !app.Phone.Invoke(() => documents.All().Any(d => d.Label == "Network Overview")); i++)
                 app.Do("wait 1");
             app.Do("tap Search");
-            return app;
-        }
-        catch
-        {
-            await app.DisposeAsync();
-            throw;
-        }
+        });
     }
 
     private static string Search(AppSession app, string term)

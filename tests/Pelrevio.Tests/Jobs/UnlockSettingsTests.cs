@@ -11,21 +11,14 @@ public class UnlockSettingsTests
     /// <summary>Signs in as the user without MFA and stops at the unlock choice.</summary>
     private static async Task<AppSession> AtUnlockChoice(bool rememberMe = false)
     {
-        var app = await AppSession.StartAsync();
-        try
+        return await (await AppSession.StartAsync()).Through(app =>
         {
             SignInTests.OpenSignInForm(app);
             if (rememberMe)
                 app.Do("toggle cbxRememberMe");
             app.SignIn("bob@northwind.example", "Bob#Vault2");
             app.WaitFor("Choose Unlock Method");
-            return app;
-        }
-        catch
-        {
-            await app.DisposeAsync();
-            throw;
-        }
+        });
     }
 
     private static void EnterPin(AppSession app, string pin)
@@ -37,19 +30,12 @@ public class UnlockSettingsTests
 
     private static async Task<AppSession> SignedInWithPin(bool rememberMe = false)
     {
-        var app = await AtUnlockChoice(rememberMe);
-        try
+        return await (await AtUnlockChoice(rememberMe)).Through(app =>
         {
             app.Do("tap Pin");
             EnterPin(app, "4321");
             app.WaitFor("== MyVault");
-            return app;
-        }
-        catch
-        {
-            await app.DisposeAsync();
-            throw;
-        }
+        });
     }
 
     private static T Service<T>(string name) where T : class => ServiceContainer.Resolve<T>(name);

@@ -9,21 +9,14 @@ public class VaultTests
 {
     private static async Task<AppSession> SignedInAsBob(Action<BackendData> seed = null)
     {
-        var app = await AppSession.StartAsync();
-        try
+        return await (await AppSession.StartAsync()).Through(app =>
         {
             if (seed != null)
                 app.Server.Edit(seed);
             app.SignInAsBob();
             // Bob has no MyVaultAccess.
             app.WaitFor("You do not have access to this vault.", 30);
-            return app;
-        }
-        catch
-        {
-            await app.DisposeAsync();
-            throw;
-        }
+        });
     }
 
     /// <summary>The rows of the list on screen, in order.</summary>
