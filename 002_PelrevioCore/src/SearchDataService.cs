@@ -22,11 +22,11 @@ public class SearchDataService : BaseDataService, ISearchDataService
 
     ILogger _logger;
 
-    public SearchDataService(IDatabase database, IApiService api, IDocumentDataService _documentDataService, IDataService<Credential> _credentialDataService, IClientDataService _clientDataService, ILogger logger) : base(database, api,logger)
+    public SearchDataService(IDatabase database, IApiService api, IDocumentDataService documentDataService, IDataService<Credential> credentialDataService, IClientDataService clientDataService, ILogger logger) : base(database, api,logger)
     {
-        this._documentDataService= _documentDataService;
-        this._credentialDataService= _credentialDataService;
-        this._clientDataService = _clientDataService;
+        this._documentDataService= documentDataService;
+        this._credentialDataService= credentialDataService;
+        this._clientDataService = clientDataService;
         this._logger = logger;
     }
     /// <summary>
@@ -90,12 +90,10 @@ public class SearchDataService : BaseDataService, ISearchDataService
         {
 
             var realmDB = GetRealmDB();
-            var searchHistory = new SearchHistory();
-
             var history = await GetSearchHistoryAsync();
             // Terms are compared case-insensitively, so "Bank" and "bank" share one history entry,
             // and the first match wins.
-            searchHistory =  history.Where(x => x.SearchTerm.ToLower() == searchTerm.ToLower()).FirstOrDefault();
+            var searchHistory =  history.Where(x => x.SearchTerm.ToLower() == searchTerm.ToLower()).FirstOrDefault();
             // Both branches and the final Add run in one write transaction.
             await realmDB.WriteAsync(() =>
             {
@@ -153,10 +151,10 @@ public class SearchDataService : BaseDataService, ISearchDataService
                         };
                         // Only for a new term: the first earlier detail for the same object is deleted,
                         // whichever history owns it, before the new detail is added.
-                        var previousDetailListWithSameId = realmDB.All<SearchHistoryDetail>().Where(x => x.ObjectId == detail.ObjectId && x.TypeInt == detail.TypeInt).FirstOrDefault();
+                        var previousDetail = realmDB.All<SearchHistoryDetail>().Where(x => x.ObjectId == detail.ObjectId && x.TypeInt == detail.TypeInt).FirstOrDefault();
 
-                        if(previousDetailListWithSameId != null)
-                            realmDB.Remove(previousDetailListWithSameId);
+                        if(previousDetail != null)
+                            realmDB.Remove(previousDetail);
 
                         searchHistory.Details.Add(detail);
                     }
@@ -215,11 +213,11 @@ public class SearchDataService : BaseDataService, ISearchDataService
     /// <summary>
     ///Get Object Name - Credential
     /// </summary>
-    /// <param name="credentiaId"></param>
+    /// <param name="credentialId"></param>
     /// <returns></returns>    
-    public async Task<string> GetCredentialByIdAsync(long credentiaId)
+    public async Task<string> GetCredentialByIdAsync(long credentialId)
     {
-        var credential = _credentialDataService.Find(credentiaId);
+        var credential = _credentialDataService.Find(credentialId);
         // "Unknown" when no credential has this id or its description is null.
         return await Task.FromResult(credential?.Description ?? "Unknown");
     }
@@ -254,8 +252,8 @@ public class SearchDataService : BaseDataService, ISearchDataService
         var doc = _documentDataService.Find(Id);
         // "Unknown" when the document is missing or its template type id has no match in the
         // template type list.
-        var tempType = doc == null ? "Unknown" : _documentDataService.GetTemplateTypes().Find(x => x.Id == doc.TemplateTypeId)?.Name ?? "Unknown";
-        return await Task.FromResult(tempType);
+        var templateTypeName = doc == null ? "Unknown" : _documentDataService.GetTemplateTypes().Find(x => x.Id == doc.TemplateTypeId)?.Name ?? "Unknown";
+        return await Task.FromResult(templateTypeName);
     }
     /// <summary>
     /// Get object deatil
@@ -270,15 +268,12 @@ public class SearchDataService : BaseDataService, ISearchDataService
         switch (type)
         {
             case "Credential":
-                var cre = await _credentialDataService.FindAsync(objectId);
-                return await Task.FromResult(cre);
+                return await _credentialDataService.FindAsync(objectId);
             case "Client":
-                var clt = await _clientDataService.FindAsync(objectId);
-                return await Task.FromResult(clt);
+                return await _clientDataService.FindAsync(objectId);
             case "Asset":
             case "Articles":
-                var doc = await _documentDataService.FindAsync(objectId);
-                return await Task.FromResult(doc);
+                return await _documentDataService.FindAsync(objectId);
             default:
                 return null;
         }

@@ -21,7 +21,7 @@ public interface IApiService
     Task<string> IsSessionActive();
     Task<Results> UserAuthenticated();
     Task<Results> MFAChallenge(string code);
-    string GetPasswordFromIdNonAsnyc(long passwordId);
+    string GetPasswordFromIdNonAsync(long passwordId);
     Task<string> GetPassword(Credential credential);
     Task<Results> SavePassword(Credential apiPassword);
     Task<Results> DisableCredential(Credential apiPassword);

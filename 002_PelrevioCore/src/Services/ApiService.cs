@@ -161,7 +161,7 @@ public class ApiService : IApiService
 
     #region Credentials
 
-    public string GetPasswordFromIdNonAsnyc(long passwordId)
+    public string GetPasswordFromIdNonAsync(long passwordId)
     {
         return RunSync(() => GetPasswordAsync(passwordId));
     }

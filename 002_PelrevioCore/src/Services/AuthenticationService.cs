@@ -12,10 +12,10 @@ namespace Pelrevio.Core.Services
         IStateService stateService;
         ISecurityService securityService;
 
-        public AuthenticationService(IEnvironmentService envService, IStateService _stateService, ISecurityService securityService)
+        public AuthenticationService(IEnvironmentService envService, IStateService stateService, ISecurityService securityService)
         {
             environmentService = envService;
-            stateService = _stateService;
+            this.stateService = stateService;
             this.securityService = securityService;
         }
 

@@ -178,14 +178,14 @@ namespace Pelrevio.Core.Services
         /// </summary>
         public string GetCountryFromDatacenter(string domain)
         {
-            var countryName = EnvironmentList.FirstOrDefault(x => x.Base == domain);
+            var environment = EnvironmentList.FirstOrDefault(x => x.Base == domain);
 
-            if (countryName == null)
+            if (environment == null)
             {
-                countryName = EnvironmentList.FirstOrDefault(x => x.Atom == domain);
+                environment = EnvironmentList.FirstOrDefault(x => x.Atom == domain);
             }
 
-            return countryName?.Name ?? string.Empty;
+            return environment?.Name ?? string.Empty;
         }
 
         public string GetDatacenter(string country)

@@ -206,11 +206,11 @@ public class HttpClient_Obsolete : IHttpClient<string, Account>
 
     public string GetDatacenter()
     {
-        var environmentSeevice = ServiceContainer.Resolve<IEnvironmentService>("environmentService");
+        var environmentService = ServiceContainer.Resolve<IEnvironmentService>("environmentService");
 
-        var country = environmentSeevice.GetCountry(_user.Settings.Region);
+        var country = environmentService.GetCountry(_user.Settings.Region);
 
-        return environmentSeevice.GetDatacenter(country);
+        return environmentService.GetDatacenter(country);
     }
 
     public bool IsSessionActive()

@@ -93,7 +93,7 @@ namespace Pelrevio.Core.Services
             logEvent.AppVersion = AppInfo.VersionString;
             logEvent.OS = DeviceInfo.Platform.ToString() ?? "";
             logEvent.OSVersion = DeviceInfo.VersionString ?? "";
-            logEvent.PhoneType = (DeviceInfo.DeviceType).ToString() ?? "";
+            logEvent.PhoneType = DeviceInfo.DeviceType.ToString() ?? "";
             logEvent.Model = DeviceInfo.Model ?? "";
             logEvent.Idiom = DeviceInfo.Idiom.ToString() ?? "";
             logEvent.Manufacturer = DeviceInfo.Manufacturer ?? "";
@@ -144,8 +144,8 @@ namespace Pelrevio.Core.Services
         {
             try
             {
-                var authSvc = ServiceContainer.Resolve<IAuthenticationService>("authenticationService", false);
-                var apiSvc = ServiceContainer.Resolve<IApiService>("apiService", false);
+                var apiSvc
+ = ServiceContainer.Resolve<IApiService>("apiService", false);
                 apiSvc.Log("error", logEvent, ppRequestID);
             }
             catch (Exception)

@@ -13,10 +13,10 @@ namespace Pelrevio.Core.Services
         /// </summary>
         public static void LogEvenIfCantBeResolved(Exception ex)
         {
-            var appCenterLogger = ServiceContainer.Resolve<ILogger>("loggerService", true);
-            if (appCenterLogger != null)
+            var logger = ServiceContainer.Resolve<ILogger>("loggerService", true);
+            if (logger != null)
             {
-                appCenterLogger.Exception(ex);
+                logger.Exception(ex);
             }
             else
             {

@@ -74,7 +74,7 @@ namespace Pelrevio.Core.Services
 
             // We check and see if the time 10 minutes has passed.
             var delta = DateTimeOffset.Now - lastUnlock;
-            var timeout = TimeSpan.FromMinutes(10);
+            var timeout = TimeSpan.FromMinutes(Constants.SecurityMaxIdleMinutes);
 
             // Locked only when more than 10 minutes have passed; exactly 10 minutes still counts
             // as unlocked.

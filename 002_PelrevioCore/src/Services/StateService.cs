@@ -94,20 +94,17 @@ namespace Pelrevio.Core.Services
 
         private async Task<State> GetStateFromStorageAsync()
         {
-            var state = await _storageService.GetAsync<State>("state");
-            return state;
+            return await _storageService.GetAsync<State>("state");
         }
 
         public async Task<Region?> GetPreAuthRegionAsync()
         {
-            var regionEnvironment = await _storageService.GetAsync<Region?>("regionEnvironment");
-            return regionEnvironment;
+            return await _storageService.GetAsync<Region?>("regionEnvironment");
         }
 
         public async Task<EnvironmentUrlData> GetPreAuthEnvironmentUrlsAsync()
         {
-            var preAuthEnvironmentUrls = await _storageService.GetAsync<EnvironmentUrlData>("preAuthEnvironmentUrls");
-            return preAuthEnvironmentUrls;
+            return await _storageService.GetAsync<EnvironmentUrlData>("preAuthEnvironmentUrls");
         }
 
         public async Task<string> GetActiveUserIdAsync()
@@ -286,8 +283,8 @@ namespace Pelrevio.Core.Services
 
         public async Task<string> GetRefreshTokenAsync()
         {
-            var send = await GetAccountTokensAsync();
-            return send?.RefreshToken;
+            var tokens = await GetAccountTokensAsync();
+            return tokens?.RefreshToken;
         }
 
         public async Task<string> GetLegacyTokenAsync()

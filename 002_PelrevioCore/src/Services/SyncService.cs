@@ -203,8 +203,7 @@ namespace Pelrevio.Core.Services
             if (!_environmentService.IsNetworkAvailable)
             {
                 _broadcasterService.Send("SYNC_COMPLETED");
-                NetworkException exception = new NetworkException();
-                throw exception;
+                throw new NetworkException();
             }
 
             // A new source is made for each sync, so an earlier cancellation does not stop this

@@ -148,11 +148,10 @@ namespace Pelrevio.Core.Services
 
             // Parsed in the current culture and compared with UTC now by default, so the stored
             // time has to be UTC to give the right result.
-            var seconds = DateTime.Parse(tokentime);
+            var expiry = DateTime.Parse(tokentime);
             var now = currentDateTime ?? DateTime.UtcNow;
-            var remaining = (int)(seconds - now).TotalSeconds;
+            return (int)(expiry - now).TotalSeconds;
 
-            return remaining;
         }
 
         /// <summary>

@@ -8,28 +8,28 @@ namespace Pelrevio.Core.Abstractions.DataService;
 
 public interface IDocumentDataService : IDataService<APIDocument>
 {
-    Task<List<APIDocumentAttributeDetails>> AddClientDocumentAttributes(List<APIDocumentAttributeDetails> apiDcoumentAttributes);
+    Task<List<APIDocumentAttributeDetails>> AddClientDocumentAttributes(List<APIDocumentAttributeDetails> apiDocumentAttributes);
     /// <summary>
     /// The result is keyed by long, with a list of DocumentDetails for each key.
     /// </summary>
     Dictionary<long, List<DocumentDetails>> GetClientDocumentAttributes(long documentID, string Type);
-    List<APIDocument> GetAPIClientDocument(long clientId, long templateTypeid = 0);
+    List<APIDocument> GetAPIClientDocument(long clientId, long templateTypeId = 0);
     /// <summary>
-    /// templatetypeId defaults to 0, so a call without it passes 0.
+    /// templateTypeId defaults to 0, so a call without it passes 0.
     /// </summary>
-    Task<List<APIDocument>> AddClientApiDocuments(List<APIDocument> clientDocuments, long clientID, long templatetypeId = 0);
+    Task<List<APIDocument>> AddClientApiDocuments(List<APIDocument> clientDocuments, long clientID, long templateTypeId = 0);
     Task<List<Models.Folder>> AddDocumentFolders(List<Models.Folder> documentFolders, long clientID);
     List<Models.Folder> GetClientDocumentFolder(long clientId, string folderType);
     /// <summary>
-    /// isCompanyValut defaults to false and templateType to null, so SaveDocuments(clientID) is a
+    /// isCompanyVault defaults to false and templateType to null, so SaveDocuments(clientID) is a
     /// valid call.
     /// </summary>
-    Task SaveDocuments(long clientID, bool isCompanyValut = false, TemplateType templateType = null);
+    Task SaveDocuments(long clientID, bool isCompanyVault = false, TemplateType templateType = null);
     List<TemplateType> GetTemplateTypes();
     /// <summary>
-    /// templateIid defaults to 0 and allClientDocuments to null, so only clientId is required.
+    /// templateId defaults to 0 and allClientDocuments to null, so only clientId is required.
     /// </summary>
-    Task SaveDocumentAttributes(long clientId, long templateIid = 0, List<APIDocument> allClientDocuments = null);
+    Task SaveDocumentAttributes(long clientId, long templateId = 0, List<APIDocument> allClientDocuments = null);
     /// <summary>
     /// template is optional and defaults to null.
     /// </summary>

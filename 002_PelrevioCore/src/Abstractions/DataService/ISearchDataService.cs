@@ -23,7 +23,7 @@ public interface ISearchDataService : IDataService<SearchHistory>
     /// Returns object, so callers must cast the result according to the type they passed.
     /// </summary>
     Task<object> GetDetailedObjectAsync(long objectId, string type);
-    Task<string> GetCredentialByIdAsync(long credentiaId);
+    Task<string> GetCredentialByIdAsync(long credentialId);
     Task<string> GetAPIDocumentByIdAsync(long documentID);
     Task<string> GetClientByIdAsync(long clientId);
     List<SearchHistoryDetail> AllSearchHistoryDetail();

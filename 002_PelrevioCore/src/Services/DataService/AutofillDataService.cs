@@ -127,7 +127,7 @@ public class AutofillDataService : BaseDataService, IAutofillDataService
         {
             await conn.WriteAsync(() =>
             {
-                conn.Remove((RealmObject)obj);
+                conn.Remove(obj);
             }, _cancellationToken);
 
             return true;

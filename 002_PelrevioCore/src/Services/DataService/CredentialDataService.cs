@@ -88,7 +88,7 @@ public class CredentialDataService : BaseDataService<Credential>, ICredentialDat
     {
         try
         {
-            var password = _api.GetPasswordFromIdNonAsnyc(id);
+            var password = _api.GetPasswordFromIdNonAsync(id);
 
             if (password != null)
                 _ = AddUserAction(id, UserActionType.ViewPassword);

@@ -66,12 +66,12 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
     }
 
     /// <summary>
-    /// The client's stored documents of one template type, or of every type when templateTypeid is
+    /// The client's stored documents of one template type, or of every type when templateTypeId is
     /// 0.
     /// </summary>
-    public List<APIDocument> GetAPIClientDocument(long clientId, long templateTypeid = 0)
+    public List<APIDocument> GetAPIClientDocument(long clientId, long templateTypeId = 0)
     {
-        return All().Where(x => x.Client_Id == clientId && (templateTypeid == 0 || x.TemplateTypeId == templateTypeid)).ToList();
+        return All().Where(x => x.Client_Id == clientId && (templateTypeId == 0 || x.TemplateTypeId == templateTypeId)).ToList();
     }
 
     /// <summary>
@@ -140,7 +140,7 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
     /// stores them, for one template type or, without one, for every document type. A type that
     /// fails is logged and the next one is tried; what was stored for it stays.
     /// </summary>
-    public async Task SaveDocuments(long clientID, bool isCompanyValut = false, TemplateType templateType = null)
+    public async Task SaveDocuments(long clientID, bool isCompanyVault = false, TemplateType templateType = null)
     {
         var templates = templateType != null ? new List<TemplateType> { templateType } : GetTemplateTypes();
 
@@ -179,7 +179,7 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
     /// the attributes of the documents that are gone. Each document is stamped with the client,
     /// the template type and the type name when it lacks them.
     /// </summary>
-    public async Task<List<APIDocument>> AddClientApiDocuments(List<APIDocument> clientDocuments, long clientID, long templatetypeId = 0)
+    public async Task<List<APIDocument>> AddClientApiDocuments(List<APIDocument> clientDocuments, long clientID, long templateTypeId = 0)
     {
         var documents = clientDocuments?.Where(x => x != null).ToList() ?? new List<APIDocument>();
 
@@ -188,11 +188,11 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
             if (document.Client_Id == 0)
                 document.Client_Id = clientID;
 
-            if (templatetypeId > 0)
+            if (templateTypeId > 0)
             {
-                document.TemplateTypeId = templatetypeId;
+                document.TemplateTypeId = templateTypeId;
 
-                if (string.IsNullOrEmpty(document.Type) && DocumentConstants.DocumentTypes.TryGetValue(templatetypeId, out var documentType))
+                if (string.IsNullOrEmpty(document.Type) && DocumentConstants.DocumentTypes.TryGetValue(templateTypeId, out var documentType))
                     document.Type = documentType;
             }
         }
@@ -202,7 +202,7 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
         var realmDB = GetRealmDB();
         // The models do not override Equals, so the removed documents are chosen by Id here.
         var removedDocuments = realmDB.All<APIDocument>().ToList()
-            .Where(x => x.Client_Id == clientID && (templatetypeId == 0 || x.TemplateTypeId == templatetypeId) && !newIds.Contains(x.Id))
+            .Where(x => x.Client_Id == clientID && (templateTypeId == 0 || x.TemplateTypeId == templateTypeId) && !newIds.Contains(x.Id))
             .ToList();
         var removedIds = new HashSet<long>(removedDocuments.Select(x => x.Id));
         var removedAttributes = realmDB.All<APIDocumentAttributeDetails>().ToList().Where(x => removedIds.Contains(x.Id)).ToList();
@@ -294,9 +294,9 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
     /// documents of the template type when none are given. A document whose attributes cannot be
     /// fetched keeps what was stored for it.
     /// </summary>
-    public async Task SaveDocumentAttributes(long clientId, long templateIid = 0, List<APIDocument> allClientDocuments = null)
+    public async Task SaveDocumentAttributes(long clientId, long templateId = 0, List<APIDocument> allClientDocuments = null)
     {
-        var documents = (allClientDocuments ?? GetAPIClientDocument(clientId, templateIid))
+        var documents = (allClientDocuments ?? GetAPIClientDocument(clientId, templateId))
             .Select(x => (x.Id, x.Type))
             .ToList();
 
@@ -326,9 +326,9 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
     /// <summary>
     /// Stores document attributes, replacing those already stored for the same document and type.
     /// </summary>
-    public async Task<List<APIDocumentAttributeDetails>> AddClientDocumentAttributes(List<APIDocumentAttributeDetails> apiDcoumentAttributes)
+    public async Task<List<APIDocumentAttributeDetails>> AddClientDocumentAttributes(List<APIDocumentAttributeDetails> apiDocumentAttributes)
     {
-        var attributes = apiDcoumentAttributes?.Where(x => x != null).ToList() ?? new List<APIDocumentAttributeDetails>();
+        var attributes = apiDocumentAttributes?.Where(x => x != null).ToList() ?? new List<APIDocumentAttributeDetails>();
 
         if (attributes.Count == 0)
             return attributes;

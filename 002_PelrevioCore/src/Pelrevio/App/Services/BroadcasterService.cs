@@ -77,11 +77,11 @@ namespace Pelrevio.App.Services
         /// <summary>
         /// Broadcasts to everyone: the string becomes the Command and does not choose a recipient.
         /// </summary>
-        public void Send(string subscriber, object arg = null)
+        public void Send(string command, object arg = null)
         {
             var message = new Message
             {
-                Command = subscriber,
+                Command = command,
                 Data = arg
             };
 
