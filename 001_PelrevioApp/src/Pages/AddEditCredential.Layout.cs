@@ -146,10 +146,10 @@ public partial class AddEditCredential : BasePage {
         Grid.SetColumn(credentialToglInd, 2);
         Grid.SetRow(credentialToglInd, 0);
 
-        toglButton = passwordIcon("\uf06e", "Show Password Button", 2);
+        toglButton = passwordIcon(EyeIcon, "Show Password Button", 2);
         toglButton.HeightRequest = -1;
         var showPasswordTap = new TapGestureRecognizer();
-        showPasswordTap.Tapped += cbxShowPassword_PropertyChanged;
+        showPasswordTap.Tapped += ShowPassword_Tapped;
         toglButton.GestureRecognizers.Add(showPasswordTap);
 
         var passwordGrid = new Grid {

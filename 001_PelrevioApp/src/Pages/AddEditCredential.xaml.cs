@@ -354,7 +354,7 @@ public partial class AddEditCredential : BasePage
 		_currentFolderId = Credential.FolderId = folder.Id;
 	}
 
-	private async void cbxShowPassword_PropertyChanged(object? sender, EventArgs e)
+	private async void ShowPassword_Tapped(object? sender, EventArgs e)
 	{
 		await ToggleButton();
 		var password = tbxPassword.Text ?? "";
@@ -470,7 +470,7 @@ public partial class AddEditCredential : BasePage
 			if (!success)
 			{
 				// Failed to reset, put it back, try again next save
-				totpElement.ResetDeltedCode();
+				totpElement.ResetDeletedCode();
 			}
 		}
 

@@ -7,7 +7,6 @@ using Pelrevio.Core.Abstractions;
 using Pelrevio.Core.Abstractions.DataService;
 using Pelrevio.Core.Models;
 using Pelrevio.Core.Utilities;
-using IDataService = Pelrevio.Core.Abstractions.DataService.IDataService<Pelrevio.Core.Models.CredentialType>;
 
 namespace Pelrevio.App.Pages;
 
@@ -70,19 +69,19 @@ public partial class AddEditCredentialType : BasePage
 
     private async Task<long?> SaveCredentialType()
     {
-        CredentialType cred = _credentialTypeView.Save();
+        CredentialType credentialType = _credentialTypeView.Save();
 
-        return await _dataService.Add(cred);
+        return await _dataService.Add(credentialType);
     }
 
 
     private void UpdateUI()
     {
-        foreach (Page stack in Navigation.NavigationStack)
+        foreach (Page page in Navigation.NavigationStack)
         {
-            if (stack?.GetType() == typeof(AddEditCredentialType))
+            if (page?.GetType() == typeof(AddEditCredentialType))
             {
-                Navigation.RemovePage(stack);
+                Navigation.RemovePage(page);
                 // Stopping after the first removal keeps the loop from enumerating a stack it has
                 // just changed.
                 break;

@@ -99,9 +99,9 @@ public partial class AutofillSelectionPage
                 CallToLogin.IsVisible = true;
             }
 
-            var btnCancel_Tapped = new TapGestureRecognizer();
-            btnCancel_Tapped.Tapped += BtnCancel_Clicked;
-            BtnCancel.GestureRecognizers.Add(btnCancel_Tapped);
+            var cancelTap = new TapGestureRecognizer();
+            cancelTap.Tapped += BtnCancel_Clicked;
+            BtnCancel.GestureRecognizers.Add(cancelTap);
         }
         catch (Exception e)
         {

@@ -136,10 +136,10 @@ namespace Pelrevio.App.Pages
 
             // The cast assumes the list holds only TemplateType items, as set in InitializePage;
             // any other item type throws here.
-            TemplateType document = (TemplateType)e.Item;
+            TemplateType templateType = (TemplateType)e.Item;
             // Template type 70 opens the client's credentials page; every other type opens the
             // documents list filtered to that type.
-            if (document.Id == 70)
+            if (templateType.Id == 70)
             {
                 Credentials page = new Credentials(ClientId);
                 // PushAsync is not awaited, so the code below runs before the new page finishes
@@ -148,7 +148,7 @@ namespace Pelrevio.App.Pages
             }
             else
             {
-                Documents page = new Documents(document, ClientId);
+                Documents page = new Documents(templateType, ClientId);
                 Navigation.PushAsync(page);
             }
 

@@ -235,7 +235,7 @@ public partial class ClientVault : BasePage, IPage
 
     private void ClientView_ItemSelected(object sender, SelectionChangedEventArgs e)
     {
-        if (!(e.CurrentSelection.FirstOrDefault() is ClientView item))
+        if (e.CurrentSelection.FirstOrDefault() is not ClientView item)
             return;
 
         // Document access takes priority: users with it go to the document list, and all others go

@@ -1,6 +1,8 @@
+using Microsoft.Maui.Controls.Internals;
+using Microsoft.Maui.Controls.Xaml;
+
 namespace Pelrevio.App.Pages;
-[global::Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Pages\\CompanyVault.xaml")]
-[global::Microsoft.Maui.Controls.Xaml.XamlCompilationAttribute(global::Microsoft.Maui.Controls.Xaml.XamlCompilationOptions.Compile)]
+[XamlCompilation(XamlCompilationOptions.Compile)]
 public class CompanyVault : VaultBase
 {
     /// <summary>
@@ -23,12 +25,10 @@ public class CompanyVault : VaultBase
 	/// <summary>
 	/// Keeps any name scope already attached to the page.
 	/// </summary>
-	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
 	private void InitializeComponent()
 	{
-		global::Microsoft.Maui.Controls.Internals.INameScope nameScope;
-		nameScope = global::Microsoft.Maui.Controls.Internals.NameScope.GetNameScope(this) as global::Microsoft.Maui.Controls.Internals.INameScope ?? new global::Microsoft.Maui.Controls.Internals.NameScope();
-		global::Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, nameScope);
-		SetValue(global::Microsoft.Maui.Controls.Page.TitleProperty, "Company Vault");
+		var nameScope = NameScope.GetNameScope(this) ?? new NameScope();
+		NameScope.SetNameScope(this, nameScope);
+		SetValue(TitleProperty, "Company Vault");
 	}
 }

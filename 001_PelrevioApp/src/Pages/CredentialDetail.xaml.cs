@@ -204,9 +204,9 @@ public partial class CredentialDetail : BasePage
     /// The icon chosen depends on the current height, so callers must invoke this before the height
     /// swaps.
     /// </summary>
-    private async Task ToggleButtonText(Label button, Label entry, string buttonActiveIcon, string buttonInactiveIcon)
+    private async Task ToggleButtonText(Label button, Label passwordLabel, string buttonActiveIcon, string buttonInactiveIcon)
     {
-        button.Text = entry.HeightRequest >= 0 ? buttonActiveIcon : buttonInactiveIcon;
+        button.Text = passwordLabel.HeightRequest >= 0 ? buttonActiveIcon : buttonInactiveIcon;
         await Task.Delay(100);
     }
 

@@ -125,11 +125,9 @@ public partial class Credentials : BasePage
         // that the list and the empty flag keep their previous state.
         if (ClientId > 0 && BindingContext is not null)
         {    
-            var credentialsSource = await _credentialDataService.FromClientAsync(ClientId);
-            var foldersSource = await _folderDataService.FromClientAsync(ClientId);
+            var credentials = await _credentialDataService.FromClientAsync(ClientId);
+            var folders = await _folderDataService.FromClientAsync(ClientId);
 
-            var credentials = credentialsSource;
-            var folders = foldersSource;
 
             if (ParentCredentialView is not null)
             {

@@ -557,15 +557,15 @@ public partial class Credentials : BasePage
         {
             if (cfv.GetType() == typeof(FolderListView))
             {
-                var cred = new Credentials(cfv);
+                var folderPage = new Credentials(cfv);
 
-                Navigation.PushAsync(cred);
+                Navigation.PushAsync(folderPage);
             }
             else
             {
-                var cred = new CredentialDetail((Credential)cfv.Model);
+                var detailPage = new CredentialDetail((Credential)cfv.Model);
 
-                Navigation.PushAsync(cred);
+                Navigation.PushAsync(detailPage);
             }
             // Clearing the selection lets the same row be tapped again. This raises
             // SelectionChanged with an empty selection, which CredentialView_ItemSelected ignores
@@ -729,9 +729,9 @@ public partial class Credentials : BasePage
 
     private void CreateCredentialType()
     {
-        var addCrednetialType = new AddEditCredentialType(null);
+        var addCredentialType = new AddEditCredentialType(null);
         RemoveToolBarItems();
-        Navigation.PushAsync(addCrednetialType);
+        Navigation.PushAsync(addCredentialType);
     }
 
     private void CreateFolder()
@@ -759,8 +759,7 @@ public partial class Credentials : BasePage
             }
         }
 
-        AddEditFolder add;
-        add = new AddEditFolder(folder);
+        var add = new AddEditFolder(folder);
         RemoveToolBarItems();
 
         Navigation.PushAsync(add);

@@ -76,7 +76,7 @@ public partial class DocumentDetail : Controls.BasePage
                     if (p.Key.ToString() == "name" || p.Key.ToString() == "" || p.Key.ToString() == "tags" || p.Value == null)
                         continue;
 
-                    var docAttribute = JsonSerializer.Deserialize<DocumentAttribute>(p.Value.ToString(), _jsonSerializationOptions);
+                    var docAttribute = JsonSerializer.Deserialize<DocumentAttribute>(p.Value, _jsonSerializationOptions);
                     var detailBuilder = DocumentBuilderFactory.GetDocumentBuilder(docAttribute.Value.Type);
                     var value = detailBuilder.GetDetailLayout(docAttribute);
 
@@ -109,7 +109,7 @@ public partial class DocumentDetail : Controls.BasePage
             try
             {
 
-                if (item.Key.ToString() == "name" || item.Key.ToString() == "" || item.Key.ToString() == "tags" ||item.Value == null)
+                if (item.Key == "name" || item.Key == "" || item.Key == "tags" ||item.Value == null)
                     continue;
 
                 var docAttribute = JsonSerializer.Deserialize<DocumentAttribute>(item.Value.ToString(), _jsonSerializationOptions);

@@ -19,7 +19,7 @@ namespace Pelrevio.App.Pages;
 public partial class Documents : BasePage
 {
     private long ClientId;
-    private DocumentFolderView Parent;
+    private DocumentFolderView ParentFolder;
     private TemplateType Template;
 
     private readonly IApiService _apiService;
@@ -63,15 +63,15 @@ public partial class Documents : BasePage
 
         ClientId = clientId;
         Template = template;
-        Parent = parent;
+        ParentFolder = parent;
         
         string title = Template.Name;
 
         // The page takes its title from the parent folder when there is one, otherwise from the
         // template name. EmptyDocumentText uses the same title, for example "Reports is empty".
-        if (Parent != null && Parent.IsFolder)
+        if (ParentFolder != null && ParentFolder.IsFolder)
         {
-            title = Parent.Title;
+            title = ParentFolder.Title;
         }
 
         Title = title;
@@ -95,9 +95,9 @@ public partial class Documents : BasePage
             var folderId = 0L;
 
             // A value of zero means the top level; only a folder parent supplies a folder id.
-            if (Parent != null && Parent.IsFolder)
+            if (ParentFolder != null && ParentFolder.IsFolder)
             {
-                folderId = Parent.FolderId;
+                folderId = ParentFolder.FolderId;
             }
             
             UpdateDocumentList(folderId);
@@ -214,9 +214,9 @@ public partial class Documents : BasePage
         UpdateNetworkStatus();
 
         var parentId = 0L;
-        if (Parent != null && Parent.IsFolder)
+        if (ParentFolder != null && ParentFolder.IsFolder)
         {
-            parentId = Parent.FolderId;
+            parentId = ParentFolder.FolderId;
         }
 
         var items = _apiService.GetDocuments(ClientId, Template.Id, parentId, e.PageIndex);

@@ -223,9 +223,9 @@ public partial class MenuCredential : ContentPage
         {
             TapFeedback(lblCopyPasswordName);
             await ShowIndicator(copyPasswordActivityIndicator);
-            var succesful = await helper.CopyPassword(ParentPage);
+            var successful = await helper.CopyPassword(ParentPage);
             await HideIndicator(copyPasswordActivityIndicator);
-            if (succesful)
+            if (successful)
                 ShowSuccessPopup(lblCopyPasswordName, "Copy Successful", "Copy Password");
         }
     }
@@ -258,11 +258,11 @@ public partial class MenuCredential : ContentPage
             {
                 try
                 {
-                    var succesful = await _credentialDataService.Delete(CredentialItem);
+                    var successful = await _credentialDataService.Delete(CredentialItem);
 
                     // A false result leaves the menu open and asks the user to retry. Only success
                     // closes it.
-                    if (succesful == true)
+                    if (successful)
                         await UpdateUI();
                     else
                         await ParentPage.DisplayAlert("Disabled Failed", "Please try again later.", "OK");
@@ -271,8 +271,8 @@ public partial class MenuCredential : ContentPage
                 {
                     // The request id from the logger is shown to the user so a failure report can
                     // be matched to the log entry.
-                    var RequestId = _loggerService.WriteLog($"Failed to disable credential", ex);
-                    await ParentPage.DisplayAlert("Disabled Failed", ex.Message + " \n\nRequest Id: " + RequestId, "OK");
+                    var requestId = _loggerService.WriteLog($"Failed to disable credential", ex);
+                    await ParentPage.DisplayAlert("Disabled Failed", ex.Message + " \n\nRequest Id: " + requestId, "OK");
                 }
             }
         }
@@ -317,28 +317,28 @@ public partial class MenuCredential : ContentPage
         });
     }
 
-    private void TapFeedback(Label targetName)
+    private void TapFeedback(Label label)
     {
         // This is not awaited, so the tap returns at once. Both fades run together on the same
         // background colour.
         Task.WhenAll(
-            targetName.ColorTo(Colors.Transparent, Color.FromRgba(52, 143, 226, 128), c => targetName.BackgroundColor = c),
-            targetName.ColorTo(Color.FromRgba(52, 143, 226, 128), Colors.Transparent, c => targetName.BackgroundColor = c));
+            label.ColorTo(Colors.Transparent, Color.FromRgba(52, 143, 226, 128), c => label.BackgroundColor = c),
+            label.ColorTo(Color.FromRgba(52, 143, 226, 128), Colors.Transparent, c => label.BackgroundColor = c));
     }
 
-    private async void ShowSuccessPopup(Label targetName, string Message, string OrginalText)
+    private async void ShowSuccessPopup(Label label, string message, string originalText)
     {
         // TrySetResult is used because several actions can reach this popup, and only the first
         // completion takes effect without throwing.
         TaskSource?.TrySetResult(true);
-        targetName.BackgroundColor = Colors.GreenYellow;
-        targetName.Text = Message;
+        label.BackgroundColor = Colors.GreenYellow;
+        label.Text = message;
 
-        await Task.WhenAll(targetName.ColorTo(Colors.GreenYellow, Colors.Transparent, c => targetName.BackgroundColor = c, 1500));
+        await label.ColorTo(Colors.GreenYellow, Colors.Transparent, c => label.BackgroundColor = c, 1500);
 
-        targetName.Text = OrginalText;
-        targetName.BackgroundColor = Colors.Transparent;
-        ApplyLabelColor(targetName);
+        label.Text = originalText;
+        label.BackgroundColor = Colors.Transparent;
+        ApplyLabelColor(label);
     }
 
     /// <summary>
@@ -367,8 +367,8 @@ public partial class MenuCredential : ContentPage
 		}
 	}
 
-	private void ApplyLabelColor(Label targetName)
+	private void ApplyLabelColor(Label label)
     {
-        targetName.TextColor = Color.FromRgba(71, 71, 71, 255);
+        label.TextColor = Color.FromRgba(71, 71, 71, 255);
     }
 }

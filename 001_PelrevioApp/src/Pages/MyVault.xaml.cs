@@ -45,23 +45,23 @@ public partial class MyVault : VaultBase
         }
 		catch (Exception ex)
 		{            
-            _loggerService.WriteLog("Pelrevio.ClientVault.ProcessBroadcastServiceMessage()", ex);
+            _loggerService.WriteLog("Pelrevio.MyVault.ProcessBroadcastServiceMessage()", ex);
         }
 	}
 
 	/// <summary>
-	/// async void: exceptions from ProcessClientVault are caught and logged here, since no caller
+	/// async void: exceptions from LoadMyVault are caught and logged here, since no caller
 	/// awaits this method.
 	/// </summary>
 	async void OnAuthenticated()
 	{
         try
         {
-            await ProcessClientVault();
+            await LoadMyVault();
         }
         catch (Exception ex)
         {
-            _loggerService.WriteLog("Pelrevio.ClientVault.OnAuthenticated()", ex);
+            _loggerService.WriteLog("Pelrevio.MyVault.OnAuthenticated()", ex);
         }
     }
 
@@ -69,7 +69,7 @@ public partial class MyVault : VaultBase
     /// Loads the personal vault's credentials, as OnAppearing does, unless the user has no access
     /// to the vault.
     /// </summary>
-    private Task ProcessClientVault()
+    private Task LoadMyVault()
     {
         long clientId = ClientDataService.GetMyVault()?.Id ?? 0;
 

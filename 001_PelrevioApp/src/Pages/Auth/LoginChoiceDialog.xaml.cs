@@ -49,12 +49,12 @@ public partial class LoginChoiceDialog : ContentPage
 	private async void BtnLogin_Clicked(object sender, EventArgs e)
 	{
 		// The page only broadcasts the choice, and a receiver of "LOGIN" performs the navigation.
-		_broadcasterService.Send("LOGIN", null);
+		_broadcasterService.Send("LOGIN");
 	}
 
 	private async void BtnSSOLogin_Clicked(object sender, EventArgs e)
 	{
-		_broadcasterService.Send("SSO_DATACENTER", null);
+		_broadcasterService.Send("SSO_DATACENTER");
 	}
 
 	private void Label_OnTapped(object sender, EventArgs e)

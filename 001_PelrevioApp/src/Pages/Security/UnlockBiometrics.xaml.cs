@@ -63,7 +63,7 @@ public partial class UnlockBiometrics : ContentPage
 
     async Task<bool> UnlockDevice()
     {
-        await Task.Delay(50);
+        await Task.Delay(Constants.UnlockDelayMs);
         var authRequestConfig = new AuthenticationRequest("Authenticating!", "Scan finger now...");
 
         var result = await BiometricAuthentication.Current.AuthenticateAsync(authRequestConfig);
@@ -73,7 +73,7 @@ public partial class UnlockBiometrics : ContentPage
     async Task SuccessfulUnlock()
     {
         await _securityService.Unlock();
-        await Task.Delay(50);
+        await Task.Delay(Constants.UnlockDelayMs);
         _broadcasterService.Send("UNLOCK_SUCCESS");
         // TrySetResult rather than SetResult, because both OnAppearing and the retry button can
         // reach this line and a second completion must not throw.

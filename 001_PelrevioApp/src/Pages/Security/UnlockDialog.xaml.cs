@@ -90,7 +90,7 @@ public partial class UnlockDialog : ContentPage
                 await _securityService.Unlock();
                 // The caller hears first, then the broadcast closes the remaining modals.
                 _taskSource?.TrySetResult(true);
-                _broadcasterService.Send("UNLOCK_SUCCESS", null);
+                _broadcasterService.Send("UNLOCK_SUCCESS");
             }
             else
             {
@@ -105,7 +105,7 @@ public partial class UnlockDialog : ContentPage
             await _securityService.Setup(SecurityOptions.PIN);
             await _securityService.SetPIN(PIN);
             _taskSource?.TrySetResult(true);
-            _broadcasterService.Send("UNLOCK_SUCCESS", null);
+            _broadcasterService.Send("UNLOCK_SUCCESS");
         }
         lblLoading.IsVisible = !lblLoading.IsVisible;
         btnOK.IsVisible = !btnOK.IsVisible;

@@ -75,7 +75,7 @@ public partial class UnlockSelection : Microsoft.Maui.Controls.ContentPage
     /// </summary>
     private async void RunNone()
     {
-        await _securityService.Setup(Core.Enums.SecurityOptions.None);
+        await _securityService.Setup(SecurityOptions.None);
         await UnlockApp();
     }
     
@@ -133,12 +133,10 @@ public partial class UnlockSelection : Microsoft.Maui.Controls.ContentPage
             return;
         }
 
-        var authTask = new TaskCompletionSource<bool>();
         var result = await BiometricAuthentication.Current.AuthenticateAsync(
                 new AuthenticationRequest("Authenticating!", "Scan finger now...")
         );
 
-        authTask.TrySetResult(result.Authenticated);
 
         // A failed or cancelled scan stores None rather than Biometric, so a later appearance of
         // this page can still reach the "None" path instead of locking the user out.
