@@ -421,8 +421,7 @@ public partial class App : Application
             if (organizationBranding.Logo_Url != null)
             {
                 var logoDataService = ServiceContainer.Resolve<Core.Services.DataService.LogoDataService>("logoDataService");
-                var logo = logoDataService.DownloadLogo(organizationBranding.Logo_Url);
-                AppSettings.LogoId = logo;
+                AppSettings.LogoId = logoDataService.DownloadLogo(organizationBranding.Logo_Url);
             }
             else
             {

@@ -95,7 +95,7 @@ public partial class MainPage : TabbedPage
         }
         catch (Exception ex)
         {
-            _loggerService.WriteLog("Pelrevio.MainPage.OnAppearing()", ex);
+            _loggerService.WriteLog("Pelrevio.MainPage.OnAuthenticated()", ex);
         }
     }
 
@@ -279,18 +279,18 @@ public partial class MainPage : TabbedPage
                     // The next user's data is synced and loaded afresh.
                     DataLoaded = false;
                     _syncService.Reset();
-                    await MainThread.InvokeOnMainThreadAsync(new Func<Task>(async () =>
+                    await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
                         CurrentPage = Children[0];
-                    }));
+                    });
                     break;
 
                 case "UNLOCK_SUCCESS":
                 case "AUTHENTICATION_SUCCESS":
-                    await MainThread.InvokeOnMainThreadAsync(new Func<Task>(async () =>
+                    await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
                         OnAuthenticated();
-                    }));
+                    });
                     break;
             }
         }

@@ -7,8 +7,7 @@ namespace Pelrevio.App.Controls
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // A null value becomes a null string before decoding.
-            string decodedValue = System.Net.WebUtility.HtmlDecode(value?.ToString());
-            return decodedValue;
+            return System.Net.WebUtility.HtmlDecode(value?.ToString());
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -101,7 +101,7 @@ public partial class TOTPElement : ContentView
             }
 
             // Confirming only marks the code for removal and switches to the add view. Nothing is
-            // removed from storage until the owner calls DeleteCode, and ResetDeltedCode can still
+            // removed from storage until the owner calls DeleteCode, and ResetDeletedCode can still
             // undo it.
             TOTPSet = false;
             deleteCode = true;
@@ -127,7 +127,7 @@ public partial class TOTPElement : ContentView
         return result;
     }
 
-    public void ResetDeltedCode()
+    public void ResetDeletedCode()
     {
         // This reverses a confirmed removal by restoring the flags and the edit layout.
         TOTPSet = true;

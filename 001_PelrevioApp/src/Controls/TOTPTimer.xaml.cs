@@ -33,7 +33,7 @@ public partial class TOTPTimer : ContentView
     public bool Show;
 
     public EventHandler newCodeEvent;
-    private int timer;
+    private int secondsLeft;
     private const int VALID_CODE_LENGTH = 30;
     private CancellationTokenSource _cancellation;
     private bool isTotpTimerSetup;
@@ -89,11 +89,11 @@ public partial class TOTPTimer : ContentView
             dispatchtimer.Interval = TimeSpan.FromSeconds(1);
             // The count starts at the seconds left in the current 30-second step, so the new code
             // is asked for as the step changes.
-            timer = VALID_CODE_LENGTH - (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() % VALID_CODE_LENGTH);
+            secondsLeft = VALID_CODE_LENGTH - (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() % VALID_CODE_LENGTH);
 
-            totpTimer.Progress = (double)timer / VALID_CODE_LENGTH;
+            totpTimer.Progress = (double)secondsLeft / VALID_CODE_LENGTH;
             // The bar drains to 0 over the same seconds, so it empties as the count reaches zero.
-            MainThread.BeginInvokeOnMainThread(() => totpTimer.ProgressTo(0, (uint)timer * 1000, Easing.Linear));
+            MainThread.BeginInvokeOnMainThread(() => totpTimer.ProgressTo(0, (uint)secondsLeft * 1000, Easing.Linear));
 
             dispatchtimer.Tick += Timer_Tick;
 
@@ -108,11 +108,11 @@ public partial class TOTPTimer : ContentView
     /// </summary>
     private void Timer_Tick(object sender, EventArgs e)
     {
-        timer -= 1;
+        secondsLeft -= 1;
 
-        if (timer <= 0)
+        if (secondsLeft <= 0)
         {
-            timer = VALID_CODE_LENGTH;
+            secondsLeft = VALID_CODE_LENGTH;
             totpTimer.Progress = 1;
             MainThread.BeginInvokeOnMainThread(() => totpTimer.ProgressTo(0, 30000, Easing.Linear));
 

@@ -41,7 +41,7 @@ namespace Pelrevio.App.Models
             // Names are copied raw because the model holds them encoded; the setters would encode
             // them a second time.
             _name = Model.Name;
-            ParentId = Model.Parent_Id ?? default(long);
+            ParentId = Model.Parent_Id ?? 0;
             ClientId = Model.Client_Id;
             _clientName = Model.Client_Name;
             _parentName = Model.ParentFolderName;

@@ -54,11 +54,11 @@ namespace Pelrevio.App.Utilities
     /// </summary>
     private void UpdateTOTP(string passwordId, bool totpSet) {
       var credentialDataService = ServiceContainer.Resolve<IDataService<Credential>>("credentialDataService");
-      Credential password = credentialDataService.Find(Convert.ToInt64(passwordId));
+      Credential credential = credentialDataService.Find(Convert.ToInt64(passwordId));
       credentialDataService.WriteAsync(() => {
-        password.Totp = totpSet;
-        password.Realm?.Add(password, update: true);
-        password.Realm?.Refresh();
+        credential.Totp = totpSet;
+        credential.Realm?.Add(credential, update: true);
+        credential.Realm?.Refresh();
       });
     }
     /// <summary>

@@ -56,7 +56,7 @@ namespace Pelrevio.App.Utilities
               {
                 _task.TrySetResult(true);
                 break;
-              };
+              }
             case SecurityOptions.PIN:
             {
               dialog = new UnlockDialog(_task){ IsAuthenticating = true };
@@ -74,7 +74,7 @@ namespace Pelrevio.App.Utilities
         catch (Exception ex)
         {
           _loggerService?.WriteLog(
-            nameof(Pelrevio) + ".UnloackHelper." + nameof(this.Unlock) + "()",
+            nameof(Pelrevio) + ".UnlockHelper." + nameof(this.Unlock) + "()",
             ex
           );
           // No dialog is there to settle the task, so the unlock counts as failed.
@@ -172,7 +172,7 @@ namespace Pelrevio.App.Utilities
       catch (Exception ex)
       {
         _loggerService?.WriteLog(
-          $"{nameof(Pelrevio)}.UnloackHelper.{nameof(ProcessDeviceStatus)}()",
+          $"{nameof(Pelrevio)}.UnlockHelper.{nameof(ProcessDeviceStatus)}()",
           ex
         );
 

@@ -59,7 +59,7 @@ namespace Pelrevio.App.Droid.Autofill
 
         const int SuggestionLimit = 5;
 
-        public static List<string> Browsers = new List<string>(SuggestionLimit)
+        public static List<string> Browsers = new List<string>
         {
             "com.android.chrome",
             "com.duckduckgo.mobile.android",
@@ -68,7 +68,7 @@ namespace Pelrevio.App.Droid.Autofill
             "org.mozilla.klar"
         };
 
-        public static List<string> BlacklistUris = new List<string>(6)
+        public static List<string> BlacklistUris = new List<string>
         {
             "androidapp://android",
             "androidapp://com.android.settings",
@@ -131,7 +131,7 @@ namespace Pelrevio.App.Droid.Autofill
             intent.PutExtra("AutofillTags", tags.ToArray());
 
             PendingIntentFlags flags = PendingIntentFlags.UpdateCurrent;
-            if ((int)Build.VERSION.SdkInt > 30)
+            if (Build.VERSION.SdkInt > BuildVersionCodes.R)
             {
                 flags = PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable;
             }
@@ -187,16 +187,16 @@ namespace Pelrevio.App.Droid.Autofill
 
             datasetBuilder.SetAuthentication(pendingIntent.IntentSender);
 
-            var remoteView = new RemoteViews(PackageName, 2131492893);
+            var remoteView = new RemoteViews(PackageName, Resource.Layout.autofill_header);
 
             if (usernameNode != null)
             {
                 datasetBuilder.SetValue(usernameNode, AutofillValue.ForText("Autofill with Pelrevio"), remoteView);
             }
 
-            foreach (var passwordId in passwordAutofillIds)
+            foreach (var passwordAutofillId in passwordAutofillIds)
             {
-                datasetBuilder.SetValue(passwordId, AutofillValue.ForText("Autofill with Pelrevio"), remoteView);
+                datasetBuilder.SetValue(passwordAutofillId, AutofillValue.ForText("Autofill with Pelrevio"), remoteView);
             }
 
             return datasetBuilder.Build();
@@ -219,7 +219,6 @@ namespace Pelrevio.App.Droid.Autofill
             }
             if (passwordNodes != null && passwordNodes.Count > 0)
             {
-                var environmentService = Core.Utilities.ServiceContainer.Resolve<Core.Abstractions.IEnvironmentService>("environmentService");
                 var credentialDataService = Core.Utilities.ServiceContainer.Resolve<Core.Abstractions.DataService.ICredentialDataService>("credentialDataService");
 
                 var password = credentialDataService.GetPasswordNonAsync(credential);
@@ -235,9 +234,9 @@ namespace Pelrevio.App.Droid.Autofill
         [SupportedOSPlatform("android26.0")]
         static Dataset? CreateDataSetCallToAction(PendingIntent pendingIntent, List<AutofillId>? passwordNodes, AutofillId? usernameNode, KeyValuePair<string, string> values)
         {
-            var remoteView = new RemoteViews(PackageName, 2131492892);
+            var remoteView = new RemoteViews(PackageName, Resource.Layout.autofill_dataset_item);
 
-            remoteView.SetTextViewText(2131296348, values.Key);
+            remoteView.SetTextViewText(Resource.Id.autofillItemDescription, values.Key);
 
             var datasetBuilder = new Dataset.Builder();
             if (usernameNode != null)
@@ -245,9 +244,9 @@ namespace Pelrevio.App.Droid.Autofill
                 datasetBuilder.SetValue(usernameNode, AutofillValue.ForText(values.Key), remoteView);
             }
 
-            foreach (var passwordId in passwordNodes)
+            foreach (var passwordAutofillId in passwordNodes)
             {
-                datasetBuilder.SetValue(passwordId, AutofillValue.ForText(values.Value), remoteView);
+                datasetBuilder.SetValue(passwordAutofillId, AutofillValue.ForText(values.Value), remoteView);
             }
 
             datasetBuilder.SetAuthentication(pendingIntent.IntentSender);

@@ -75,16 +75,16 @@ namespace Pelrevio.App.Droid.Autofill
             var passwordAutofillIds = new List<AutofillId>();
             try
             {
-                var prospectiveContext = request.FillContexts?.LastOrDefault();
-                var context = prospectiveContext?.Structure;
+                var fillContext = request.FillContexts?.LastOrDefault();
+                var structure = fillContext?.Structure;
 
-                if( context.ActivityComponent.PackageName == PelrevioPackageName || AutofillHelper.BlacklistUris.Contains("androidapp://" + context.ActivityComponent.PackageName) )
+                if( structure.ActivityComponent.PackageName == PelrevioPackageName || AutofillHelper.BlacklistUris.Contains("androidapp://" + structure.ActivityComponent.PackageName) )
                 {
                     callback.OnSuccess(null);
                     return;
                 }
 
-                List<ViewNode> nodes = StructureParser.ParseStructure(context, 0);
+                List<ViewNode> nodes = StructureParser.ParseStructure(structure, 0);
                 foreach (ViewNode node in nodes)
                 {
                     if (StructureParser.IsValid(node))
@@ -106,13 +106,13 @@ namespace Pelrevio.App.Droid.Autofill
                     return;
                 }
 
-                currentUrl = StructureParser.GetURL(nodes, context, this);
+                currentUrl = StructureParser.GetURL(nodes, structure, this);
 
                 var isApp = !currentUrl.Contains(".");
 
-                currentTags = StructureParser.GetTags(nodes, context, isApp, this);
+                currentTags = StructureParser.GetTags(nodes, structure, isApp, this);
 
-                if (isApp == false && AutofillHelper.Browsers.Contains(context.ActivityComponent.PackageName) == false)
+                if (isApp == false && AutofillHelper.Browsers.Contains(structure.ActivityComponent.PackageName) == false)
                 {
                     callback.OnSuccess(null);
                     return;

@@ -58,13 +58,13 @@ namespace Pelrevio.App.Droid.Autofill
                 _credentialDataService = ServiceContainer.Resolve<ICredentialDataService>("credentialDataService");
                 _environmentService = ServiceContainer.Resolve<IEnvironmentService>("environmentService");
 
-                var _pelrevioAutofillHelper = new AutofillHelper(_autofillDataService, _credentialDataService);
+                var autofillHelper = new AutofillHelper(_autofillDataService, _credentialDataService);
 
                 var structure = currentActivity.Intent.GetParcelableExtra(AutofillManager.ExtraAssistStructure) as AssistStructure;
 
                 var nodes = StructureParser.ParseStructure(structure, 0);
                 var url = StructureParser.GetURL(nodes, structure, currentActivity.ApplicationContext);
-                _pelrevioAutofillHelper.LinkCredentialToUrl(credential.Id.ToString(), url);
+                autofillHelper.LinkCredentialToUrl(credential.Id.ToString(), url);
 
                 List<AutofillId> savedAutofillIds = new List<AutofillId>();
 
@@ -88,10 +88,10 @@ namespace Pelrevio.App.Droid.Autofill
 
                 }
 
-                var pemissionsRequestLayout = new RemoteViews(PelrevioPackageName, 2131492915);
-                pemissionsRequestLayout.SetTextViewText(2131296447, credential.Username);
+                var datasetPresentation = new RemoteViews(PelrevioPackageName, Resource.Layout.dataset_selected);
+                datasetPresentation.SetTextViewText(Resource.Id.datasetSelectedUsername, credential.Username);
 
-                var autofillDataset = new Dataset.Builder(pemissionsRequestLayout);
+                var autofillDataset = new Dataset.Builder(datasetPresentation);
 
                 if (usernameId != null)
                 {
@@ -126,13 +126,13 @@ namespace Pelrevio.App.Droid.Autofill
                 {
 
                     //Lets attempt an sync
-                    var _autofillDataService = ServiceContainer.Resolve<IAutofillDataService>("autofillDataService");
+                    var autofillDataService = ServiceContainer.Resolve<IAutofillDataService>("autofillDataService");
 
-                    var _syncDataService = ServiceContainer.Resolve<ISyncService>("syncService");
+                    var syncService = ServiceContainer.Resolve<ISyncService>("syncService");
                     Microsoft.Maui.Controls.Application.Current.MainPage.DisplayAlert("There was a problem", "A problem occured while trying to retrieve your password", "Ok")
                         .ContinueWith(action =>
                         {
-                            _autofillDataService.SyncFromApi(_syncDataService.SyncCancellationToken);
+                            autofillDataService.SyncFromApi(syncService.SyncCancellationToken);
                             currentActivity.Finish();
                         });
                 }
@@ -184,7 +184,7 @@ namespace Pelrevio.App.Droid.Autofill
         public bool AutofillEnabled()
         {
 
-            if ((int)global::Android.OS.Build.VERSION.SdkInt < 26)
+            if (global::Android.OS.Build.VERSION.SdkInt < global::Android.OS.BuildVersionCodes.O)
                 return false;
 
             if (Microsoft.Maui.ApplicationModel.Platform.CurrentActivity == null)
@@ -225,11 +225,11 @@ namespace Pelrevio.App.Droid.Autofill
             realmDB.Write(() =>
             {
 
-                foreach (var credential in associatedCredentials)
+                foreach (var association in associatedCredentials)
                 {
 
-                    if (allCredentials.Any(x => x.Id == credential.Password_Id) == false || associatedCredentials.Any(x => x.IsValid && x.Id != credential.Id && x.Password_Id == credential.Password_Id && x.URL.Contains(credential.URL)))
-                        realmDB.Remove(credential);
+                    if (allCredentials.Any(x => x.Id == association.Password_Id) == false || associatedCredentials.Any(x => x.IsValid && x.Id != association.Id && x.Password_Id == association.Password_Id && x.URL.Contains(association.URL)))
+                        realmDB.Remove(association);
 
                 }
 
@@ -240,7 +240,7 @@ namespace Pelrevio.App.Droid.Autofill
         public bool CanUseAutofill()
         {
             //Only available on Android 8 and later
-            return (int)global::Android.OS.Build.VERSION.SdkInt >= 26;
+            return global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.O;
         }
 
         public void ClearAutofillData()
@@ -465,7 +465,7 @@ namespace Pelrevio.App.Droid.Autofill
 
             try
             {
-                package = packageManager.GetApplicationInfo(packageName, 0);
+                package = packageManager.GetApplicationInfo(packageName, PackageInfoFlags.None);
             }
             catch (PackageManager.NameNotFoundException)
             {

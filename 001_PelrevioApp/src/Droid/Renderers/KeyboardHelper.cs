@@ -14,7 +14,7 @@ namespace Pelrevio.App.Droid.Renderers
             if (inputMethodManager != null && activity != null)
             {
                 var token = activity.CurrentFocus?.WindowToken;
-                inputMethodManager.HideSoftInputFromWindow(token, 0);
+                inputMethodManager.HideSoftInputFromWindow(token, HideSoftInputFlags.None);
             }
         }
     }

@@ -51,9 +51,8 @@ namespace Pelrevio.App.Droid.Services
                 process.Destroy();
                 return succeeded;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var err = e.Message;
                 return false;
             }
         }
