@@ -245,11 +245,11 @@ public class SearchDataService : BaseDataService, ISearchDataService
     /// <summary>
     /// Get APIDocument TemplateType
     /// </summary>
-    /// <param name="Id"></param>
+    /// <param name="id"></param>
     /// <returns></returns>
-    public async Task<string> GetTemplateTypeForDocument(long Id)
+    public async Task<string> GetTemplateTypeForDocument(long id)
     {
-        var doc = _documentDataService.Find(Id);
+        var doc = _documentDataService.Find(id);
         // "Unknown" when the document is missing or its template type id has no match in the
         // template type list.
         var templateTypeName = doc == null ? "Unknown" : _documentDataService.GetTemplateTypes().Find(x => x.Id == doc.TemplateTypeId)?.Name ?? "Unknown";

@@ -23,8 +23,8 @@ public interface IApiService
     Task<Results> MFAChallenge(string code);
     string GetPasswordFromIdNonAsync(long passwordId);
     Task<string> GetPassword(Credential credential);
-    Task<Results> SavePassword(Credential apiPassword);
-    Task<Results> DisableCredential(Credential apiPassword);
+    Task<Results> SavePassword(Credential credential);
+    Task<Results> DisableCredential(Credential credential);
     Task<string> GetRandomPassword();
     Task<Results> SaveFolder(Models.Folder folder);
     Task<Results> SaveCredentialType(CredentialType credentialType);

@@ -11,10 +11,10 @@ namespace Pelrevio.Core.Enums
             {
                 return option.ToString();
             }
-            var option1 = (DescriptionAttribute[])fieldInfo.GetCustomAttributes(typeof(DescriptionAttribute), false);
-            if (option1.Length > 0)
+            var attributes = (DescriptionAttribute[])fieldInfo.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            if (attributes.Length > 0)
             {
-                return option1[0].Description;
+                return attributes[0].Description;
             }
             else
             {

@@ -15,7 +15,7 @@ namespace Pelrevio.Core.Helpers
         {
             return new List<KeyValuePair<string, string>>()
             {
-                new KeyValuePair<string, string>("resultsPerPage", 20L.ToString()),
+                new KeyValuePair<string, string>("resultsPerPage", DocumentConstants.PageCount.ToString()),
                 new KeyValuePair<string, string>("orderBy", ""),
                 new KeyValuePair<string, string>("searchTxt", ""),
                 new KeyValuePair<string, string>("orderDir", "")

@@ -80,10 +80,7 @@ public static class PermissionConstants
     public const long DigidocsDelete =  66;
     public const long SiteAdministratorDeluxe =  67;
     public const long SiteUserAdd =  68;
-    /// <summary>
-    /// The identifier is used exactly as spelled; renaming it changes every reference to it.
-    /// </summary>
-    public const long SireUserEdi =  69;
+    public const long SiteUserEdit =  69;
     public const long SiteUserDisable =  70;
     public const long SecurityGroupManage =  71;
     public const long SecurityGroupView =  72;

@@ -89,8 +89,8 @@ public class DocumentFolderView
 
             // Takes the first type whose value contains Type. When nothing matches, the key falls
             // back to the default of 0.
-            long DocTypeId = DocumentConstants.DocumentTypes.FirstOrDefault(x => x.Value.Contains(DocumentItem.Type)).Key;
-            TemplateType docType = ServiceContainer.Resolve<IDocumentDataService>("documentDataService", false).GetTemplateTypes().Find((x) => x.Id == DocTypeId);
+            long docTypeId = DocumentConstants.DocumentTypes.FirstOrDefault(x => x.Value.Contains(DocumentItem.Type)).Key;
+            TemplateType docType = ServiceContainer.Resolve<IDocumentDataService>("documentDataService", false).GetTemplateTypes().Find((x) => x.Id == docTypeId);
             // A type that is not known, or not cached, shows no icon.
             if (docType == null)
                 return ' ';
@@ -115,14 +115,14 @@ public class DocumentFolderView
 
             if (IsAccessible)
             {
-                if (Application.Current.Resources.TryGetValue("ColorSecondary", out var ColorSecondary))
-                    return (Color)ColorSecondary;
+                if (Application.Current.Resources.TryGetValue("ColorSecondary", out var colorSecondary))
+                    return (Color)colorSecondary;
                 else
                     return null;
             }
 
-            if (Application.Current.Resources.TryGetValue("InAccessibleColor", out var InAccessibleColor))
-                return (Color)InAccessibleColor;
+            if (Application.Current.Resources.TryGetValue("InAccessibleColor", out var inaccessibleColor))
+                return (Color)inaccessibleColor;
             else
                 return null;
         }

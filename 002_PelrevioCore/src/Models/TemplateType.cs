@@ -13,7 +13,7 @@ public class TemplateType
         Name = name;
         Icon = icon;
         CategoryId = categoryId;
-        FolderType = SetFolderType(name);
+        FolderType = GetFolderType(name);
     }
 
     [PrimaryKey]
@@ -27,7 +27,7 @@ public class TemplateType
     /// The match is exact and case-sensitive. "Articles" gives "article", "Files" gives "file", and
     /// any other name gives null.
     /// </summary>
-    private string SetFolderType(string name)
+    private string GetFolderType(string name)
     {
         if (name == "Articles")
             return "article";

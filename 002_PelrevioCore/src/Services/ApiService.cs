@@ -180,19 +180,19 @@ public class ApiService : IApiService
     /// <summary>
     /// Id 0 creates the credential. Id is the credential's id on the server.
     /// </summary>
-    public async Task<Results> SavePassword(Credential apiPassword)
+    public async Task<Results> SavePassword(Credential credential)
     {
         var postData = new List<KeyValuePair<string, string>>
         {
-            new("Id", apiPassword.Id.ToString()),
-            new("Client_id", apiPassword.Client_Id.ToString()),
-            new("Credential_id", apiPassword.CredentialId.ToString()),
-            new("Folder_Id", apiPassword.Folder_Id.ToString()),
-            new("Username", apiPassword.Username),
-            new("Password", apiPassword.Password),
-            new("Description", apiPassword.Description),
-            new("Url", apiPassword.URL),
-            new("Notes", apiPassword.Notes)
+            new("Id", credential.Id.ToString()),
+            new("Client_id", credential.Client_Id.ToString()),
+            new("Credential_id", credential.CredentialId.ToString()),
+            new("Folder_Id", credential.Folder_Id.ToString()),
+            new("Username", credential.Username),
+            new("Password", credential.Password),
+            new("Description", credential.Description),
+            new("Url", credential.URL),
+            new("Notes", credential.Notes)
         };
         var reply = await SendAsync<APIV2PasswordReturn>("passwords", _httpHelper.POST, postData);
         return new Results
@@ -206,9 +206,9 @@ public class ApiService : IApiService
     /// <summary>
     /// Disabling hides the credential from later lists.
     /// </summary>
-    public async Task<Results> DisableCredential(Credential apiPassword)
+    public async Task<Results> DisableCredential(Credential credential)
     {
-        var id = apiPassword.Id;
+        var id = credential.Id;
         var reply = await SendAsync<APIDisablePasswordReturn>($"passwords/{id}/disable", _httpHelper.POST);
         return new Results { Success = reply?.Success == true, Message = reply?.Message, Id = id };
     }

@@ -60,8 +60,7 @@ public static class ApiHelper
     public static List<KeyValuePair<string, string>> GetDocumentParameters(long clientId, long templateId, 
         long parentId = 0, int pageIndex = 1)
     {
-        string documentType = string.Empty;
-        documentType = Pelrevio.Core.Helpers.DocumentConstants.DocumentTypes[templateId];
+        string documentType = Pelrevio.Core.Helpers.DocumentConstants.DocumentTypes[templateId];
        
         var parameters = Pelrevio.Core.Helpers.PaginationParamHelper.GetPaginationParams();
         

@@ -62,10 +62,7 @@ public class HttpHelper : IHttpHelper
             else
                 PrepareHeader(httpClient);
             var response = httpClient.SendAsync(httpRequestMessage).Result;
-            var ret = response.Content.ReadAsStringAsync().Result;
-
-
-            return ret;
+            return response.Content.ReadAsStringAsync().Result;
         }
         catch (Exception ex)
         {
@@ -106,8 +103,7 @@ public class HttpHelper : IHttpHelper
                 PrepareHeader(httpClient);
 
             var response = await httpClient.SendAsync(httpRequestMessage);
-            var ret = await response.Content.ReadAsStringAsync();
-            return ret;
+            return await response.Content.ReadAsStringAsync();
         }
         catch (Exception ex)
         {
@@ -213,8 +209,7 @@ public class HttpHelper : IHttpHelper
     private string GetBaseDomainFromURL(string urlString)
     {
         var url = new Uri(urlString);
-        var res = $"{url.Scheme}://{url.Host}";
-        return res;
+        return $"{url.Scheme}://{url.Host}";
     }
 
     private ErrorResponse HandleWebError(Exception e)
@@ -256,10 +251,7 @@ public class HttpHelper : IHttpHelper
                 }
             }
 
-            var errorResponse =
-                new ErrorResponse(jsonDocument, response.StatusCode, tokenError);
-
-            return errorResponse;
+            return new ErrorResponse(jsonDocument, response.StatusCode, tokenError);
         }
         catch
         {

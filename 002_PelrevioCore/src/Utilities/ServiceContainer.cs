@@ -72,9 +72,9 @@ public static class ServiceContainer
         Register<ISyncService>("syncService", syncService);
     }
 
-    public static void Register<T>(string serviceName, T obj) where T : class
+    public static void Register<T>(string serviceName, T service) where T : class
     {
-        RegisteredServices[serviceName] = obj;
+        RegisteredServices[serviceName] = service;
     }
 
     /// <summary>

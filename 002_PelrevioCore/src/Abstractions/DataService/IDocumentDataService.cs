@@ -12,7 +12,7 @@ public interface IDocumentDataService : IDataService<APIDocument>
     /// <summary>
     /// The result is keyed by long, with a list of DocumentDetails for each key.
     /// </summary>
-    Dictionary<long, List<DocumentDetails>> GetClientDocumentAttributes(long documentID, string Type);
+    Dictionary<long, List<DocumentDetails>> GetClientDocumentAttributes(long documentID, string type);
     List<APIDocument> GetAPIClientDocument(long clientId, long templateTypeId = 0);
     /// <summary>
     /// templateTypeId defaults to 0, so a call without it passes 0.

@@ -18,7 +18,7 @@ public interface ISearchDataService : IDataService<SearchHistory>
     /// long.
     /// </summary>
     Task<Dictionary<long, string>> GetNamesByTypeAndIdsAsync(List<(ObjectType type, long id)> items);
-    Task<string> GetTemplateTypeForDocument(long Id);
+    Task<string> GetTemplateTypeForDocument(long id);
     /// <summary>
     /// Returns object, so callers must cast the result according to the type they passed.
     /// </summary>

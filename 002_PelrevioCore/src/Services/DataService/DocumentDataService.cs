@@ -90,13 +90,13 @@ public class DocumentDataService : BaseDataService<APIDocument>, IDocumentDataSe
     /// The stored attributes of a document, keyed by the document's id. Empty when none are
     /// stored, in which case the caller asks the server.
     /// </summary>
-    public Dictionary<long, List<DocumentDetails>> GetClientDocumentAttributes(long documentID, string Type)
+    public Dictionary<long, List<DocumentDetails>> GetClientDocumentAttributes(long documentID, string type)
     {
         if (db is not Realm conn)
             return new Dictionary<long, List<DocumentDetails>>();
 
         return conn.All<APIDocumentAttributeDetails>().ToList()
-            .Where(x => x.Id == documentID && (Type == null || x.Type == Type))
+            .Where(x => x.Id == documentID && (type == null || x.Type == type))
             .GroupBy(x => x.Id)
             .ToDictionary(x => x.Key, x => x.SelectMany(y => y.Detail ?? new List<DocumentDetails>()).ToList());
     }

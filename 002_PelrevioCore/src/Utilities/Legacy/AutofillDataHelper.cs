@@ -50,9 +50,9 @@ namespace Pelrevio.Core.Utilities.Legacy
 				)
 			).ToList();
 
-			var associations = (await autofillDataService.AllAsync()).Where(cred =>
-				!string.IsNullOrEmpty(cred.URL) && tags.Any(tag => !string.IsNullOrEmpty(tag) &&
-							HostMatches(cred.URL, tag)
+			var associations = (await autofillDataService.AllAsync()).Where(association =>
+				!string.IsNullOrEmpty(association.URL) && tags.Any(tag => !string.IsNullOrEmpty(tag) &&
+							HostMatches(association.URL, tag)
 				)
 			).ToList();
 
