@@ -125,10 +125,10 @@ namespace Pelrevio.Core
             get {
                 if (CurrentSettings.ContainsKey(KEY_APIKEY))
                 {
-                    // Move over our old One Time Password (OTP) setting value into secure storage and remove to completely migrate over to new method of obtaining it
-                    var tempOTP = CurrentSettings.Get<string>(KEY_APIKEY, "");
+                    // Move over our old API key setting value into secure storage and remove to completely migrate over to new method of obtaining it
+                    var legacyApiKey = CurrentSettings.Get<string>(KEY_APIKEY, "");
                     // The write is waited for, so the GetAsync below reads the moved key.
-                    SecureStorage.SetAsync(KEY_APIKEY, tempOTP).Wait();
+                    SecureStorage.SetAsync(KEY_APIKEY, legacyApiKey).Wait();
                     CurrentSettings.Remove(KEY_APIKEY);
                 }
                 // Blocks on the async read with .Result, so this getter waits on the calling
@@ -248,8 +248,8 @@ namespace Pelrevio.Core
                 if (CurrentSettings.ContainsKey(KEY_REALMDB_ENCRYPTION))
                 {
                     // Move over our old RealmDB Encryption Key setting value into secure storage and remove to completely migrate over to new method of obtaining it
-                    var tempRDBEK = CurrentSettings.Get<string>(KEY_REALMDB_ENCRYPTION, "");
-                    SecureStorage.SetAsync(KEY_REALMDB_ENCRYPTION, tempRDBEK).Wait();
+                    var legacyEncryptionKey = CurrentSettings.Get<string>(KEY_REALMDB_ENCRYPTION, "");
+                    SecureStorage.SetAsync(KEY_REALMDB_ENCRYPTION, legacyEncryptionKey).Wait();
                     CurrentSettings.Remove(KEY_REALMDB_ENCRYPTION);
                 }
                 return SecureStorage.GetAsync(KEY_REALMDB_ENCRYPTION).Result;

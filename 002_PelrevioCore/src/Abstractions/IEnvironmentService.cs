@@ -29,7 +29,7 @@ public interface IEnvironmentService
     string GetCountryFromDatacenter(string domain);
     string GetDatacenter(string country);
     
-    string GetUrlTemplateV();
+    string GetUrlTemplateV1();
     string GetUrlTemplateV2();
     bool IsInternetAvailable();
     Task<bool> IsDatacenterAvailable();

@@ -17,7 +17,7 @@ public class APIRequest : APIBase
     /// Copies the top-level EncryptedPassphrase onto every key entry. Throws NullReferenceException
     /// if Results is null; an empty Results changes nothing.
     /// </summary>
-    public void SyncEncryptedPassprase()
+    public void SyncEncryptedPassphrase()
     {
         foreach (var item in Results.Values)
         {

@@ -120,7 +120,7 @@ namespace Pelrevio.Core.Services
             }
         }
 
-        public string GetUrlTemplateV()
+        public string GetUrlTemplateV1()
         {
             if (AppSettings.IsLocalBox)
                 return "http://{0}/api/{1}";

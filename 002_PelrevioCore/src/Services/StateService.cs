@@ -15,14 +15,14 @@ namespace Pelrevio.Core.Services
     public class StateService : IStateService
     {
         private readonly IStorageService _storageService;
-        private readonly IBroadcasterService _messagingService;
+        private readonly IBroadcasterService _broadcasterService;
 
         private State _state;
 
-        public StateService(IStorageService storageService, IBroadcasterService messagingService)
+        public StateService(IStorageService storageService, IBroadcasterService broadcasterService)
         {
             _storageService = storageService;
-            _messagingService = messagingService;
+            _broadcasterService = broadcasterService;
         }
 
         public async Task Init()
