@@ -85,7 +85,9 @@ public partial class Settings
         else
         {
             pickerAdditionalSecurity.SelectedItem = _selectingSecurityOption.Value.Description();
-            await _securityService.Setup(_selectingSecurityOption.Value);
+            // PIN is set up by the PIN dialog once a PIN is entered, not before.
+            if (_selectingSecurityOption != SecurityOptions.PIN)
+                await _securityService.Setup(_selectingSecurityOption.Value);
             _selectingSecurityOption = null;
         }
 
@@ -167,10 +169,11 @@ public partial class Settings
                         var securityPage = new UnlockDialog();
                         securityPage.IsAuthenticating = false;
 
-                        // Any modal already open is dismissed first, so the PIN dialog ends up as
-                        // the only modal shown.
-                        if (Navigation.ModalStack.Count > 0)
-                            await Navigation.PopModalAsync();
+                        // An unlock page still open is closed by its UNLOCK_SUCCESS broadcast, which
+                        // pops every modal; the PIN dialog is pushed once that has happened, so it
+                        // ends up as the only modal shown.
+                        while (Navigation.ModalStack.Count > 0)
+                            await Task.Delay(Constants.UnlockDelayMs);
 
                         await Navigation.PushModalAsync(securityPage);
                         pickerAdditionalSecurity.SelectedItem = SecurityOptions.PIN.Description();

@@ -113,6 +113,25 @@ public class UnlockSettingsTests
     }
 
     [Fact]
+    public async Task ChangingFromAFingerprintToAPinSetsUpTheNewPin()
+    {
+        await using var app = await AtUnlockChoice();
+        app.Do("tap None");
+        app.WaitFor("== MyVault");
+        app.Do("tap Settings");
+        app.Do("pick pickerAdditionalSecurity \"Touch ID/Face ID\"");
+        app.Do("pick pickerAdditionalSecurity PIN");
+        app.Do("finger ok");
+        EnterPin(app, "2468");
+        app.WaitFor("pickerAdditionalSecurity: \"PIN\"");
+
+        app.Do("sleep");
+        app.Do("resume");
+        EnterPin(app, "2468");
+        app.WaitFor("== Settings");
+    }
+
+    [Fact]
     public async Task SettingsKeepTheSortOptionAndTheCopySwitchAndOpenAutofill()
     {
         await using var app = await AtUnlockChoice();
